@@ -1,0 +1,40 @@
+using System;
+
+namespace TelsaLio.Core.Models
+{
+    /// <summary>
+    /// Every failure uses code 4; a uint detail code goes into SubErrorCode instead.
+    /// </summary>
+    public class FailedResult:BasicResult
+    {
+        public FailedResult(object x) : base(4, "", x) { }
+
+        public FailedResult(string s, object x) : base(4, s, x) { }
+
+        public FailedResult(uint code,string s, object x) : base(4, s, x) { SubErrorCode = code; }
+    }
+
+    /// <summary>
+    /// Carries an IResult through exceptions so callers can return it unchanged.
+    /// </summary>
+    public class ResultException : Exception
+    {
+
+        public IResult Result { get; internal set; }
+
+        public ResultException(int Code, string Message, object Object = null)
+        {
+            Result = new BasicResult(Code, Message, Object);
+        }
+
+        public ResultException(IResult Result)
+        {
+            this.Result = Result;
+        }
+
+        public override string ToString()
+        {
+            return Result.ToString();
+        }
+    }
+}

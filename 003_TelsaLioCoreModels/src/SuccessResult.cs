@@ -1,0 +1,10 @@
+namespace TelsaLio.Core.Models
+{
+    /// <summary>
+    /// Result with code 0 and no message.
+    /// </summary>
+    public class SuccessResult:BasicResult
+    {
+        public SuccessResult(object x) : base(0, "", x) { }
+    }
+}

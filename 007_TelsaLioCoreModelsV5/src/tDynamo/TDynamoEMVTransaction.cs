@@ -1,0 +1,20 @@
+using TelsaLio.Core.Models.DeviceMessage;
+using TelsaLio.Core.Models.FirmwareUpdate;
+using System;
+using System.Threading.Tasks;
+
+namespace TelsaLio.Core.Models.V5.tDynamo
+{
+    internal class TDynamoEMVTransaction : V5EMVTransaction
+    {
+        public TDynamoEMVTransaction(tDynamo Device) : base(Device)
+        {
+        }
+        protected override async Task  ProcessARQC(IData ARQCData)
+        {
+            // Waits five seconds before the base ARQC handling runs.
+            await Task.Delay(5000);
+            await base.ProcessARQC(ARQCData);
+        }
+    }
+}
