@@ -79,4 +79,23 @@ namespace TelsaLio.Core.Models
             return result;
         }
     }
+
+    /// <summary>
+    /// Hands back the results of the given tasks in queue order; each waits for the one before,
+    /// whether that finished, faulted or was cancelled.
+    /// </summary>
+    class ActionQueue<T>
+    {
+        Semaphore accessSemaphore = new Semaphore(1, 1);
+        Task actionTask;
+        public Task<T> Queue(Task<T> action)
+        {
+            accessSemaphore.WaitOne();
+            var result = (actionTask ?? Task.CompletedTask).ContinueWith(x => action).Unwrap();
+            actionTask = result;
+            accessSemaphore.Release();
+
+            return result;
+        }
+    }
 }

@@ -65,12 +65,12 @@ namespace TelsaLio.Core.Models
         /// The success instance
         /// </summary>
         public static BasicResult Success = new BasicResult(0, "Success");
-        public static BasicResult Failed = new BasicResult((int)ResultCodes.Failed, "Failed");
+        public static BasicResult Failed = new BasicResult(Core.Models.ResultCode.Failed, "Failed");
         /// <summary>
         /// Shares its code with NotSupported, so the two can only be told apart by the message.
         /// </summary>
-        public static BasicResult NotImplemented = new BasicResult((int)ResultCodes.NotSupported, "Not implemented");
-        public static BasicResult NotSupported = new BasicResult((int)ResultCodes.NotSupported, "Not supported");
+        public static BasicResult NotImplemented = new BasicResult(Core.Models.ResultCode.NotSupport, "Not implemented");
+        public static BasicResult NotSupported = new BasicResult(Core.Models.ResultCode.NotSupport, "Not supported");
 
         /// <summary>
         /// Check if this result object meanings success by

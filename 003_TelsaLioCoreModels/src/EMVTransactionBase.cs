@@ -373,6 +373,7 @@ namespace TelsaLio.Core.Models
 
                 await ConfigCompleted();
                 var r = await SendStartCommand();
+                _Started = r == 0;
                 if (r == 0)
                     return true;
                 else
@@ -407,12 +408,13 @@ namespace TelsaLio.Core.Models
                 // Zeroing the count prevents ProcessEndOfTransaction from starting another
                 // transaction.
                 _TransactionCount = 0;
-                return await SendStopCommand();
+                _Started = !await SendStopCommand();
+                return !_Started;
             }
             catch (ResultException e)
             {
                 // Only communication errors are rethrown; any other result error becomes false.
-                if (e.Result.ResultCode == (int)ResultCodes.DataCommunicationError)
+                if (e.Result.ResultCode == ResultCode.DataCommunicationError)
                     throw e;
                 else
                     Logger.Default.Log(LoggerFlags.Failure, e.Message);
@@ -514,7 +516,10 @@ namespace TelsaLio.Core.Models
                     await SendStartCommand();
                 }
                 else
+                {
+                    _Started = false;
                     Logger.Default.Log(LoggerFlags.Information, "Transaction Ended.");
+                }
                     
             }
         }

@@ -1,4 +1,4 @@
-using EMVTagXML;
+using static TelsaLio.EMVTagXML;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -78,5 +78,7 @@ namespace TelsaLio.Core.Models
         /// </summary>
         public const int HostCancelled = 11;
 
+        public const int DataCommunicationError = 12;
+
     }
 }

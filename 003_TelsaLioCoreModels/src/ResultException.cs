@@ -22,12 +22,12 @@ namespace TelsaLio.Core.Models
 
         public IResult Result { get; internal set; }
 
-        public ResultException(int Code, string Message, object Object = null)
+        public ResultException(int Code, string Message, object Object = null) : base(Message)
         {
             Result = new BasicResult(Code, Message, Object);
         }
 
-        public ResultException(IResult Result)
+        public ResultException(IResult Result) : base(Result.Message)
         {
             this.Result = Result;
         }

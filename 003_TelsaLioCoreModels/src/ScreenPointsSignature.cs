@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -17,6 +18,10 @@ namespace TelsaLio.Core.Models
         /// </summary>
         public string Value { get; internal set; }
         public bool IsTLV { get { return false; } }
+        public List<TLV> GetTLVs(object IDecryptor = null)
+        {
+            return new List<TLV>();
+        }
         public ImageSource GetImage()
         {
             return Image;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace TelsaLio.Core.Models
 {
@@ -16,6 +17,10 @@ namespace TelsaLio.Core.Models
         public string Type { get { return _Type; } }
         public string Value { get; set; }
         public bool IsTLV { get { return false; } }
+        public List<TLV> GetTLVs(object IDecryptor = null)
+        {
+            return new List<TLV>();
+        }
         public override string ToString()
         {
             return Value;

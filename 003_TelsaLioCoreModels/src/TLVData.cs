@@ -42,6 +42,14 @@ namespace TelsaLio.Core.Models
             return TLV.getTagValue(GetTLVs(IDecryptor), Tag);
         }
 
+        /// <summary>
+        /// The same lookup, converted to T.
+        /// </summary>
+        public T GetTagValue<T>(string Tag, object IDecryptor = null)
+        {
+            return (T)System.Convert.ChangeType(GetTagValue(Tag, IDecryptor), typeof(T));
+        }
+
         public override string ToString()
         {
             return Value;

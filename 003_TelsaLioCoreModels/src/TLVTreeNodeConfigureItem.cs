@@ -1,6 +1,5 @@
 using System;
-using System.Windows;
-using System.Windows.Controls;
+using System.Threading.Tasks;
 
 namespace TelsaLio.Core.Models
 {
@@ -22,5 +21,23 @@ namespace TelsaLio.Core.Models
         }
 
         public string Description { get; set; }
+
+        /// <summary>
+        /// The node is already in memory: Load and Save have nothing to do.
+        /// </summary>
+        public Task<IResult> Load(object HSM)
+        {
+            return Task.FromResult<IResult>(new SuccessResult(node.Value));
+        }
+
+        public Task<IResult> Save(object HSM)
+        {
+            return Task.FromResult<IResult>(new SuccessResult(node.Value));
+        }
+
+        public void UpdateValue()
+        {
+            UpdateAction?.Invoke(this);
+        }
     }
 }

@@ -28,6 +28,14 @@ namespace TelsaLio.Core.Models.DeviceConfiguration
             return Task.Run(()=>new string[] { Name }.AsEnumerable());
         }
 
+        /// <summary>
+        /// A command has no value to read: the result carries its name, its only possible value.
+        /// </summary>
+        public virtual Task<IResult> Get()
+        {
+            return Task.FromResult<IResult>(new SuccessResult(Name));
+        }
+
         public virtual Task<bool> IsAcceptableValue(string Value)
         {
             return Task.Run(()=>true);

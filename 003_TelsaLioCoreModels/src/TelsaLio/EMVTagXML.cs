@@ -88,13 +88,13 @@ namespace TelsaLio
             string tagText = CheckTag(tag);// check parameters and return formated string
             if (!string.IsNullOrWhiteSpace(tagText))
             {
-                bool success = buildPackage(tagType, slot, database,  tagText);
+                bool success = buildPackage.Invoke(tagType, slot, database,  tagText);
                 // GetResult is read straight after the build call, so it holds the output of this
                 // build.
                 string package = buildPackage.GetResult();
                 if (success)
                 {
-                    return Update(tagType, slot, database, tagText, package);
+                    return Update.Invoke(tagType, slot, database, tagText, package);
                 }
             }
             return (false);
@@ -107,11 +107,11 @@ namespace TelsaLio
             string tagText = CheckTag(tag);// check parameters and return formated string
             if (!string.IsNullOrWhiteSpace(tagText))
             {
-                bool success = buildPackage(tagType, slot, database, tagText);
+                bool success = buildPackage.Invoke(tagType, slot, database, tagText);
                 string package = buildPackage.GetResult();
                 if (success)
                 {
-                    return await Update(tagType, slot, database, tagText, package);
+                    return await Update.Invoke(tagType, slot, database, tagText, package);
                 }
             }
             return (false);
@@ -124,11 +124,11 @@ namespace TelsaLio
             string readerTag = CheckTag(tag);// check parameters and return formated string
             if (!string.IsNullOrWhiteSpace(readerTag))
             {
-                bool success = await buildPackage(tagType, slot, database,  readerTag);
+                bool success = await buildPackage.Invoke(tagType, slot, database,  readerTag);
                 string package = buildPackage.GetResult();
                 if (success)
                 {
-                    return await Update(tagType, slot, database, readerTag, package);
+                    return await Update.Invoke(tagType, slot, database, readerTag, package);
                 }
             }
             return (false);
@@ -141,11 +141,11 @@ namespace TelsaLio
             string tagText = CheckTag(tag);// check parameters and return formated string
             if (!string.IsNullOrWhiteSpace(tagText))
             {
-                bool success = buildPackage(tagType, slot, database,  tagText);
+                bool success = buildPackage.Invoke(tagType, slot, database,  tagText);
                 string package = buildPackage.GetResult();
                 if (success)
                 {
-                    return Update(tagType, slot, database, tagText, package);
+                    return Update.Invoke(tagType, slot, database, tagText, package);
                 }
             }
             return (false);
@@ -158,11 +158,11 @@ namespace TelsaLio
             string tagText = CheckTag(tag);// check parameters and return formated string
             if (!string.IsNullOrWhiteSpace(tagText))
             {
-                bool success = buildPackage(tagType, slot, database, tagText);
+                bool success = buildPackage.Invoke(tagType, slot, database, tagText);
                 string package = buildPackage.GetResult();
                 if (success)
                 {
-                    return await Update(tagType, slot, database,  tagText, package);
+                    return await Update.Invoke(tagType, slot, database,  tagText, package);
                 }
             }
             return (false);
@@ -180,11 +180,11 @@ namespace TelsaLio
             string tagText = tag;
             if (!string.IsNullOrWhiteSpace(tagText))
             {
-                bool success = buildPackage(tagType, slot, database, tagText);
+                bool success = buildPackage.Invoke(tagType, slot, database, tagText);
                 string package = buildPackage.GetResult();
                 if (success)
                 {
-                    return Update(tagType, slot, database, tagText, package);
+                    return Update.Invoke(tagType, slot, database, tagText, package);
                 }
             }
             return (false);
@@ -197,11 +197,11 @@ namespace TelsaLio
             string tagText = tag;
             if (!string.IsNullOrWhiteSpace(tagText))
             {
-                bool success = buildPackage(tagType, slot, database, tagText);
+                bool success = buildPackage.Invoke(tagType, slot, database, tagText);
                 string package = buildPackage.GetResult();
                 if (success)
                 {
-                    return await Update(tagType, slot, database, tagText, package);
+                    return await Update.Invoke(tagType, slot, database, tagText, package);
                 }
             }
             return (false);
@@ -214,11 +214,11 @@ namespace TelsaLio
             string readerTag = tag;
             if (!string.IsNullOrWhiteSpace(readerTag))
             {
-                bool success = await buildPackage(tagType, slot, database, readerTag);
+                bool success = await buildPackage.Invoke(tagType, slot, database, readerTag);
                 string package = buildPackage.GetResult();
                 if (success)
                 {
-                    return await Update(tagType, slot, database, readerTag, package);
+                    return await Update.Invoke(tagType, slot, database, readerTag, package);
                 }
             }
             return (false);
@@ -237,11 +237,11 @@ namespace TelsaLio
             // A null tag throws here; it is not treated as false.
             if (!string.IsNullOrWhiteSpace(tag.Tag))
             {
-                bool success = await buildPackage(tagType, slot, database, readerTag);
+                bool success = await buildPackage.Invoke(tagType, slot, database, readerTag);
                 string package = buildPackage.GetResult();
                 if (success)
                 {
-                    return await Update(tagType, slot, database, readerTag, package);
+                    return await Update.Invoke(tagType, slot, database, readerTag, package);
                 }
             }
             return (false);
@@ -258,11 +258,11 @@ namespace TelsaLio
             TagCfg[] readerTag = tag;
             if (tag != null && tag.Count() > 0)
             {
-                bool success = await buildPackage(tagType,slot,database,  readerTag);
+                bool success = await buildPackage.Invoke(tagType,slot,database,  readerTag);
                 string package = buildPackage.GetResult();
                 if (success)
                 {
-                    return await Update(tagType, slot, database, readerTag, package);
+                    return await Update.Invoke(tagType, slot, database, readerTag, package);
                 }
             }
             return (false);

@@ -76,9 +76,10 @@ namespace TelsaLio.ScriptEngine
             {
                 Update(TraceLevel.TRACE, "+ Exit - " + parameter[0]);
 
-                // Clearing empties the script list, so Run's loop condition fails and execution
-                // stops after this line.
+                // Clearing empties the script list; the line index is set to its end, so Run's
+                // loop condition fails and execution stops after this line.
                 Clear();
+                nextScriptLine = 0;
 
                 Update(TraceLevel.TRACE, "- Exit - " + parameter[0]);
 
@@ -577,18 +578,19 @@ namespace TelsaLio.ScriptEngine
                         // The method must take the options dictionary and the parameter array as
                         // its two arguments and return an awaitable.
                         var met = obj.GetType().GetMethod(methodName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                        if (met != null)
+                        // A web service takes any operation name through its Invoke.
+                        if (met != null || obj is WebService)
                         {
                             List<object> p = new List<object>();
                             p.Add(options);
                             p.Add(parameter);
                             
-                            string r = await ((dynamic)met).Invoke(obj, p.ToArray());
+                            object r = obj is WebService ws ? ws.Invoke(methodName, parameter) : await ((dynamic)met).Invoke(obj, p.ToArray());
 
                             string retV = string.Empty;
                             if (typeof(string).IsInstanceOfType(r))
                             {
-                                retV = r;
+                                retV = (string)r;
                             }
                             else
                             {

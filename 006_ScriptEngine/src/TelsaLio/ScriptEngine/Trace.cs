@@ -32,6 +32,7 @@ namespace TelsaLio.ScriptEngine
         TRACE = 1,
         INFO = 3,
         MILESTONE = 8,
+        Warning = 10,
         ERROR = 11,
         FATAL = 13
     }
