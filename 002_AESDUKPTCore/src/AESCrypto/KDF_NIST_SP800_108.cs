@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 
 using AESDUKPTCore.Common;
+using AESDUKPTCore.KDF;
 
 namespace AESDUKPTCore.AESCrypto
 {

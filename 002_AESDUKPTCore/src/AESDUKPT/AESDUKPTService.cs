@@ -112,11 +112,12 @@ namespace AESDUKPTCore.AESDUKPT
                 IAESDukptDecryptResponse response = new CAESDukptDecryptResponse();
 
                 int nConvertedBytes = 0;
-                byte[] initialKeyId = HexEncoding.GetBytes("1234567890123456", out nConvertedBytes);
-                KeyType derivedInitialKeyType = KeyType._AES128_;
+                byte[] initialKeyId = null;
+                long transactionCounter = 1;
+                int result = ParseKSN(request.KSN, out initialKeyId, out transactionCounter);
+                KeyType derivedInitialKeyType = request.KeySize == 256 ? KeyType._AES256_ : (request.KeySize == 192 ? KeyType._AES192_ : KeyType._AES128_);
                 KeyUsage workingKeyUsage = KeyUsage._PIN_Encryption_;
-                KeyType workingKeyType = KeyType._AES128_;
-                long transactionCounter = 0x1FFFF; // future key
+                KeyType workingKeyType = derivedInitialKeyType;
                 byte[] bdk = _keyStore.GetBDKValue(request.BaseDerivationKeyName);
                 AES_DUKPT dukpt = new AES_DUKPT();
                 byte[] encryptedMessage = HexEncoding.GetBytes(request.EncryptedData, out nConvertedBytes);
@@ -178,7 +179,7 @@ namespace AESDUKPTCore.AESDUKPT
                 
                 byte[] workingKey = dukpt.Host_Derive_Working_Key(bdk, derivedInitialKeyType, workingKeyUsage, workingKeyType,
                     initialKeyId, transactionCounter);
-                byte[] vector = new byte[18];
+                byte[] vector = new byte[_AES_BLOCK_SIZE];
 
                 byte[] encryptedMessage = AESCryptoService.AES_Encrypt_CBC(workingKey, vector, paddedMessage);
 
@@ -487,7 +488,7 @@ namespace AESDUKPTCore.AESDUKPT
                 {
                     // check KSN values in case the key is accidentally incorrect
                     if (ksn.Length != 24)
-                        throw new AESDUKPTCoreException("Error:KSN must be a 24-HEX string");
+                        throw new AESDukptException("Error:KSN must be a 24-HEX string");
 
                     int nConvertedBytes = 0;
                     initialKeyID = HexEncoding.GetBytes(ksn.Substring(0, _AES_BLOCK_SIZE), out nConvertedBytes);
@@ -502,7 +503,7 @@ namespace AESDUKPTCore.AESDUKPT
             }
             catch (Exception excp)
             {
-                throw new AESDUKPTCoreException(excp.Message);
+                throw new AESDukptException(excp.Message);
             }
         }
 
@@ -531,14 +532,14 @@ namespace AESDUKPTCore.AESDUKPT
                 }
                 else
                 {
-                    throw new AESDUKPTCoreException("Error: data is null.");
+                    throw new AESDukptException("Error: data is null.");
                 }
 
                 return result;
             }
             catch (Exception excp)
             {
-                throw new AESDUKPTCoreException(excp.Message);
+                throw new AESDukptException(excp.Message);
             }
         }
         #endregion
