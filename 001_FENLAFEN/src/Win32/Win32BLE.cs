@@ -301,6 +301,8 @@ namespace FENLAFEN.Win32
 
         // Gatt
 
+        internal const uint BLUETOOTH_GATT_FLAG_NONE = 0;
+
         internal const uint 
             BluetoothGattFlagNone = 0,
             BluetoothGattFlagConnectionEncrypted = 0x00000001,     // Only valid on reads

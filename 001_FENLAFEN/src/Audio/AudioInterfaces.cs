@@ -1,0 +1,29 @@
+namespace FENLAFEN.Audio.Common
+{
+    /// <summary>
+    /// The PCM format an audio endpoint runs with.
+    /// </summary>
+    class WaveFormat
+    {
+        public int SampleRate { get; set; }
+        public int BitsPerSample { get; set; }
+        public int Channels { get; set; }
+    }
+}
+
+namespace FENLAFEN.Audio.Interfaces
+{
+    interface IAudioRenderStream
+    {
+        void Start();
+        void Stop();
+        void setupPlayback(byte[] playbackBuffer, bool leftChannel);
+        void setupLoopedPlayback(byte[] loopedPlaybackBuffer);
+    }
+
+    interface IAudioCaptureStream
+    {
+        void Start();
+        void Stop();
+    }
+}
