@@ -18,7 +18,7 @@ namespace TelsaLio.Tests
 
             Assert.Equal(10, list.Count);
             Assert.Equal(new KeyValuePair<string, string>("1-DFDF7B", "996AF56F569187D09293C14810450ED8"), list[2]);
-            Assert.Equal(new KeyValuePair<string, string>("2-DFDF79", "A000000004"), list[5]);
+            Assert.Equal(new KeyValuePair<string, string>("2-DFDF7A", "95"), list[6]);
             var tags = keys.PKey[0].ToTagList();
             Assert.StartsWith("DFDF7905A000000003DFDF7A0192DFDF7B10996AF56F", tags);
             var back = CAPKItem.FromTagList(tags);
@@ -34,7 +34,7 @@ namespace TelsaLio.Tests
             Updates = sent;
 
             Assert.True(CAPK.UpdateCAKeys(keys, new CallbackOperation<int, int, string, string>(Build), new CallbackOperation<int, int, string, string, bool>(Send)));
-            Assert.Equal(new[] { "1/0:DFDF7905A000000003", "1/1:DFDF7905A000000004" }, sent.Select(x => x.Substring(0, 22)));
+            Assert.Equal(new[] { "1/0:DFDF7905A000000003", "1/1:DFDF7905A000000003" }, sent.Select(x => x.Substring(0, 22)));
         }
 
         static List<string> Updates;

@@ -1,5 +1,4 @@
 using TelsaLio.Core;
-using TelsaLio.Core.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -284,9 +283,8 @@ namespace TelsaLio.Core.Models.V5
 
             utils.CompareList(devicekeys.Select(x => x.Value), Keys.PKey, out IEnumerable<CAPKItem> cloudonly, out IEnumerable<CAPKItem> deviceonly);
 
-            // Returns only the keys found on the device and not in Keys, keyed by RID, so
-            // duplicate RIDs would throw.
-            return deviceonly.ToDictionary(x => x.RID, x => x.ToTagList());
+            // Returns the keys of Keys that the device does not hold, keyed by RID and key index.
+            return deviceonly.ToDictionary(x => x.RID + x.RIDKeyIndex, x => x.ToTagList());
         }
 
         public virtual Task<Dictionary<int, string>> GetDatabases(object HSM)

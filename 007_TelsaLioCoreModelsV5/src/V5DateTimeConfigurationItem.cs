@@ -1,6 +1,4 @@
-using TelsaLio.Core.Models.CommonData;
 using TelsaLio.Core.Models.DeviceConfiguration;
-using TelsaLio.Core.utility;
 using System;
 using System.Threading.Tasks;
 using static TelsaLio.utils;

@@ -1,17 +1,10 @@
-using TelsaLio.Core.Base.SCRA;
-using TelsaLio.Core.Interface;
 using TelsaLio.Core.Models.DeviceConfiguration;
-using TelsaLio.Core.Models.DeviceResponse;
-using TelsaLio.Core.Requests;
-using TelsaLio.Extension.Common.Constant;
-using TelsaLio.Extension.Common.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using System.Threading;
 using System.Threading.Tasks;
-using static TelsaLio.Core.Models.V5.PortableHSM;
 
 namespace TelsaLio.Core.Models.V5
 {
@@ -161,7 +154,7 @@ namespace TelsaLio.Core.Models.V5
                     Instance.DataArrived += Instance_DataArrived;
                     Instance.DevicesInfo = Enumerator.DevicesInfo;
                     var Temp = await Instance.Open(ConnectionType, DeviceName);
-                    if (Temp.ResultCode != ResultCode.RESULT_SUCCESS)
+                    if (Temp.ResultCode != ResultCode.Success)
                     {
                         // A failed open clears Instance, so the next Open call repeats detection
                         // instead of reusing a half-opened device.
@@ -226,7 +219,7 @@ namespace TelsaLio.Core.Models.V5
             }
             // Calls made before Open return an error result instead of throwing, unlike Reset,
             // which throws.
-            return new BasicResult(ResultCode.RESULT_ERROR_E2ERequired, "Device is not opened!");
+            return new BasicResult(ResultCode.DeviceNotOpened, "Device is not opened!");
         }
 
         /// <summary>
@@ -245,7 +238,7 @@ namespace TelsaLio.Core.Models.V5
             {
                 return await Instance.SendSecureCommand(Command, HSM);
             }
-            return new BasicResult(ResultCode.RESULT_ERROR_E2ERequired, "Device is not opened!");
+            return new BasicResult(ResultCode.DeviceNotOpened, "Device is not opened!");
         }
     }
 
@@ -322,7 +315,7 @@ namespace TelsaLio.Core.Models.V5
         public async Task<IResult> Get()
         {
             var Response = await Device.SendCommand(this.LoadKeyCommand);
-            if (Device.GetResultCode() == ResultCode.RESULT_SUCCESS)
+            if (Device.GetResultCode() == ResultCode.Success)
             {
                 // The label is taken from 20 characters at offset 32, trimmed, then cut to its
                 // first 7 characters; a trimmed label shorter than 7 characters, or a response
@@ -412,7 +405,7 @@ namespace TelsaLio.Core.Models.V5
                 // The HSM response is appended to the same base command used to read the key, and
                 // success is judged from the device result code, not from the response text.
                 await Device.SendCommand(LoadKeyCommand + Response);
-                return Device.GetResultCode() == ResultCode.RESULT_SUCCESS;
+                return Device.GetResultCode() == ResultCode.Success;
             }
             return false;            
         }

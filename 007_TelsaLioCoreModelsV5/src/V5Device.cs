@@ -297,8 +297,8 @@ namespace TelsaLio.Core.Models.V5
 
             if (state == FENLAFEN.MTConnectionState.Connected)
             {
-                // This completes the open request whether or not the change came from Open. The
-                // source is never replaced, so a later Open sees the first result.
+                // This completes the open request whether or not the change came from Open. Open
+                // makes a fresh source for each request, so it waits for its own result.
                 OpenDeviceCompleted?.TrySetResult(true);
                 // While Reset is running, connect and disconnect events are not passed on to
                 // listeners, so a reset with reopen is not reported as a connection change. Reset
@@ -459,6 +459,7 @@ namespace TelsaLio.Core.Models.V5
                 CurrentConnectionType = ConnectionType;
                 if (await SetDeviceName(ConnectionType, DeviceName))
                 {
+                    OpenDeviceCompleted = new TaskCompletionSource<bool>();
                     scra.openDevice();
                     if (OpenDeviceCompleted.Task.Wait(30000))
                     {

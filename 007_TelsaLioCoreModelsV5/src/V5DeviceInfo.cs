@@ -1,14 +1,10 @@
-using TelsaLio.Core.Interface;
 using TelsaLio.Core.Models.V5.eDynamo;
 using TelsaLio.Core.Models.V5.tDynamo;
-using TelsaLio.Core.Requests;
-using TelsaLio.Extension.Common.Model;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static TelsaLio.Core.Models.V5.PortableHSM;
 
 namespace TelsaLio.Core.Models.V5
 {

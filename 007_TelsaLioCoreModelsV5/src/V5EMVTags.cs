@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.IO.Ports;
 using System.Globalization;
-using TelsaLio.EMVTagXML;
+using static TelsaLio.EMVTagXML;
 
 namespace TelsaLio.Core.Models.V5
 {
@@ -124,7 +124,7 @@ namespace TelsaLio.Core.Models.V5
             {
                 // Reader configuration is always written to slot 1, whatever slot the caller
                 // passed.
-                if (tagType == TagTypeValue.ReaderConfiguration)
+                if (tagType == TagTypeValue.Reader)
                     slot = 1;
 
                 var cmdToMac = string.Join("", tags.Select(x => x.ToString()));
@@ -134,15 +134,15 @@ namespace TelsaLio.Core.Models.V5
                 // the token MAC matches this data.
                 var DataToMac = await Device.GetDSN() + cmd;
 
-                if (tagType == TagTypeValue.ApplicationTag)
+                if (tagType == TagTypeValue.Application)
                 {
                     await WriteApplicationTagData(database, slot, DataToMac + token);
                 }
-                else if (tagType == TagTypeValue.ReaderConfiguration)
+                else if (tagType == TagTypeValue.Reader)
                 {
                     await WriteReaderTagData(database, slot, DataToMac + token);
                 }
-                else if (tagType == TagTypeValue.DRLTag)
+                else if (tagType == TagTypeValue.DynamicReaderLimits)
                 {
                     await WriteDRLTagData(database, slot, DataToMac + token);
                 }
@@ -153,7 +153,7 @@ namespace TelsaLio.Core.Models.V5
 
                 // Success is judged by the device's last result code, since the write helpers
                 // return only the response data.
-                return Device.GetResultCode() == ResultCode.SUCCESS;
+                return Device.GetResultCode() == ResultCode.Success;
             }, null, null);
 
 
@@ -175,7 +175,7 @@ namespace TelsaLio.Core.Models.V5
 
         /// <summary>
         /// Turns a read response into indexed TagCfg entries, skipping the FA container tag; TagLen
-        /// is stored as a decimal byte count.
+        /// is stored as a hex byte count, as the writers send it.
         /// </summary>
         protected List<KeyValuePair<int, TagCfg>> GetListFromResult(string result)
         {
@@ -187,7 +187,7 @@ namespace TelsaLio.Core.Models.V5
                 var TLVlist = TLV.parseTLVData(result.Substring(4)).Where(x => x.Tag != "FA").ToArray();
                 for (var i = 0; i < TLVlist.Length; i++)
                 {
-                    TagList.Add(new KeyValuePair<int, TagCfg>(i, new TagCfg() { Tag = TLVlist[i].Tag, TagLen = (TLVlist[i].Value.Length / 2).ToString(), TagValue = TLVlist[i].Value }));
+                    TagList.Add(new KeyValuePair<int, TagCfg>(i, new TagCfg() { Tag = TLVlist[i].Tag, TagLen = (TLVlist[i].Value.Length / 2).ToString("X2"), TagValue = TLVlist[i].Value }));
                 }
                return TagList;
             }
@@ -377,7 +377,7 @@ namespace TelsaLio.Core.Models.V5
             string Mac = await GetMAC(DataToMac, HSM);
             var result = await WriteApplicationTagData(database, slot, DataToMac + Mac);
             // The result code is checked before committing, and a failed write skips the commit.
-            return Device.GetResultCode() == ResultCode.SUCCESS && await CommitConfigurationToDatabase(database);
+            return Device.GetResultCode() == ResultCode.Success && await CommitConfigurationToDatabase(database);
         }
 
         private async Task<string> WriteDRLTagData(int database, int slot, string data)
@@ -394,7 +394,7 @@ namespace TelsaLio.Core.Models.V5
             string DataToMac = await Device.GetDSN() + FA;
             string Mac = await GetMAC(DataToMac, HSM);
             var result = await WriteDRLTagData(database, slot, DataToMac + Mac);
-            return Device.GetResultCode() == ResultCode.SUCCESS && await CommitConfigurationToDatabase(database);
+            return Device.GetResultCode() == ResultCode.Success && await CommitConfigurationToDatabase(database);
         }
 
         private async Task<string> WriteReaderTagData(int database, int slot, string data)
@@ -420,7 +420,7 @@ namespace TelsaLio.Core.Models.V5
             string Mac = await GetMAC(DataToMac, HSM);
           
             await WriteReaderTagData(database, slot, DataToMac + Mac);
-            return Device.GetResultCode() == ResultCode.SUCCESS && await CommitConfigurationToDatabase(database);
+            return Device.GetResultCode() == ResultCode.Success && await CommitConfigurationToDatabase(database);
         }
 
         /// <summary>
@@ -500,9 +500,8 @@ namespace TelsaLio.Core.Models.V5
                 }
 
 
-                // The comparer yields zero when either the key or the value compares equal.
-                utils.CompareList(ReaderTags, configList, out IEnumerable<KeyValuePair<string, string>> Added, out IEnumerable<KeyValuePair<string, string>> target, (x, y) => x.Key.ToUpper().CompareTo(y.Key.ToUpper()) *
-                                                                x.Value.ToUpper().CompareTo(y.Value.ToUpper()));
+                // The comparer yields zero only when both the key and the value compare equal.
+                utils.CompareList(ReaderTags, configList, out IEnumerable<KeyValuePair<string, string>> Added, out IEnumerable<KeyValuePair<string, string>> target, (x, y) => (x.Key + "=" + x.Value).ToUpper().CompareTo((y.Key + "=" + y.Value).ToUpper()));
 
                 // don't care about added.. we only care about deleted!
                 return target.ToDictionary(x => x.Key, x => x.Value);

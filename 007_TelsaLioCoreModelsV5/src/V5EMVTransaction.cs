@@ -1,4 +1,3 @@
-using TelsaLio.Exceptions;
 using System;
 using System.Threading.Tasks;
 

@@ -1,5 +1,4 @@
 using IntelHex;
-using TelsaLio.Exceptions;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,4 +1,3 @@
-using TelsaLio.Exceptions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

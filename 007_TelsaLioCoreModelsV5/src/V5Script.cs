@@ -1,21 +1,17 @@
 using TelsaLio.Core.Models;
-using TelsaLio.Core.Models.DeviceMessage;
-using TelsaLio.EMVTagXML;
+using static TelsaLio.EMVTagXML;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-using TelsaLio.Core.HardwareSecurityModels;
 using TelsaLio.ScriptEngine;
 
-using TelsaLio.Tracing;
-using TelsaLio.Tracing.MLog;
 
 using TelsaLio.Core.Models.DeviceConfiguration;
 using TelsaLio.Core.Models.V5.eDynamo;
 using TelsaLio.Core.Models.V5.tDynamo;
-using TelsaLio.CAPK;
+using static TelsaLio.CAPK;
 namespace TelsaLio.Core.Models.V5
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using TelsaLio.Core.Models;
 using TelsaLio.Core.Models.DeviceConfiguration;
-using TelsaLio.Tracing;
 using System;
 using System.Collections.Generic;
 using System.Linq;

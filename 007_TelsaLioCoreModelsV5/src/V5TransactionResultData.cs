@@ -1,5 +1,3 @@
-using TelsaLio.Core.Models.DeviceMessage;
-using TelsaLio.Core.Models.EMVData;
 using System;
 
 namespace TelsaLio.Core.Models.V5

@@ -1,10 +1,8 @@
 using TelsaLio.Core.Models.DeviceConfiguration;
-using TelsaLio.Core.Models.FirmwareUpdate;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using TelsaLio.Core.Models.DeviceMessage;
 
 namespace TelsaLio.Core.Models.V5
 {

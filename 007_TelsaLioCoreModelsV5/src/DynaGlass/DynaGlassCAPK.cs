@@ -1,5 +1,5 @@
 using System;
-using TelsaLio.CAPK;
+using static TelsaLio.CAPK;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

@@ -1,12 +1,9 @@
-using TelsaLio.Core.HardwareSecurityModels;
 using TelsaLio.Core.Models.DeviceConfiguration;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Reflection;
-using TelsaLio.Tracing;
-using TelsaLio.Core.Models.DeviceMessage;
 
 namespace TelsaLio.Core.Models.V5.DynaGlass
 {

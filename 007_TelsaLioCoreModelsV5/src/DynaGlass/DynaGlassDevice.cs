@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using TelsaLio.CAPK;
 
 namespace TelsaLio.Core.Models.V5.DynaGlass
 {
@@ -132,7 +131,7 @@ namespace TelsaLio.Core.Models.V5.DynaGlass
                 }
                 else
                 {
-                    throw new ResultException(ResultType.Failed, CMac.Message, CMac);
+                    throw new ResultException(Core.Models.ResultCode.Failed, CMac.Message, CMac);
                 }
             }
             else if (HSM == null)
@@ -140,7 +139,7 @@ namespace TelsaLio.Core.Models.V5.DynaGlass
                 // With no HSM, a fixed placeholder MAC is returned instead of a derived one.
                 return "000000";
             }
-            throw new ResultException(ResultType.ArgumentError, "Invalid HSM", HSM);
+            throw new ResultException(Core.Models.ResultCode.InvalidParameter, "Invalid HSM", HSM);
         }
 
         public override object GetFunctionModel(System.Type FunctionType)

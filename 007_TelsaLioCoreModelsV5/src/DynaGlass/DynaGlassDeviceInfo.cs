@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace TelsaLio.Core.Models.V5.DynaGlass
@@ -62,5 +63,34 @@ namespace TelsaLio.Core.Models.V5.DynaGlass
         }
 
         string _SN = string.Empty;
+
+        /// <summary>
+        /// "GROUP" gives a key slot group's whole info, "GROUP.KEY" one detail of it; names are
+        /// compared without spaces and case, so "MFRQMKINFO.KEYID" is the KeyID of "MFRQMK INFO".
+        /// </summary>
+        public async Task<IData> GetInfo(string ID)
+        {
+            var Parts = ID.Split(new char[] { '.' }, 2);
+            var Group = InfoGroup.FirstOrDefault(x => string.Compare(x.ID.Replace(" ", ""), Parts[0].Replace(" ", ""), true) == 0);
+            if (Group == null)
+            {
+                throw new InvalidOperationException("Device doesn't have this information ID - " + ID);
+            }
+            if (Parts.Length == 1)
+            {
+                return new StringData(await Group.GetInfo(), "String");
+            }
+            var Detail = (await Group.GetDetailInfo()).FirstOrDefault(x => string.Compare(x.Key.Replace(" ", ""), Parts[1].Replace(" ", ""), true) == 0);
+            if (Detail.Key == null)
+            {
+                throw new InvalidOperationException("Device doesn't have this information ID - " + ID);
+            }
+            return new StringData(Detail.Value, "String");
+        }
+
+        public Task<IEnumerable<string>> GetInfoID()
+        {
+            return Task.FromResult(InfoGroup.Select(x => x.ID));
+        }
     }
 }

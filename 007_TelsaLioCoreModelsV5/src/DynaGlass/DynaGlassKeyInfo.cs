@@ -162,18 +162,18 @@ namespace TelsaLio.Core.Models.V5.DynaGlass
                 sb.Add((result.AttachedObject).ToString());
             }
             else
-                throw new ResultException(ResultType.ReturnError, string.Format("GetKeyInfo({0:X4}) failed", KeyId), result);
+                throw new ResultException(ResultCode.Failed, string.Format("GetKeyInfo({0:X4}) failed", KeyId), result);
             Dictionary<string, string> d = new Dictionary<string, string>();
 
-            // Any parse failure, such as a response too short to index, is reported as a
-            // ReturnError carrying the raw response.
+            // Any parse failure, such as a response too short to index, is reported as
+            // Failed carrying the raw response.
             try
             {
                 d = GetDetailInfo(result.AttachedObject as string);
             }
             catch
             {
-                throw new ResultException(ResultType.ReturnError, "KeyInfo is not correct", result.AttachedObject);
+                throw new ResultException(ResultCode.Failed, "KeyInfo is not correct", result.AttachedObject);
             }
 
             if (string.IsNullOrWhiteSpace(Key))
@@ -185,7 +185,7 @@ namespace TelsaLio.Core.Models.V5.DynaGlass
             {
                 if (d.ContainsKey(Key))
                     return d[Key];
-                throw new ResultException(ResultType.Failed, string.Format("Cannot find data for {0} in KeyInfo", Key), result.AttachedObject);
+                throw new ResultException(ResultCode.Failed, string.Format("Cannot find data for {0} in KeyInfo", Key), result.AttachedObject);
             }
         }
 

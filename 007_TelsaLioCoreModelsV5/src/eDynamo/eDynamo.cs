@@ -1,11 +1,5 @@
-using TelsaLio.Core.HardwareSecurityModels;
 using TelsaLio.Core.Models.DeviceConfiguration;
-using TelsaLio.Core.Models.DeviceMessage;
-using TelsaLio.Core.Models.EMVData;
-using TelsaLio.Core.Models.V5.Device.eDynamo;
-using TelsaLio.Tracing;
 using System.Collections.Generic;
-using TelsaLio.CAPK;
 
 namespace TelsaLio.Core.Models.V5.eDynamo
 {

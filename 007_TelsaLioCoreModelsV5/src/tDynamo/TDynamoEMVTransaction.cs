@@ -1,5 +1,3 @@
-using TelsaLio.Core.Models.DeviceMessage;
-using TelsaLio.Core.Models.FirmwareUpdate;
 using System;
 using System.Threading.Tasks;
 

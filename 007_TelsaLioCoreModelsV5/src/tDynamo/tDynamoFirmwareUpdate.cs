@@ -1,5 +1,3 @@
-using TelsaLio.Core.Models.DeviceMessage;
-using TelsaLio.Core.Models.FirmwareUpdate;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -104,14 +102,14 @@ namespace TelsaLio.Core.Models.V5.tDynamo
             }
             else if (string.Compare(Target, "ODM") != 0) // "ODM"
             {
-                return new BasicResult(ResultCode.InvalidParameters,"Invalid Target " + Target + " for tDynamo");
+                return new BasicResult(ResultCode.InvalidParameter,"Invalid Target " + Target + " for tDynamo");
             }
             bool Result = true;
             try
             {
                 if (!CurrentDevice.Opened)
                 {
-                    IResult r = await CurrentDevice.Open(Device.CurrentConnectionType);
+                    IResult r = await CurrentDevice.Open(Device.CurrentConnectionType, "");
                     Result = r.IsSuccess();
                     if (!Result) return r;
                     Update(0, "Open Device.");
@@ -136,7 +134,7 @@ namespace TelsaLio.Core.Models.V5.tDynamo
                     // after reopening.
                     await Task.Delay(8000);
                     Update(3, "Device is ready for downloading.");
-                    var rrr = await CurrentDevice.Open(CurrentDevice.CurrentConnectionType);
+                    var rrr = await CurrentDevice.Open(CurrentDevice.CurrentConnectionType, "");
                     Result = rrr.ResultCode == ResultCode.Success;
                     await Task.Delay(2000);
                 }
