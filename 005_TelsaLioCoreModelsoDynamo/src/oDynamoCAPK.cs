@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace TelsaLio.Core.Models.oDynamo
 {
-    class oDynamoCAPK : TelsaLio.CAPK.ICAPKAccess
+    class oDynamoCAPK : TelsaLio.Core.Models.ICAPKAccess
     {
         oDynamoDevice Device;
         protected Dictionary<int, string> _defaultDatabase = new Dictionary<int, string> { { 0, "Contact" } };

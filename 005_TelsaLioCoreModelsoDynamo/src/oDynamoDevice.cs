@@ -1,7 +1,4 @@
 using TelsaLio;
-using TelsaLio.Core.Models.IDynamo2;
-using TelsaLio.Logging;
-using TelsaLio.StorageProvider;
 using MTCMS;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using TelsaLio;
-using TelsaLio.StorageProvider;
 
 namespace TelsaLio.Core.Models.oDynamo
 {

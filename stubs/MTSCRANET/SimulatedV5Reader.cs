@@ -58,9 +58,7 @@ namespace MTSCRANET
         byte[] UIKeyKSN = TestKSN("00001");
         byte[] MSRKeyKSN = TestKSN("00001");
         DateTime Clock = new DateTime(2020, 1, 1);
-        // Tag and CAPK databases: committed, and written but not yet committed.
-        readonly Dictionary<string, List<byte[]>> Committed = new Dictionary<string, List<byte[]>>();
-        readonly Dictionary<string, List<byte[]>> Written = new Dictionary<string, List<byte[]>>();
+        readonly Stubs.TagStore Tags = new Stubs.TagStore();
 
         SimulatedV5Reader(MTConnectionType type, int productId, string name, string serial)
         {
@@ -94,115 +92,22 @@ namespace MTSCRANET
 
         static byte[] Tlv(string tag, byte[] value)
         {
-            var length = value.Length < 128 ? new byte[] { (byte)value.Length } : value.Length < 256 ? new byte[] { 0x81, (byte)value.Length } : new byte[] { 0x82, (byte)(value.Length >> 8), (byte)value.Length };
-            return Hex(tag).Concat(length).Concat(value).ToArray();
-        }
-
-        /// <summary>
-        /// Splits BER-TLV data into its top-level items.
-        /// </summary>
-        static List<byte[]> Items(byte[] data)
-        {
-            var items = new List<byte[]>();
-            int i = 0;
-            while (i < data.Length)
-            {
-                int start = i;
-                if ((data[i++] & 0x1F) == 0x1F)
-                    while ((data[i++] & 0x80) != 0) ;
-                int length = data[i++];
-                if (length > 0x80)
-                {
-                    int count = length & 0x7F;
-                    length = 0;
-                    while (count-- > 0) length = length << 8 | data[i++];
-                }
-                i += length;
-                items.Add(data.Skip(start).Take(i - start).ToArray());
-            }
-            return items;
-        }
-
-        static string TagOf(byte[] item)
-        {
-            int i = 1;
-            if ((item[0] & 0x1F) == 0x1F)
-                while ((item[i++] & 0x80) != 0) ;
-            return Hex(item.Take(i));
-        }
-
-        static byte[] ValueOf(byte[] item)
-        {
-            return item.Skip(item.Length - Length(item)).ToArray();
-        }
-
-        static int Length(byte[] item)
-        {
-            int i = TagOf(item).Length / 2;
-            int length = item[i++];
-            if (length > 0x80)
-            {
-                int count = length & 0x7F;
-                length = 0;
-                while (count-- > 0) length = length << 8 | item[i++];
-            }
-            return length;
+            return Stubs.Ber.Tlv(tag, value);
         }
 
         byte[] DSN => Encoding.ASCII.GetBytes(Serial).Concat(new byte[16]).Take(16).ToArray();
 
         void ResetDatabases(int? database = null)
         {
-            foreach (var key in Committed.Keys.Concat(Written.Keys).ToList())
-            {
-                if (database == null || key.Split('/')[1] == database.ToString())
-                {
-                    Committed.Remove(key);
-                    Written.Remove(key);
-                }
-            }
+            Tags.Clear(database);
             for (int db = 0; db < 6; db++)
             {
                 if (database != null && db != database) continue;
-                Committed[Key("0306", db, 1)] = new List<byte[]> { Tlv("DFDF21", new byte[] { 0x04 }), Tlv("DFDF2A", new byte[] { 0x02 }), Tlv("9F1A", Hex("0840")), Tlv("9F35", Hex("22")) };
+                Tags.Set("0306", db, 1, Tlv("DFDF21", new byte[] { 0x04 }), Tlv("DFDF2A", new byte[] { 0x02 }), Tlv("9F1A", Hex("0840")), Tlv("9F35", Hex("22")));
                 for (int slot = 1; slot <= 4; slot++)
-                    Committed[Key("0308", db, slot)] = new List<byte[]> { Tlv("9F06", Hex("A000000003101" + slot)), Tlv("9F09", Hex("0002")) };
+                    Tags.Set("0308", db, slot, Tlv("9F06", Hex("A000000003101" + slot)), Tlv("9F09", Hex("0002")));
                 for (int slot = 1; slot <= 2; slot++)
-                    Committed[Key("0313", db, slot)] = new List<byte[]> { Tlv("DFDF40", Hex("00000002000" + slot)) };
-            }
-        }
-
-        static string Key(string kind, int database, int slot)
-        {
-            return kind + "/" + database + "/" + slot;
-        }
-
-        /// <summary>
-        /// What a slot holds: as committed, or with the writes not yet committed.
-        /// </summary>
-        List<byte[]> Slot(string kind, int database, int slot, bool written = false)
-        {
-            string key = Key(kind, database, slot);
-            return written && Written.TryGetValue(key, out var list) ? list : Committed.TryGetValue(key, out list) ? list : new List<byte[]>();
-        }
-
-        void Write(string kind, int database, int slot, IEnumerable<byte[]> items, bool replace)
-        {
-            var list = replace ? new List<byte[]>() : Slot(kind, database, slot, true).ToList();
-            foreach (var item in items)
-            {
-                int index = list.FindIndex(x => TagOf(x) == TagOf(item));
-                if (index >= 0) list[index] = item; else list.Add(item);
-            }
-            Written[Key(kind, database, slot)] = list;
-        }
-
-        void Commit(int database)
-        {
-            foreach (var key in Written.Keys.Where(x => x.Split('/')[1] == database.ToString()).ToList())
-            {
-                Committed[key] = Written[key];
-                Written.Remove(key);
+                    Tags.Set("0313", db, slot, Tlv("DFDF40", Hex("00000002000" + slot)));
             }
         }
 
@@ -215,7 +120,7 @@ namespace MTSCRANET
             {
                 await Task.Delay(20);
                 Present = false;
-                Written.Clear();
+                Tags.DropWritten();
                 var connection = Connection;
                 Connection = null;
                 connection?.Dropped();
@@ -324,16 +229,15 @@ namespace MTSCRANET
                         // 00 slot mode db DSN(16) [FA{tags}] MAC(4)
                         int slot = data[1], mode = data[2], db = data[3];
                         string kind = code == "0305" ? "0306" : code == "0307" ? "0308" : code == "0312" ? "0313" : "030A";
-                        var tags = data.Length > 24 ? Items(ValueOf(Items(data.Skip(20).Take(data.Length - 24).ToArray())[0])) : new List<byte[]>();
+                        var tags = data.Length > 24 ? Stubs.Ber.Items(Stubs.Ber.ValueOf(Stubs.Ber.Items(data.Skip(20).Take(data.Length - 24).ToArray())[0])) : new List<byte[]>();
                         if (code == "0305" && mode == 0xFF)
                             ResetDatabases(db);
                         else if (code == "0309" && mode == 0x00)
-                            foreach (var key in Committed.Keys.Concat(Written.Keys).Where(x => x.StartsWith("030A/" + db + "/")).ToList())
-                                Written[key] = new List<byte[]>();
+                            Tags.Empty(kind, db);
                         else if (code == "0309")
-                            Write(kind, db, slot, tags.All(x => ValueOf(x).SequenceEqual(new byte[] { 0 })) ? new byte[0][] : tags.ToArray(), true);
+                            Tags.Write(kind, db, slot, tags.All(x => Stubs.Ber.ValueOf(x).SequenceEqual(new byte[] { 0 })) ? new byte[0][] : tags.ToArray(), true);
                         else
-                            Write(kind, db, slot, tags, false);
+                            Tags.Write(kind, db, slot, tags, false);
                         break;
                     }
                 case "0306":
@@ -343,19 +247,11 @@ namespace MTSCRANET
                     {
                         // slot mode db [FA{tags}]: mode 0F reads the whole slot
                         int slot = data[0], mode = data[1], db = data[2];
-                        var items = Slot(code, db, slot);
+                        var items = Tags.Slot(code, db, slot);
                         if (mode != 0x0F)
                         {
-                            var wanted = new List<string>();
-                            var names = ValueOf(Items(data.Skip(3).ToArray())[0]);
-                            for (int i = 0; i < names.Length;)
-                            {
-                                int start = i;
-                                if ((names[i++] & 0x1F) == 0x1F)
-                                    while ((names[i++] & 0x80) != 0) ;
-                                wanted.Add(Hex(names.Skip(start).Take(i - start)));
-                            }
-                            items = items.Where(x => wanted.Contains(TagOf(x))).ToList();
+                            var wanted = Stubs.Ber.TagNames(Stubs.Ber.ValueOf(Stubs.Ber.Items(data.Skip(3).ToArray())[0]));
+                            items = items.Where(x => wanted.Contains(Stubs.Ber.TagOf(x))).ToList();
                         }
                         if (code == "030A" && items.Count == 0) status = 0x0001;
                         reply = new byte[] { (byte)slot, (byte)db }.Concat(Tlv("FA", items.SelectMany(x => x).ToArray())).ToArray();
@@ -375,7 +271,7 @@ namespace MTSCRANET
                     reply = new byte[] { (byte)Clock.Month, (byte)Clock.Day, (byte)Clock.Hour, (byte)Clock.Minute, (byte)Clock.Second, 0, (byte)(Clock.Year - 2008) };
                     break;
                 case "030E":
-                    Commit(data[0]);
+                    Tags.Commit(data[0]);
                     break;
                 default:
                     status = 0x0002;
