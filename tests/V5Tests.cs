@@ -166,7 +166,7 @@ namespace TelsaLio.Tests
             Assert.Equal(new[] { "2-9F06" }, (await tags.CompareTagsWithDevice(hsm, config)).Keys);
 
             Assert.True(await tags.ResetDatabase(hsm, 0));
-            Assert.Empty((await tags.ReadAllReaderTags(hsm, 0, 1)).Where(x => x.Value.Tag == "DF811B"));
+            Assert.DoesNotContain(await tags.ReadAllReaderTags(hsm, 0, 1), x => x.Value.Tag == "DF811B");
             await Assert.ThrowsAnyAsync<Exception>(() => tags.ReadReaderTag(hsm, 0, 1, new[] { new TagCfg { Tag = "5F2A" } }));
             await device.Close();
         }

@@ -28,7 +28,7 @@ namespace TelsaLio.Core.Models.oDynamo
             }
             else
             {
-                throw new ResultException(ResultCode.W_CommandFailed, $"Device reject token - {Token}", Response);
+                throw new ResultException(ResultCode.Failed, $"Device reject token - {Token}", Response);
             }
         }
 

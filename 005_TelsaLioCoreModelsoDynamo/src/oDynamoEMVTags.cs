@@ -31,9 +31,9 @@ namespace TelsaLio.Core.Models.oDynamo
             }
             string EMVTags = TLV.getTagValue(wrapper, "FA");
             var TLVTags = TLV.parseTLVData(EMVTags);
-            // TagLen is the byte count of the hex value in decimal, e.g. a value "9F1A0840" of 8
-            // hex characters gives TagLen "4".
-            return TLVTags.Select(x => new TagCfg() { Tag = x.Tag, TagLen = (x.Value.Length / 2).ToString(), TagValue = x.Value }).ToArray();
+            // TagLen is the byte count of the hex value in hex, as the writers send it, e.g. a
+            // value of 20 hex characters gives TagLen "0A".
+            return TLVTags.Select(x => new TagCfg() { Tag = x.Tag, TagLen = (x.Value.Length / 2).ToString("X2"), TagValue = x.Value }).ToArray();
         }
 
         IEnumerable<KeyValuePair<string, string>> ToKeyValueVerifyList(IEnumerable<TagCfg> Tags, string Prefix = "")
@@ -95,10 +95,8 @@ namespace TelsaLio.Core.Models.oDynamo
 
                 IEnumerable<KeyValuePair<string, string>> onlySource;
                 IEnumerable<KeyValuePair<string, string>> onlyTarget;
-                // The comparer returns zero when either the keys or the values are equal, so a tag
-                // counts as matched if its key or its value equals one on the other side; changing
-                // it to a strict key-and-value match changes which differences are reported.
-                utils.CompareList(tagList, targetList, out onlySource, out onlyTarget, (x, y) => x.Key.CompareTo(y.Key) * x.Value.CompareTo(y.Value));
+                // The comparer returns zero only when both the keys and the values are equal.
+                utils.CompareList(tagList, targetList, out onlySource, out onlyTarget, (x, y) => (x.Key + "=" + x.Value).CompareTo(y.Key + "=" + y.Value));
 
                 // Only entries that are in the target list but not on the device are returned;
                 // device tags missing from the target are dropped. A duplicate key in onlyTarget
@@ -180,7 +178,7 @@ namespace TelsaLio.Core.Models.oDynamo
             // of it. Reader tags always sign as slot 1.
             var SignTagCB = new AsyncCallbackOperation<TagTypeValue, int, int, TagCfg[], string>(async (TagType, slot, database, tags) =>
             {
-                if (TagType == TagTypeValue.CONFIG_SLOT_READER)
+                if (TagType == TagTypeValue.Reader)
                 {
                     slot = 1;
                 }
@@ -199,21 +197,21 @@ namespace TelsaLio.Core.Models.oDynamo
             // throw.
             var SaveTagCB = new AsyncCallbackOperation<TagTypeValue, int, int, TagCfg[], string, bool>(async (TagType, slot, database, tags, token) =>
             {
-                if (TagType == TagTypeValue.CONFIG_SLOT_READER)
+                if (TagType == TagTypeValue.Reader)
                 {
                     slot = 1;
                 }
 
                 // Data with Mac
-                if (TagType == TagTypeValue.CONFIG_SLOT_CONTACT)
+                if (TagType == TagTypeValue.Application)
                 {
                     await WriteApplicationTagData(database, slot, token);
                 }
-                else if (TagType == TagTypeValue.CONFIG_SLOT_READER)
+                else if (TagType == TagTypeValue.Reader)
                 {
                     await WriteReaderTagData(database, slot, token);
                 }
-                else if (TagType == TagTypeValue.CONFIG_SLOT_TERMINALLEVEL)
+                else if (TagType == TagTypeValue.DynamicReaderLimits)
                 {
                     throw new InvalidOperationException(string.Format("Tag type ({0}) is not supported!", TagType));
                 }

@@ -22,9 +22,19 @@ namespace DTE.HSM
             return Task.FromResult(TestDukpt.Hex(TestDukpt.CbcMac(TestDukpt.MacKey(TestDukpt.Hex(parameter[2])), TestDukpt.Hex(parameter[3]))));
         }
 
+        /// <summary>
+        /// parameter: key name ("Test/..." names the test key), data (hex). The TDES CBC-MAC of
+        /// the data under the test key.
+        /// </summary>
+        public Task<string> IPAD_CBCMAC(Dictionary<string, string> option, params string[] parameter)
+        {
+            if (!parameter[0].StartsWith("Test/"))
+                throw new ArgumentException("No such key: " + parameter[0]);
+            return Task.FromResult(TestDukpt.Hex(TestDukpt.CbcMac(TestDukpt.BDK, TestDukpt.Hex(parameter[1]))));
+        }
+
         public Task<string> SignMfgCmdEx(Dictionary<string, string> option, params string[] parameter) { throw new NotSupportedException(); }
         public Task<string> ModOIDSignDevCSR(Dictionary<string, string> option, params string[] parameter) { throw new NotSupportedException(); }
-        public Task<string> IPAD_CBCMAC(Dictionary<string, string> option, params string[] parameter) { throw new NotSupportedException(); }
         public Task<string> IPADUpdateKeyEx(Dictionary<string, string> option, params string[] parameter) { throw new NotSupportedException(); }
         public Task<string> IPADUpdateFixedKey(Dictionary<string, string> option, params string[] parameter) { throw new NotSupportedException(); }
         public Task<string> IPADMfgUnbind(Dictionary<string, string> option, params string[] parameter) { throw new NotSupportedException(); }
