@@ -1,4 +1,3 @@
-using ApolloDTE.Models;
 using TelsaLio.Core.Models;
 using System.ComponentModel;
 
