@@ -100,7 +100,7 @@ namespace TelsaLio.Tests
             Assert.Equal("eDynamo 1.00", (await info.GetInfo("FirmwareVersion")).Value);
             Assert.Equal(utils.ASCIIStringToHex("B5E0004").PadRight(32, '0'), (await info.GetInfo("DSN")).Value);
             Assert.Equal("03", (await info.GetInfo("SecurityLevel")).Value);
-            Assert.StartsWith((await info.GetInfo("DSN")).Value + "FFFF9876543210E00001", (await info.GetInfo("UIKey")).Value);
+            Assert.StartsWith((await info.GetInfo("DSN")).Value + "FFFF9876543210E00000", (await info.GetInfo("UIKey")).Value);
             foreach (var id in ids)
                 Assert.NotNull((await info.GetInfo(id)).Value);
             await Assert.ThrowsAsync<InvalidOperationException>(() => info.GetInfo("serialnumber"));

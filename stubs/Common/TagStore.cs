@@ -45,6 +45,17 @@ namespace Stubs
             return items;
         }
 
+        /// <summary>
+        /// The first item of the data; what follows it is not read.
+        /// </summary>
+        public static byte[] First(byte[] data)
+        {
+            int i = TagLength(data, 0);
+            int count = data[i] > 0x80 ? data[i] & 0x7F : 0;
+            int length = count == 0 ? data[i] : data.Skip(i + 1).Take(count).Aggregate(0, (a, b) => a << 8 | b);
+            return data.Take(i + 1 + count + length).ToArray();
+        }
+
         public static string TagOf(byte[] item)
         {
             return TestDukpt.Hex(item.Take(TagLength(item, 0)).ToArray());
@@ -147,5 +158,14 @@ namespace Stubs
         {
             Written.Clear();
         }
+    }
+}
+
+namespace Stubs
+{
+    public class BytesComparer : IEqualityComparer<byte[]>
+    {
+        public bool Equals(byte[] x, byte[] y) { return x.SequenceEqual(y); }
+        public int GetHashCode(byte[] obj) { return obj.Length; }
     }
 }

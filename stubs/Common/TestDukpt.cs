@@ -14,6 +14,7 @@ namespace Stubs
         static readonly byte[] KeyMask = Hex("C0C0C0C000000000C0C0C0C000000000");
         static readonly byte[] DataVariant = Hex("0000000000FF00000000000000FF0000");
         static readonly byte[] MacVariant = Hex("000000000000FF00000000000000FF00");
+        static readonly byte[] PinVariant = Hex("00000000000000FF00000000000000FF");
 
         public static byte[] Hex(string hex)
         {
@@ -56,6 +57,18 @@ namespace Stubs
         public static byte[] DataKey(byte[] ksn) { return Xor(TransactionKey(BDK, ksn), DataVariant); }
 
         public static byte[] MacKey(byte[] ksn) { return Xor(TransactionKey(BDK, ksn), MacVariant); }
+
+        public static byte[] PinKey(byte[] ksn) { return Xor(TransactionKey(BDK, ksn), PinVariant); }
+
+        /// <summary>
+        /// The block that loads a DUKPT key into a simulated reader: KSN (10), its initial key
+        /// encrypted under the test BDK (16), KCV (3).
+        /// </summary>
+        public static byte[] KeyBlock(byte[] ksn)
+        {
+            var ipek = InitialKey(BDK, ksn);
+            return ksn.Concat(Cbc(BDK, ipek, true)).Concat(Cbc(ipek, new byte[8], true).Take(3)).ToArray();
+        }
 
         /// <summary>
         /// TDES CBC with a zero IV over the data padded with zeros to whole blocks.

@@ -101,6 +101,12 @@ namespace MTSCRANET
             return 0;
         }
 
+        internal void CardData(IMTCardData card)
+        {
+            OnCardDataState?.Invoke(this, MTCardDataState.CardDataStatusComplete);
+            OnDataReceived?.Invoke(this, card);
+        }
+
         internal void Dropped()
         {
             reader = null;

@@ -19,7 +19,9 @@ namespace MTSCRANET
             new SimulatedV5Reader(MTConnectionType.USB, 0x001C, "tDynamo", "B5T0002"),
             new SimulatedV5Reader(MTConnectionType.USB, 0x001E, "DynaWave", "B5W0003"),
             new SimulatedV5Reader(MTConnectionType.USB, 0x0019, "eDynamo", "B5E0004"),
-            new SimulatedV5Reader(MTConnectionType.USB, 0x001A, "mDynamo", "B5M0005"),
+            new SimulatedV5Reader(MTConnectionType.USB, 0x001A, "mDynamo", "B5M0005") { HasMSR = false },
+            // No product id of this reader is given in this code: 0.
+            new SimulatedV5Reader(MTConnectionType.Serial, 0x0000, "DynaGlass", "B5G0007"),
         };
 
         /// <summary>
@@ -32,12 +34,12 @@ namespace MTSCRANET
 
         internal static List<MTDeviceInformation> List(MTConnectionType type)
         {
-            return Bus.Where(x => x.Type == type && x.Present).Select(x => new MTDeviceInformation { Name = x.Name, Address = x.Address, Id = x.Serial, ProductId = x.ProductId }).ToList();
+            return Bus.Where(x => x.Type == type && x.Present && x.Attached).Select(x => new MTDeviceInformation { Name = x.Name, Address = x.Address, Id = x.Serial, ProductId = x.ProductId }).ToList();
         }
 
         internal static SimulatedV5Reader Find(MTConnectionType type, string address)
         {
-            return Bus.FirstOrDefault(x => x.Type == type && x.Present && (x.Address == address || x.Name == address));
+            return Bus.FirstOrDefault(x => x.Type == type && x.Present && x.Attached && (x.Address == address || x.Name == address));
         }
 
         public string Name { get; }
@@ -46,6 +48,11 @@ namespace MTSCRANET
         public MTConnectionType Type { get; }
         public string Address => string.Format("{0}#PID_{1:X4}#{2}", Type, ProductId, Serial);
         public bool Present { get; private set; } = true;
+
+        /// <summary>
+        /// Whether the reader is plugged in: a person plugs it in or pulls it out.
+        /// </summary>
+        public bool Attached { get; set; } = true;
         internal MTSCRA Connection;
 
         /// <summary>
@@ -53,10 +60,20 @@ namespace MTSCRANET
         /// </summary>
         public int RestartTime { get; set; } = 1000;
 
+        /// <summary>
+        /// Whether the reader has a magnetic stripe head.
+        /// </summary>
+        public bool HasMSR { get; private set; } = true;
+
         readonly Dictionary<byte, byte[]> Properties = new Dictionary<byte, byte[]>();
         byte SecurityLevel = 3;
-        byte[] UIKeyKSN = TestKSN("00001");
-        byte[] MSRKeyKSN = TestKSN("00001");
+        // The DUKPT keys by their load command (21 UIK, 22 MSR DUKPT, 41 second DUKPT): KSN and KCV.
+        readonly Dictionary<byte, byte[]> KeyKSN = new Dictionary<byte, byte[]>();
+        readonly Dictionary<byte, byte[]> KeyKCV = new Dictionary<byte, byte[]>();
+        string MSCKLabel = "MSCKTST001";
+        bool InBootLoader;
+        // The pages written in the boot loader, by address.
+        public SortedDictionary<uint, byte[]> Pages { get; } = new SortedDictionary<uint, byte[]>();
         DateTime Clock = new DateTime(2020, 1, 1);
         readonly Stubs.TagStore Tags = new Stubs.TagStore();
 
@@ -72,12 +89,26 @@ namespace MTSCRANET
             Properties[0x03] = Encoding.ASCII.GetBytes(serial);
             Properties[0x07] = Encoding.ASCII.GetBytes("04040Y");
             Properties[0x54] = new byte[] { 0x01 };
+            foreach (byte key in new byte[] { 0x21, 0x22, 0x41 })
+                Load(key, Stubs.TestDukpt.KeyBlock(Hex("FFFF9876543210E00000")));
             ResetDatabases();
         }
 
-        static byte[] TestKSN(string counter)
+        void Load(byte key, byte[] block)
         {
-            return Hex("FFFF9876543210E" + counter);
+            KeyKSN[key] = block.Take(10).ToArray();
+            KeyKCV[key] = block.Skip(26).Take(3).ToArray();
+        }
+
+        /// <summary>
+        /// The next KSN of a DUKPT key: its counter goes up by one.
+        /// </summary>
+        byte[] NextKSN(byte key)
+        {
+            var ksn = KeyKSN[key];
+            int counter = ((ksn[7] & 0x1F) << 16 | ksn[8] << 8 | ksn[9]) + 1;
+            ksn[7] = (byte)(ksn[7] & 0xE0 | counter >> 16 & 0x1F); ksn[8] = (byte)(counter >> 8); ksn[9] = (byte)counter;
+            return ksn.ToArray();
         }
 
         static byte[] Hex(string hex)
@@ -112,14 +143,70 @@ namespace MTSCRANET
         }
 
         /// <summary>
+        /// DynaGlass key slot info: status, slot type, slot id, then for a loaded key its class,
+        /// attribute, algorithm, KCV, key id, restriction, configuration and time stamp.
+        /// </summary>
+        byte[] KeySlot(int slot)
+        {
+            if (Name != "DynaGlass") throw new NotSupportedException();
+            var head = new byte[] { 0x00, 0x01, (byte)(slot >> 8), (byte)slot };
+            string keyId = slot == 0x1111 ? "123456789012345600000001" : slot == 0x1001 ? "MTKTEST0000000000000001" : null;
+            if (keyId == null) return head;
+            head[0] = 0x02;
+            bool aes = slot == 0x1111;
+            return head.Concat(new byte[] { 0x54 }).Concat(Encoding.ASCII.GetBytes(aes ? "M3AN" : "K1TB")).Concat(new byte[] { (byte)(aes ? 0x04 : 0x02) })
+                .Concat(new byte[aes ? 5 : 3]).Concat(new byte[] { (byte)keyId.Length }).Concat(Encoding.ASCII.GetBytes(keyId)).Concat(new byte[4]).Concat(Encoding.ASCII.GetBytes("20200101000000Z".PadRight(24, ' '))).ToArray();
+        }
+
+        /// <summary>
+        /// A person swipes a card with these tracks (ASCII; an empty track was not read). The reader
+        /// encrypts each track and the MagnePrint under the data key of the next KSN of its MSR
+        /// DUKPT key and reports the card data.
+        /// </summary>
+        public void Swipe(string track1, string track2, string track3)
+        {
+            if (!HasMSR)
+                throw new InvalidOperationException(Name + " has no magnetic stripe reader");
+            var ksn = NextKSN(0x22);
+            var key = Stubs.TestDukpt.DataKey(ksn);
+            Func<string, string> encrypt = x => string.IsNullOrEmpty(x) ? "" : Hex(Stubs.TestDukpt.Cbc(key, Encoding.ASCII.GetBytes(x), true));
+            var magnePrint = Stubs.TestDukpt.CbcMac(Stubs.TestDukpt.BDK, Encoding.ASCII.GetBytes(track2 ?? "")).Concat(Stubs.TestDukpt.CbcMac(Stubs.TestDukpt.BDK, Encoding.ASCII.GetBytes(track1 ?? ""))).ToArray();
+            var card = new SimulatedCardData
+            {
+                Track1 = encrypt(track1), Track2 = encrypt(track2), Track3 = encrypt(track3),
+                Track1Masked = Mask(track1), Track2Masked = Mask(track2), Track3Masked = Mask(track3),
+                KSN = Hex(ksn), MagnePrintStatus = "00002000", MagnePrint = Hex(Stubs.TestDukpt.Cbc(key, magnePrint, true)),
+            };
+            Connection?.CardData(card);
+        }
+
+        /// <summary>
+        /// Digits between the leading and trailing counts of the ISO mask property (such as
+        /// "04040Y") become '0'.
+        /// </summary>
+        string Mask(string track)
+        {
+            if (string.IsNullOrEmpty(track)) return "";
+            string rule = Encoding.ASCII.GetString(Properties[0x07]);
+            int leading = int.Parse(rule.Substring(0, 2)), trailing = int.Parse(rule.Substring(2, 2));
+            int start = track.IndexOfAny("0123456789".ToCharArray());
+            int end = start < 0 ? -1 : track.IndexOfAny("^=".ToCharArray(), start);
+            if (start < 0 || end < 0) return track;
+            var pan = track.Substring(start, end - start).ToCharArray();
+            for (int i = leading; i < pan.Length - trailing; i++) pan[i] = '0';
+            return track.Substring(0, start) + new string(pan) + track.Substring(end);
+        }
+
+        /// <summary>
         /// The reader goes off the bus, and comes back on it after RestartTime.
         /// </summary>
-        void Restart()
+        void Restart(bool bootLoader = false)
         {
             Task.Run(async () =>
             {
                 await Task.Delay(20);
                 Present = false;
+                InBootLoader = bootLoader;
                 Tags.DropWritten();
                 var connection = Connection;
                 Connection = null;
@@ -129,9 +216,9 @@ namespace MTSCRANET
             });
         }
 
-        byte[] KeyInfo(byte[] ksn)
+        byte[] KeyInfo(byte key)
         {
-            return DSN.Concat(ksn).Concat(Stubs.TestDukpt.CbcMac(Stubs.TestDukpt.TransactionKey(Stubs.TestDukpt.BDK, ksn), new byte[8]).Take(3)).ToArray();
+            return DSN.Concat(KeyKSN[key]).Concat(KeyKCV[key]).ToArray();
         }
 
         /// <summary>
@@ -163,14 +250,15 @@ namespace MTSCRANET
                     else rc = 0x01;
                     break;
                 case 0x01:
-                    if (data.Length >= 1 && Properties.ContainsKey(data[0])) Properties[data[0]] = data.Skip(1).ToArray();
+                    // At security level 3 and up the card data rules (ISO mask, MSR encryption) carry a MAC.
+                    if (data.Length >= 1 && Properties.ContainsKey(data[0])) Properties[data[0]] = data.Skip(1).Take(data.Length - 1 - (SecurityLevel >= 3 && (data[0] == 0x07 || data[0] == 0x54) ? 4 : 0)).ToArray();
                     else rc = 0x01;
                     break;
                 case 0x02:
                     Restart();
                     break;
                 case 0x09:
-                    payload = MSRKeyKSN;
+                    payload = KeyKSN[0x22];
                     break;
                 case 0x15:
                     if (data.Length == 0) payload = new byte[] { SecurityLevel };
@@ -178,17 +266,38 @@ namespace MTSCRANET
                     else rc = 0x01;
                     break;
                 case 0x19:
-                    payload = Encoding.ASCII.GetBytes(Serial.PadRight(16, ' ').Substring(0, 16) + "MSCK" + Serial.Substring(Serial.Length - 6));
+                    // KSID (the serial), then the MSCK label at bytes 16 to 25
+                    payload = Encoding.ASCII.GetBytes(Serial.PadRight(16, ' ').Substring(0, 16) + MSCKLabel);
+                    break;
+                case 0x20:
+                    MSCKLabel = Encoding.ASCII.GetString(data, 0, 10);
                     break;
                 case 0x21:
-                    payload = KeyInfo(UIKeyKSN);
-                    break;
                 case 0x22:
                 case 0x41:
-                    payload = KeyInfo(MSRKeyKSN);
+                    if (data.Length == 0) payload = KeyInfo(op);
+                    else Load(op, data);
                     break;
                 case 0xE6:
-                    MSRKeyKSN = new byte[10];
+                    KeyKSN[0x22] = new byte[10];
+                    KeyKSN[0x41] = new byte[10];
+                    break;
+                case 0x90:
+                    rc = (byte)(InBootLoader ? 0x00 : 0x01);
+                    break;
+                case 0x91:
+                case 0x96:
+                    Restart(op == 0x91);
+                    break;
+                case 0x93:
+                case 0x95:
+                    rc = (byte)(InBootLoader && data[0] == 0x5A ? 0x00 : 0x01);
+                    if (op == 0x93 && rc == 0) Pages.Clear();
+                    break;
+                case 0x94:
+                    // 5A or 5B (with CRC), address (4), page (32) [CRC (2)]
+                    if (!InBootLoader || (data[0] == 0x5B) != (data.Length == 39)) rc = 0x01;
+                    else Pages[(uint)(data[1] << 24 | data[2] << 16 | data[3] << 8 | data[4])] = data.Skip(5).Take(32).ToArray();
                     break;
                 default:
                     rc = 0x05;
@@ -226,10 +335,16 @@ namespace MTSCRANET
                 case "0312":
                 case "0309":
                     {
-                        // 00 slot mode db DSN(16) [FA{tags}] MAC(4)
+                        // 00 slot mode db DSN(16) [FA{tags}] MAC
                         int slot = data[1], mode = data[2], db = data[3];
                         string kind = code == "0305" ? "0306" : code == "0307" ? "0308" : code == "0312" ? "0313" : "030A";
-                        var tags = data.Length > 24 ? Stubs.Ber.Items(Stubs.Ber.ValueOf(Stubs.Ber.Items(data.Skip(20).Take(data.Length - 24).ToArray())[0])) : new List<byte[]>();
+                        var tags = mode == 0x01 ? Stubs.Ber.Items(Stubs.Ber.ValueOf(Stubs.Ber.First(data.Skip(20).ToArray()))) : new List<byte[]>();
+                        // a CAPK for slot FF goes to the slot of the same key, or else the first free one
+                        if (code == "0309" && slot == 0xFF)
+                        {
+                            var slots = Enumerable.Range(1, 51);
+                            slot = slots.Where(x => Tags.Slot(kind, db, x, true).Take(2).SequenceEqual(tags.Take(2), new Stubs.BytesComparer())).Concat(slots.Where(x => Tags.Slot(kind, db, x, true).Count == 0)).First();
+                        }
                         if (code == "0305" && mode == 0xFF)
                             ResetDatabases(db);
                         else if (code == "0309" && mode == 0x00)
@@ -257,6 +372,9 @@ namespace MTSCRANET
                         reply = new byte[] { (byte)slot, (byte)db }.Concat(Tlv("FA", items.SelectMany(x => x).ToArray())).ToArray();
                         break;
                     }
+                case "0703":
+                    reply = KeySlot(data[0] << 8 | data[1]);
+                    break;
                 case "030B":
                     reply = Encoding.ASCII.GetBytes("K" + Hex(data) + " 1.00");
                     break;

@@ -54,7 +54,7 @@ namespace TelsaLio.Core.Models.V5.DynaGlass
                         if (HSM is IECHSM)
                         {
                             var _HsmAuthority = HSM as IECHSM;
-                            var getInfo = await _DeviceInfo.GetInfo("MFRQMKINFO.KEYID");
+                            var getInfo = await new DynaGlassDeviceInfo(this).GetInfo("MFRQMKINFO.KEYID");
                             // An all-zero key id prefix means no key has been injected yet, so
                             // there is no KSN to derive from.
                             if (getInfo.Value.StartsWith("0000000")) throw new InvalidOperationException("Need Inject Dukpt Key First!");
