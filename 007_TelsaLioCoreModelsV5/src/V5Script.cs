@@ -51,8 +51,10 @@ namespace TelsaLio.Core.Models.V5
             // The second argument picks how the data is framed, e.g. "HEX" or "MAC" as used in
             // SetProperty.
             IResult R = await Device.SendSecureCommand(new HexData(Data, DataType), Hsm);
+            // The reply is attached as HexData for a plain command and as a string for an
+            // extended one.
             if (R.IsSuccess())
-                return R.AttachedObject as string;
+                return R.AttachedObject?.ToString();
             throw new Exception(R.Message);
         }
 

@@ -69,6 +69,21 @@ namespace Stubs
         }
 
         /// <summary>
+        /// The value of the first item with the tag, looked for inside constructed items too; null
+        /// when there is none.
+        /// </summary>
+        public static byte[] Find(byte[] data, string tag)
+        {
+            foreach (var item in Items(data))
+            {
+                if (TagOf(item) == tag) return ValueOf(item);
+                var inner = (item[0] & 0x20) != 0 ? Find(ValueOf(item), tag) : null;
+                if (inner != null) return inner;
+            }
+            return null;
+        }
+
+        /// <summary>
         /// A list of bare tags, such as "9F1A5F2A", split into the tags.
         /// </summary>
         public static List<string> TagNames(byte[] data)

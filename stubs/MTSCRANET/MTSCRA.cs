@@ -107,6 +107,15 @@ namespace MTSCRANET
             OnDataReceived?.Invoke(this, card);
         }
 
+        /// <summary>
+        /// An unsolicited message of a transaction: "Display", "Select", "ARQC" or "Result".
+        /// </summary>
+        internal void Notify(string kind, byte[] data)
+        {
+            var handler = kind == "Display" ? OnDisplayMessageRequest : kind == "Select" ? OnUserSelectionRequest : kind == "ARQC" ? OnARQCReceived : OnTransactionResult;
+            handler?.Invoke(this, data);
+        }
+
         internal void Dropped()
         {
             reader = null;

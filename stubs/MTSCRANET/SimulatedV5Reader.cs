@@ -44,7 +44,11 @@ namespace MTSCRANET
 
         public string Name { get; }
         public string Serial { get; }
-        public int ProductId { get; }
+        readonly int MainProductId;
+        /// <summary>
+        /// In its ODM boot loader a tDynamo shows the boot loader's product id.
+        /// </summary>
+        public int ProductId => InOdmLoader ? 0x5357 : MainProductId;
         public MTConnectionType Type { get; }
         public string Address => string.Format("{0}#PID_{1:X4}#{2}", Type, ProductId, Serial);
         public bool Present { get; private set; } = true;
@@ -71,7 +75,20 @@ namespace MTSCRANET
         readonly Dictionary<byte, byte[]> KeyKSN = new Dictionary<byte, byte[]>();
         readonly Dictionary<byte, byte[]> KeyKCV = new Dictionary<byte, byte[]>();
         string MSCKLabel = "MSCKTST001";
-        bool InBootLoader;
+        bool InBootLoader, InOdmLoader;
+        List<byte> OdmImage;
+        /// <summary>
+        /// The image last written through the ODM boot loader (with its MAC).
+        /// </summary>
+        public byte[] OdmFirmware { get; private set; }
+        /// <summary>
+        /// The applications of the card a person presents to a transaction; with more than one,
+        /// the reader asks which to use.
+        /// </summary>
+        public string[] CardApplications { get; set; } = { "VISA CREDIT" };
+        TaskCompletionSource<byte[]> Selection, ARPC;
+        bool TransactionRunning, TransactionStopped;
+        byte ICS;
         // The pages written in the boot loader, by address.
         public SortedDictionary<uint, byte[]> Pages { get; } = new SortedDictionary<uint, byte[]>();
         DateTime Clock = new DateTime(2020, 1, 1);
@@ -80,7 +97,7 @@ namespace MTSCRANET
         SimulatedV5Reader(MTConnectionType type, int productId, string name, string serial)
         {
             Type = type;
-            ProductId = productId;
+            MainProductId = productId;
             Name = name;
             Serial = serial;
             Properties[0x00] = Encoding.ASCII.GetBytes(name + " 1.00");
@@ -159,6 +176,57 @@ namespace MTSCRANET
         }
 
         /// <summary>
+        /// An EMV transaction with the card presented, from the start command's timeout, card
+        /// type, option, amount (6), type, cash back (6) and currency (2): the amount shown, the
+        /// application chosen, the ARQC; the ARPC's response code 00 (8A 3030) approves it.
+        /// </summary>
+        async Task Transaction(byte[] start)
+        {
+            byte result = 0x02;
+            try
+            {
+                var amount = decimal.Parse(Hex(start.Skip(3).Take(6))) / 100;
+                Connection?.Notify("Display", Encoding.ASCII.GetBytes(string.Format(System.Globalization.CultureInfo.InvariantCulture, "AMOUNT {0:0.00}", amount)));
+                int application = 0;
+                if (CardApplications.Length > 1)
+                {
+                    Selection = new TaskCompletionSource<byte[]>();
+                    Connection?.Notify("Select", new byte[] { 0x00, start[0] }.Concat(Encoding.ASCII.GetBytes("SELECT APPLICATION\0" + string.Join("\0", CardApplications))).ToArray());
+                    var chosen = await Answer(Selection, start[0]);
+                    if (TransactionStopped) { result = 0x10; return; }
+                    if (chosen == null) { result = 0x1F; return; }
+                    application = chosen[1];
+                }
+                var emv = Tlv("9F02", start.Skip(3).Take(6).ToArray()).Concat(Tlv("9F03", start.Skip(10).Take(6).ToArray())).Concat(Tlv("9C", new[] { start[9] }))
+                    .Concat(Tlv("5F2A", start.Skip(16).Take(2).ToArray())).Concat(Tlv("50", Encoding.ASCII.GetBytes(CardApplications[application])))
+                    .Concat(Tlv("9F26", Stubs.TestDukpt.CbcMac(Stubs.TestDukpt.BDK, start))).ToArray();
+                var arqc = Tlv("F9", Tlv("DFDF25", DSN).Concat(Tlv("DFDF54", KeyKSN[0x21])).Concat(Tlv("DFDF55", new byte[] { 0x01 })).Concat(Tlv("FA", Tlv("70", emv))).ToArray());
+                ARPC = new TaskCompletionSource<byte[]>();
+                Connection?.Notify("ARQC", new byte[] { (byte)(arqc.Length >> 8), (byte)arqc.Length }.Concat(arqc).ToArray());
+                var arpc = await Answer(ARPC, 30);
+                if (TransactionStopped) { result = 0x10; return; }
+                var code = arpc == null ? null : Stubs.Ber.Find(Stubs.Ber.First(arpc.Skip(2).ToArray()), "8A");
+                result = (byte)(code == null ? 0x02 : code.SequenceEqual(new byte[] { 0x30, 0x30 }) ? 0x00 : 0x01);
+            }
+            finally
+            {
+                var batch = Tlv("DFDF1A", new[] { result });
+                Selection = ARPC = null;
+                TransactionRunning = false;
+                Connection?.Notify("Result", new byte[] { 0x00, (byte)(batch.Length >> 8), (byte)batch.Length }.Concat(batch).ToArray());
+            }
+        }
+
+        /// <summary>
+        /// The host's answer, or null when the time runs out or the transaction is stopped.
+        /// </summary>
+        async Task<byte[]> Answer(TaskCompletionSource<byte[]> answer, int seconds)
+        {
+            if (TransactionStopped) return null;
+            return await Task.WhenAny(answer.Task, Task.Delay(seconds * 1000)) == answer.Task ? answer.Task.Result : null;
+        }
+
+        /// <summary>
         /// A person swipes a card with these tracks (ASCII; an empty track was not read). The reader
         /// encrypts each track and the MagnePrint under the data key of the next KSN of its MSR
         /// DUKPT key and reports the card data.
@@ -200,13 +268,14 @@ namespace MTSCRANET
         /// <summary>
         /// The reader goes off the bus, and comes back on it after RestartTime.
         /// </summary>
-        void Restart(bool bootLoader = false)
+        void Restart(bool bootLoader = false, bool odmLoader = false)
         {
             Task.Run(async () =>
             {
                 await Task.Delay(20);
                 Present = false;
                 InBootLoader = bootLoader;
+                InOdmLoader = odmLoader;
                 Tags.DropWritten();
                 var connection = Connection;
                 Connection = null;
@@ -246,7 +315,8 @@ namespace MTSCRANET
             switch (op)
             {
                 case 0x00:
-                    if (data.Length == 1 && Properties.ContainsKey(data[0])) payload = Properties[data[0]];
+                    // a read may carry a MAC after the property id
+                    if ((data.Length == 1 || data.Length == 5) && Properties.ContainsKey(data[0])) payload = Properties[data[0]];
                     else rc = 0x01;
                     break;
                 case 0x01:
@@ -287,7 +357,30 @@ namespace MTSCRANET
                     break;
                 case 0x91:
                 case 0x96:
-                    Restart(op == 0x91);
+                    // a tDynamo changes between boot loader and main firmware without leaving the bus
+                    if (MainProductId == 0x001C) InBootLoader = op == 0x91;
+                    else Restart(op == 0x91);
+                    break;
+                case 0x68:
+                    if (MainProductId != 0x001C) rc = 0x05;
+                    else Restart(false, true);
+                    break;
+                case 0x60:
+                case 0x61:
+                case 0x62:
+                case 0x66:
+                case 0x67:
+                    // the ODM boot loader: create, write up to 58 bytes, close, verify, write to flash
+                    if (!InOdmLoader || (op != 0x60 && OdmImage == null)) rc = 0x01;
+                    else if (op == 0x60) OdmImage = new List<byte>();
+                    else if (op == 0x61) OdmImage.AddRange(data);
+                    else if (op == 0x66 && OdmImage.Count <= 4) rc = 0x01;
+                    else if (op == 0x67)
+                    {
+                        OdmFirmware = OdmImage.ToArray();
+                        OdmImage = null;
+                        Restart();
+                    }
                     break;
                 case 0x93:
                 case 0x95:
@@ -296,7 +389,8 @@ namespace MTSCRANET
                     break;
                 case 0x94:
                     // 5A or 5B (with CRC), address (4), page (32) [CRC (2)]
-                    if (!InBootLoader || (data[0] == 0x5B) != (data.Length == 39)) rc = 0x01;
+                    // the flash holds 1 MB: a page beyond it is refused
+                    if (!InBootLoader || (data[0] == 0x5B) != (data.Length == 39) || data[1] != 0 || data[2] >= 0x10) rc = 0x01;
                     else Pages[(uint)(data[1] << 24 | data[2] << 16 | data[3] << 8 | data[4])] = data.Skip(5).Take(32).ToArray();
                     break;
                 default:
@@ -372,6 +466,30 @@ namespace MTSCRANET
                         reply = new byte[] { (byte)slot, (byte)db }.Concat(Tlv("FA", items.SelectMany(x => x).ToArray())).ToArray();
                         break;
                     }
+                case "0300":
+                    if (TransactionRunning) status = 0x0001;
+                    else
+                    {
+                        TransactionRunning = true;
+                        TransactionStopped = false;
+                        Task.Run(() => Transaction(data));
+                    }
+                    break;
+                case "0302":
+                    Selection?.TrySetResult(data);
+                    break;
+                case "0303":
+                    if (ARPC == null || !ARPC.TrySetResult(data)) status = 0x0001;
+                    break;
+                case "0304":
+                    TransactionStopped = true;
+                    Selection?.TrySetResult(null);
+                    ARPC?.TrySetResult(null);
+                    break;
+                case "0310":
+                    // 00 db DSN(16) index MAC(4)
+                    ICS = data[18];
+                    break;
                 case "0703":
                     reply = KeySlot(data[0] << 8 | data[1]);
                     break;

@@ -164,9 +164,9 @@ namespace TelsaLio.Core.Models.V5.tDynamo
                     {
                         string chunk = Chunks[i];
                         await SendCommand(FW_WRITE + chunk);
-                        // With fewer than 80 chunks the divisor is 0 and throws
-                        // DivideByZeroException, caught as a failed result.
-                        if ((i + 1) % (Chunks.Count / 80) == 0)
+                        // Progress is reported about 80 times, and after every chunk when there are
+                        // fewer than 80.
+                        if ((i + 1) % Math.Max(1, Chunks.Count / 80) == 0)
                             Update((float)(10 + (i * 80.0 / Chunks.Count)), "Downloading");
                     }
                 }
