@@ -47,7 +47,7 @@ namespace TelsaLio.Tests
 
         static async Task<(V5DeviceInstance, ITransaction, Screen, Processor, Task<IData>)> Transaction(string reader, string arpc, params string[] applications)
         {
-            SimulatedV5Reader.Get(reader).CardApplications = applications;
+            SimulatedV5Reader.Get(reader).Transaction.CardApplications = applications;
             var device = new V5DeviceInstance();
             Assert.True((await device.Open("USB", reader)).IsSuccess());
             var transaction = (ITransaction)device.GetFunctionModel(typeof(ITransaction));

@@ -113,11 +113,11 @@ namespace TelsaLio.Core.Models.oDynamo
                 // Batch Data
                 else if (MessageId == "030784")
                 {
-                    // The first byte (two hex chars) is dropped; a payload of one byte or less
-                    // falls through and returns the raw data.
+                    // The first byte is the signature flag, then a 2-byte length and the TLVs; a
+                    // payload of one byte or less falls through and returns the raw data.
                     if (MessageData.Length > 2)
                     {
-                        return new DynaProEMVData(MessageData.Substring(2), "Batch");
+                        return new oDynamoTransactionResultData(MessageData);
                     }
                 }
                 // Prompt

@@ -84,6 +84,20 @@ namespace Stubs
         }
 
         /// <summary>
+        /// The PAN digits of a track between the leading and trailing ones kept become '0'.
+        /// </summary>
+        public static string MaskTrack(string track, int leading, int trailing)
+        {
+            if (string.IsNullOrEmpty(track)) return "";
+            int start = track.IndexOfAny("0123456789".ToCharArray());
+            int end = start < 0 ? -1 : track.IndexOfAny("^=".ToCharArray(), start);
+            if (start < 0 || end < 0) return track;
+            var pan = track.Substring(start, end - start).ToCharArray();
+            for (int i = leading; i < pan.Length - trailing; i++) pan[i] = '0';
+            return track.Substring(0, start) + new string(pan) + track.Substring(end);
+        }
+
+        /// <summary>
         /// A list of bare tags, such as "9F1A5F2A", split into the tags.
         /// </summary>
         public static List<string> TagNames(byte[] data)

@@ -1,7 +1,7 @@
 // Stand-in for the oDynamo reader behind the oDynamo reader SDK: a simulated bus with one
 // reader, which answers the TLV messages (C0 kind, C1 group, C2 command, C3 result, C4 payload)
-// from its state: serial, firmware version, key names, the tag databases with commit and the
-// CAPK slots. It takes big-block writes block by block and sends a long reply as big blocks.
+// from its state: serial, firmware version, key names, the tag databases with commit, the CAPK
+// slots, the MSR DUKPT key, the PIN pad key exchange and the EMV transaction. It takes big-block writes block by block and sends a long reply as big blocks.
 // Its replies are upper-case hex and always carry C3. MACs are accepted without being checked.
 using System;
 using System.Collections.Generic;
@@ -47,6 +47,14 @@ namespace MTCMS
 
         readonly Dictionary<byte, string> KeyNames = new Dictionary<byte, string> { { 0x00, "EMVKEY01" }, { 0x02, "MSRKEY01" } };
         readonly TagStore Tags = new TagStore();
+        byte[] MSRKSN = TestDukpt.Hex("FFFF9876543210E00000");
+        byte[] LastCard;
+        byte[] KeyExchangeToken, LinkKey;
+
+        /// <summary>
+        /// The EMV transaction, with the card a person presents (CardApplications).
+        /// </summary>
+        public SimulatedTransaction Transaction { get; }
         List<byte> bigBlock;
         int bigBlockSize;
 
@@ -54,6 +62,8 @@ namespace MTCMS
         {
             Name = name;
             Serial = serial;
+            var commands = new System.Collections.Generic.Dictionary<string, string> { { "Display", "81" }, { "Select", "82" }, { "ARQC", "83" }, { "Result", "84" } };
+            Transaction = new SimulatedTransaction((kind, data) => Reply(Message("03", "07", commands[kind], "00", data)));
             ResetDatabase();
         }
 
@@ -76,7 +86,20 @@ namespace MTCMS
         /// </summary>
         internal void Receive(string data)
         {
-            var items = Ber.Items(TestDukpt.Hex(data)).ToDictionary(Ber.TagOf, Ber.ValueOf);
+            // the items up to the first one that does not parse
+            var bytes = TestDukpt.Hex(data);
+            var items = new Dictionary<string, byte[]>();
+            try
+            {
+                for (int i = 0; i < bytes.Length;)
+                {
+                    var item = Ber.First(bytes.Skip(i).ToArray());
+                    i += item.Length;
+                    if (i > bytes.Length) break;
+                    items[Ber.TagOf(item)] = Ber.ValueOf(item);
+                }
+            }
+            catch (Exception) { }
             string group = TestDukpt.Hex(items["C1"]), command = TestDukpt.Hex(items["C2"]);
             byte[] payload = items.ContainsKey("C4") ? items["C4"] : new byte[0];
             if (group == "01" && command == "10")
@@ -136,6 +159,25 @@ namespace MTCMS
         }
 
         /// <summary>
+        /// A person swipes a card with these tracks (ASCII): the reader encrypts DF41/DF42/DF43 (an
+        /// empty track is left out)
+        /// under the data key of the next KSN of its MSR DUKPT key, keeps the card data for
+        /// GetMSRData and notifies the card state.
+        /// </summary>
+        public void Swipe(string track1, string track2, string track3)
+        {
+            int counter = (MSRKSN[7] & 0x1F) << 16 | MSRKSN[8] << 8 | MSRKSN[9];
+            counter++;
+            MSRKSN[7] = (byte)(MSRKSN[7] & 0xE0 | counter >> 16 & 0x1F); MSRKSN[8] = (byte)(counter >> 8); MSRKSN[9] = (byte)counter;
+            var tracks = new[] { track1, track2, track3 }.Select(x => Encoding.ASCII.GetBytes(x ?? "")).ToArray();
+            var clear = new[] { "DF41", "DF42", "DF43" }.Zip(tracks, (tag, track) => track.Length == 0 ? new byte[0] : Ber.Tlv(tag, track)).SelectMany(x => x).ToArray();
+            Func<string, byte[]> mask = x => Encoding.ASCII.GetBytes(Ber.MaskTrack(x, 6, 4));
+            LastCard = Ber.Tlv("DFDF31", mask(track1)).Concat(Ber.Tlv("DFDF33", mask(track2))).Concat(Ber.Tlv("DFDF35", mask(track3)))
+                .Concat(Ber.Tlv("DFDF56", MSRKSN)).Concat(Ber.Tlv("DFDF51", new byte[] { 0x80 })).Concat(Ber.Tlv("DFDF59", TestDukpt.Cbc(TestDukpt.DataKey(MSRKSN), clear, true))).ToArray();
+            Reply(Message("03", "04", "11", "00", new byte[] { 0x01 }));
+        }
+
+        /// <summary>
         /// The reply payload of a request, or null for none; an exception makes the result 01.
         /// </summary>
         byte[] Execute(string group, string command, byte[] data)
@@ -182,6 +224,35 @@ namespace MTCMS
                     }
                 case "070E":
                     Tags.Commit(data[0]);
+                    return null;
+                case "0412":
+                    return LastCard ?? throw new InvalidOperationException("no card swiped");
+                case "0700":
+                    if (!Transaction.Start(data, dsn, MSRKSN)) throw new InvalidOperationException("a transaction runs");
+                    return null;
+                case "0702":
+                    Transaction.Choose(data);
+                    return null;
+                case "0703":
+                    if (!Transaction.Answer(data)) throw new InvalidOperationException("no ARQC waits");
+                    return null;
+                case "0704":
+                    Transaction.Stop();
+                    return null;
+                case "020A":
+                    // 00020000 and the host's token; the reply is the reader's token
+                    if (data.Length <= 4) throw new ArgumentException("no token");
+                    KeyExchangeToken = TestDukpt.CbcMac(TestDukpt.BDK, data.Skip(4).ToArray());
+                    LinkKey = null;
+                    return KeyExchangeToken;
+                case "020D":
+                    // the link key (16 bytes) after a token exchange; the reply is its KCV
+                    if (KeyExchangeToken == null || data.Length != 16) throw new InvalidOperationException("no token exchanged");
+                    LinkKey = data;
+                    return TestDukpt.Cbc(LinkKey, new byte[8], true).Take(3).ToArray();
+                case "020C":
+                    // the PIN encryption key, under the link key
+                    if (LinkKey == null || data.Length <= 4) throw new InvalidOperationException("no link key loaded");
                     return null;
                 case "0709":
                     {

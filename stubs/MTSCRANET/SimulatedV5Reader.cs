@@ -82,12 +82,9 @@ namespace MTSCRANET
         /// </summary>
         public byte[] OdmFirmware { get; private set; }
         /// <summary>
-        /// The applications of the card a person presents to a transaction; with more than one,
-        /// the reader asks which to use.
+        /// The EMV transaction, with the card a person presents (CardApplications).
         /// </summary>
-        public string[] CardApplications { get; set; } = { "VISA CREDIT" };
-        TaskCompletionSource<byte[]> Selection, ARPC;
-        bool TransactionRunning, TransactionStopped;
+        public Stubs.SimulatedTransaction Transaction { get; }
         byte ICS;
         // The pages written in the boot loader, by address.
         public SortedDictionary<uint, byte[]> Pages { get; } = new SortedDictionary<uint, byte[]>();
@@ -98,6 +95,7 @@ namespace MTSCRANET
         {
             Type = type;
             MainProductId = productId;
+            Transaction = new Stubs.SimulatedTransaction((kind, data) => Connection?.Notify(kind, data));
             Name = name;
             Serial = serial;
             Properties[0x00] = Encoding.ASCII.GetBytes(name + " 1.00");
@@ -176,57 +174,6 @@ namespace MTSCRANET
         }
 
         /// <summary>
-        /// An EMV transaction with the card presented, from the start command's timeout, card
-        /// type, option, amount (6), type, cash back (6) and currency (2): the amount shown, the
-        /// application chosen, the ARQC; the ARPC's response code 00 (8A 3030) approves it.
-        /// </summary>
-        async Task Transaction(byte[] start)
-        {
-            byte result = 0x02;
-            try
-            {
-                var amount = decimal.Parse(Hex(start.Skip(3).Take(6))) / 100;
-                Connection?.Notify("Display", Encoding.ASCII.GetBytes(string.Format(System.Globalization.CultureInfo.InvariantCulture, "AMOUNT {0:0.00}", amount)));
-                int application = 0;
-                if (CardApplications.Length > 1)
-                {
-                    Selection = new TaskCompletionSource<byte[]>();
-                    Connection?.Notify("Select", new byte[] { 0x00, start[0] }.Concat(Encoding.ASCII.GetBytes("SELECT APPLICATION\0" + string.Join("\0", CardApplications))).ToArray());
-                    var chosen = await Answer(Selection, start[0]);
-                    if (TransactionStopped) { result = 0x10; return; }
-                    if (chosen == null) { result = 0x1F; return; }
-                    application = chosen[1];
-                }
-                var emv = Tlv("9F02", start.Skip(3).Take(6).ToArray()).Concat(Tlv("9F03", start.Skip(10).Take(6).ToArray())).Concat(Tlv("9C", new[] { start[9] }))
-                    .Concat(Tlv("5F2A", start.Skip(16).Take(2).ToArray())).Concat(Tlv("50", Encoding.ASCII.GetBytes(CardApplications[application])))
-                    .Concat(Tlv("9F26", Stubs.TestDukpt.CbcMac(Stubs.TestDukpt.BDK, start))).ToArray();
-                var arqc = Tlv("F9", Tlv("DFDF25", DSN).Concat(Tlv("DFDF54", KeyKSN[0x21])).Concat(Tlv("DFDF55", new byte[] { 0x01 })).Concat(Tlv("FA", Tlv("70", emv))).ToArray());
-                ARPC = new TaskCompletionSource<byte[]>();
-                Connection?.Notify("ARQC", new byte[] { (byte)(arqc.Length >> 8), (byte)arqc.Length }.Concat(arqc).ToArray());
-                var arpc = await Answer(ARPC, 30);
-                if (TransactionStopped) { result = 0x10; return; }
-                var code = arpc == null ? null : Stubs.Ber.Find(Stubs.Ber.First(arpc.Skip(2).ToArray()), "8A");
-                result = (byte)(code == null ? 0x02 : code.SequenceEqual(new byte[] { 0x30, 0x30 }) ? 0x00 : 0x01);
-            }
-            finally
-            {
-                var batch = Tlv("DFDF1A", new[] { result });
-                Selection = ARPC = null;
-                TransactionRunning = false;
-                Connection?.Notify("Result", new byte[] { 0x00, (byte)(batch.Length >> 8), (byte)batch.Length }.Concat(batch).ToArray());
-            }
-        }
-
-        /// <summary>
-        /// The host's answer, or null when the time runs out or the transaction is stopped.
-        /// </summary>
-        async Task<byte[]> Answer(TaskCompletionSource<byte[]> answer, int seconds)
-        {
-            if (TransactionStopped) return null;
-            return await Task.WhenAny(answer.Task, Task.Delay(seconds * 1000)) == answer.Task ? answer.Task.Result : null;
-        }
-
-        /// <summary>
         /// A person swipes a card with these tracks (ASCII; an empty track was not read). The reader
         /// encrypts each track and the MagnePrint under the data key of the next KSN of its MSR
         /// DUKPT key and reports the card data.
@@ -249,20 +196,13 @@ namespace MTSCRANET
         }
 
         /// <summary>
-        /// Digits between the leading and trailing counts of the ISO mask property (such as
-        /// "04040Y") become '0'.
+        /// The track masked by the ISO mask property (such as "04040Y": leading and trailing PAN
+        /// digits kept).
         /// </summary>
         string Mask(string track)
         {
-            if (string.IsNullOrEmpty(track)) return "";
             string rule = Encoding.ASCII.GetString(Properties[0x07]);
-            int leading = int.Parse(rule.Substring(0, 2)), trailing = int.Parse(rule.Substring(2, 2));
-            int start = track.IndexOfAny("0123456789".ToCharArray());
-            int end = start < 0 ? -1 : track.IndexOfAny("^=".ToCharArray(), start);
-            if (start < 0 || end < 0) return track;
-            var pan = track.Substring(start, end - start).ToCharArray();
-            for (int i = leading; i < pan.Length - trailing; i++) pan[i] = '0';
-            return track.Substring(0, start) + new string(pan) + track.Substring(end);
+            return Stubs.Ber.MaskTrack(track, int.Parse(rule.Substring(0, 2)), int.Parse(rule.Substring(2, 2)));
         }
 
         /// <summary>
@@ -467,24 +407,17 @@ namespace MTSCRANET
                         break;
                     }
                 case "0300":
-                    if (TransactionRunning) status = 0x0001;
-                    else
-                    {
-                        TransactionRunning = true;
-                        TransactionStopped = false;
-                        Task.Run(() => Transaction(data));
-                    }
+                    if (!Transaction.Start(data, DSN, KeyKSN[0x21])) status = 0x0001;
                     break;
                 case "0302":
-                    Selection?.TrySetResult(data);
+                    Transaction.Choose(data);
                     break;
                 case "0303":
-                    if (ARPC == null || !ARPC.TrySetResult(data)) status = 0x0001;
+                    // 2-byte length, F9{...}, padding
+                    if (!Transaction.Answer(data.Skip(2).ToArray())) status = 0x0001;
                     break;
                 case "0304":
-                    TransactionStopped = true;
-                    Selection?.TrySetResult(null);
-                    ARPC?.TrySetResult(null);
+                    Transaction.Stop();
                     break;
                 case "0310":
                     // 00 db DSN(16) index MAC(4)
