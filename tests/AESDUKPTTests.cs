@@ -13,17 +13,7 @@ namespace TelsaLio.Tests
         const string BDK = "FEDCBA9876543210F1F1F1F1F1F1F1F1";
         const string KSN = "123456789012345600000001";
 
-        // The caller's own key and request types, as a user of the library writes them.
-        class Key : ISymetricKey
-        {
-            public string KeySetID { get; set; }
-            public string Name { get; set; }
-            public KeyType KeyType { get; set; }
-            public string ClearTextValue { get; set; }
-            public KeyAttributes Attributes { get; set; }
-            public string Description { get; set; }
-        }
-
+        // The caller's own request types, as a user of the library writes them.
         class DeriveRequest : IAESDukptDeriveIKRequest
         {
             public string BaseDerivationKeyName { get; set; }
@@ -44,7 +34,7 @@ namespace TelsaLio.Tests
         static AESDUKPTService Service()
         {
             var store = new CKeyStore();
-            store.Add(new Key { Name = "test", KeySetID = "0001", KeyType = KeyType._AES128_, ClearTextValue = BDK });
+            store.Add(new CSymetricKey { Name = "test", KeySetID = "0001", KeyType = KeyType._AES128_, ClearTextValue = BDK });
             return new AESDUKPTService(store);
         }
 

@@ -19,16 +19,6 @@ namespace DTE.HSM
     {
         const string AESTestBDK = "FEDCBA9876543210F1F1F1F1F1F1F1F1";
 
-        class TestKey : ISymetricKey
-        {
-            public string KeySetID { get; set; }
-            public string Name { get; set; }
-            public KeyType KeyType { get; set; }
-            public string ClearTextValue { get; set; }
-            public KeyAttributes Attributes { get; set; }
-            public string Description { get; set; }
-        }
-
         /// <summary>
         /// parameter: KSN key path, identifier, KSN (20 hex), data (hex). The TDES CBC-MAC of the
         /// data under the MAC key of that KSN.
@@ -139,7 +129,7 @@ namespace DTE.HSM
             try
             {
                 var store = new CKeyStore();
-                store.Add(new TestKey { Name = "Test", KeyType = KeyType._AES128_, ClearTextValue = AESTestBDK });
+                store.Add(new CSymetricKey { Name = "Test", KeyType = KeyType._AES128_, ClearTextValue = AESTestBDK });
                 var response = new AESDUKPTService(store).GenerateCMAC(new CAESDUKPTGenerateCMACRequest { BaseDerivationKeyID = "Test", KSN = Request.DerivationData, Data = Request.Data, WorkingKeyType = KeyType._AES128_, WorkingKeyUsage = KeyUsage._Message_Authentication_Generation_ });
                 return Task.FromResult(new CMACResponse { StatusCode = response.StatusCode, Message = response.StatusDescription, CMAC = response.MAC });
             }

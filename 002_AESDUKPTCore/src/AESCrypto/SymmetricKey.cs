@@ -62,4 +62,22 @@ namespace AESDUKPTCore.AESCrypto
     public class KeyAttributes
     {
     }
+
+    /// <summary>
+    /// A key as the key store holds it.
+    /// </summary>
+    public class CSymetricKey : ISymetricKey
+    {
+        public string KeySetID { get; set; }
+
+        public string Name { get; set; }
+
+        public KeyType KeyType { get; set; }
+
+        public string ClearTextValue { get; set; }
+
+        public KeyAttributes Attributes { get; set; }
+
+        public string Description { get; set; }
+    }
 }
