@@ -26,6 +26,16 @@ namespace Stubs
             return BitConverter.ToString(data).Replace("-", "");
         }
 
+        /// <summary>
+        /// Moves a KSN on to the next transaction: its counter goes up by one. Returns a copy.
+        /// </summary>
+        public static byte[] NextKSN(byte[] ksn)
+        {
+            int counter = ((ksn[7] & 0x1F) << 16 | ksn[8] << 8 | ksn[9]) + 1;
+            ksn[7] = (byte)(ksn[7] & 0xE0 | counter >> 16 & 0x1F); ksn[8] = (byte)(counter >> 8); ksn[9] = (byte)counter;
+            return ksn.ToArray();
+        }
+
         public static byte[] InitialKey(byte[] bdk, byte[] ksn)
         {
             byte[] reg = ksn.Take(8).ToArray();

@@ -166,9 +166,7 @@ namespace MTCMS
         /// </summary>
         public void Swipe(string track1, string track2, string track3)
         {
-            int counter = (MSRKSN[7] & 0x1F) << 16 | MSRKSN[8] << 8 | MSRKSN[9];
-            counter++;
-            MSRKSN[7] = (byte)(MSRKSN[7] & 0xE0 | counter >> 16 & 0x1F); MSRKSN[8] = (byte)(counter >> 8); MSRKSN[9] = (byte)counter;
+            TestDukpt.NextKSN(MSRKSN);
             var tracks = new[] { track1, track2, track3 }.Select(x => Encoding.ASCII.GetBytes(x ?? "")).ToArray();
             var clear = new[] { "DF41", "DF42", "DF43" }.Zip(tracks, (tag, track) => track.Length == 0 ? new byte[0] : Ber.Tlv(tag, track)).SelectMany(x => x).ToArray();
             Func<string, byte[]> mask = x => Encoding.ASCII.GetBytes(Ber.MaskTrack(x, 6, 4));

@@ -115,17 +115,6 @@ namespace MTSCRANET
             KeyKCV[key] = block.Skip(26).Take(3).ToArray();
         }
 
-        /// <summary>
-        /// The next KSN of a DUKPT key: its counter goes up by one.
-        /// </summary>
-        byte[] NextKSN(byte key)
-        {
-            var ksn = KeyKSN[key];
-            int counter = ((ksn[7] & 0x1F) << 16 | ksn[8] << 8 | ksn[9]) + 1;
-            ksn[7] = (byte)(ksn[7] & 0xE0 | counter >> 16 & 0x1F); ksn[8] = (byte)(counter >> 8); ksn[9] = (byte)counter;
-            return ksn.ToArray();
-        }
-
         static byte[] Hex(string hex)
         {
             return Stubs.TestDukpt.Hex(hex);
@@ -182,7 +171,7 @@ namespace MTSCRANET
         {
             if (!HasMSR)
                 throw new InvalidOperationException(Name + " has no magnetic stripe reader");
-            var ksn = NextKSN(0x22);
+            var ksn = Stubs.TestDukpt.NextKSN(KeyKSN[0x22]);
             var key = Stubs.TestDukpt.DataKey(ksn);
             Func<string, string> encrypt = x => string.IsNullOrEmpty(x) ? "" : Hex(Stubs.TestDukpt.Cbc(key, Encoding.ASCII.GetBytes(x), true));
             var magnePrint = Stubs.TestDukpt.CbcMac(Stubs.TestDukpt.BDK, Encoding.ASCII.GetBytes(track2 ?? "")).Concat(Stubs.TestDukpt.CbcMac(Stubs.TestDukpt.BDK, Encoding.ASCII.GetBytes(track1 ?? ""))).ToArray();
