@@ -35,6 +35,13 @@ namespace TelsaLio.Tests
         }
 
         [Fact]
+        public void TheWindowThatAppStartsIsCompiledIn()
+        {
+            using (var reader = new System.Resources.ResourceReader(typeof(Global).Assembly.GetManifestResourceStream("ApolloDTE.g.resources")))
+                Assert.Contains("mainwindow.baml", reader.Cast<System.Collections.DictionaryEntry>().Select(x => (string)x.Key));
+        }
+
+        [Fact]
         public async Task EMVTagsTabRunsEveryOperationOnV5()
         {
             Global.Init();
