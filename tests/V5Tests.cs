@@ -51,8 +51,13 @@ namespace TelsaLio.Tests
         [Fact]
         public async Task OpenErrors()
         {
-            await Assert.ThrowsAsync<ResultException>(() => new V5DeviceInstance().Open("Parallel", ""));
-            await Assert.ThrowsAsync<InvalidOperationException>(() => new V5DeviceInstance().Open("USB", "no such reader"));
+            var device = new V5DeviceInstance();
+            Assert.Equal(1, (await device.Open("Parallel", "")).ResultCode);
+            Assert.Equal(-1, (await device.Open("USB", "no such reader")).ResultCode);
+            Assert.False(device.Opened);
+            Assert.True((await device.Open("USB", "DynaWave")).IsSuccess());
+            Assert.Equal("DynaWaveCAPK", device.GetFunctionModel(typeof(ICAPKAccess)).GetType().Name);
+            await device.Close();
             Assert.Equal(ResultCode.DeviceNotOpened, (await new V5DeviceInstance().SendCommand(new HexData("0000", "HEX"))).ResultCode);
         }
 

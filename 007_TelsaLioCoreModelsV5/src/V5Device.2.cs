@@ -123,7 +123,18 @@ namespace TelsaLio.Core.Models.V5
                 // dropped without being closed.
                 Instance = new V5Device();
                 Instance.DevicesInfo = Enumerator.DevicesInfo;
-                if (await Instance.SetDeviceName(ConnectionType, DeviceName))
+                bool Named;
+                try
+                {
+                    Named = await Instance.SetDeviceName(ConnectionType, DeviceName);
+                }
+                catch (Exception ex)
+                {
+                    // An unlisted name or an unknown connection type fails as V5Device.Open reports it.
+                    Instance = null;
+                    return ex is ResultException Rex ? Rex.Result : new BasicResult(-1, ex.Message, ex);
+                }
+                if (Named)
                 {
                     // Known product IDs map to model-specific classes; 001D and any unknown ID
                     // keep the generic V5Device.
