@@ -22,6 +22,14 @@ namespace TelsaLio.Tests
             Assert.True(done());
         }
 
+        // The attach ends when the slot list shows a selected slot; until then the tab would send
+        // to slot 0.
+        static async Task Attach(IEMVTagViewModel tab, IDevice device)
+        {
+            tab.AttachDevice(device);
+            await Until(() => tab.Slots != null && tab.Slots.Contains(tab.SelectedSlot));
+        }
+
         static async Task<string> Send(IEMVTagViewModel tab, string operation, string tag = null)
         {
             tab.SelectedOperation = operation;
@@ -48,8 +56,7 @@ namespace TelsaLio.Tests
             var device = new V5DeviceInstance();
             Assert.True((await device.Open("USB", "V5")).IsSuccess());
             var tab = new ApolloEMVTagsTabViewModel(device);
-            tab.AttachDevice(device);
-            await Until(() => ((ApolloEMVTagsTabViewModel)tab).SelectedDatabase.Key == "Contact");
+            await Attach(tab, device);
 
             tab.ResetDatabaseCommand.Execute(null);
             await Until(() => (tab.Log ?? "").Contains("Reset database(Contact) successfully"));
@@ -84,12 +91,9 @@ namespace TelsaLio.Tests
         public async Task EMVTagsTabOnODynamo()
         {
             Global.Init();
-            var device = new oDynamoDevice();
-            await device.GetDeviceList("USB");
-            Assert.True((await device.Open("USB", "oDynamo")).IsSuccess());
+            var device = await ODynamoTests.Open();
             var tab = new ApolloEMVTagsTabViewModel(device);
-            tab.AttachDevice(device);
-            await Until(() => ((ApolloEMVTagsTabViewModel)tab).SelectedDatabase.Key == "Contact");
+            await Attach(tab, device);
 
             Assert.Contains("successfully", await Send(tab, "Set Terminal Tag", "9F1A020124"));
             Assert.Equal("", await Send(tab, "Get All Terminal Tags"));

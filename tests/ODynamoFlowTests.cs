@@ -13,18 +13,10 @@ namespace TelsaLio.Tests
 {
     public class ODynamoFlowTests
     {
-        static async Task<oDynamoDevice> Open()
-        {
-            var device = new oDynamoDevice();
-            await device.GetDeviceList("USB");
-            Assert.True((await device.Open("USB", "oDynamo")).IsSuccess());
-            return device;
-        }
-
         [Fact]
         public async Task SwipeGivesCardDataThatDecodes()
         {
-            var device = await Open();
+            var device = await ODynamoTests.Open();
             var msr = (IMSR)device.GetFunctionModel(typeof(IMSR));
             var card = new TaskCompletionSource<IMSRData>();
             msr.OnCardStateChanged += async (s, e) => await msr.GetMSRData();
@@ -62,7 +54,7 @@ namespace TelsaLio.Tests
         [Fact]
         public async Task TransactionRunsToItsBatch()
         {
-            var device = await Open();
+            var device = await ODynamoTests.Open();
             SimulatedODynamoReader.Get("oDynamo").Transaction.CardNeedsSignature = true;
             try
             {
@@ -103,7 +95,7 @@ namespace TelsaLio.Tests
         [Fact]
         public async Task ScriptSendsCommandsAndBigBlocks()
         {
-            var device = await Open();
+            var device = await ODynamoTests.Open();
             var script = (IScript)device.GetFunctionModel(typeof(IScript));
 
             await script.Eval("sn = $SendCommand(C00101C10100C20128); big = $SendBigBlockData(C00101C10107C20108C403010F00, 10)");
@@ -128,7 +120,7 @@ namespace TelsaLio.Tests
         [Fact]
         public async Task PinPadKeyExchange()
         {
-            var device = await Open();
+            var device = await ODynamoTests.Open();
             var receiver = (IKeyExchangeReceiver)device.GetFunctionModel(typeof(IKeyExchangeReceiver));
 
             await Assert.ThrowsAsync<ResultException>(() => receiver.ExchangeToken(new CrypteraKeyExchangeToken("")));

@@ -11,7 +11,9 @@ namespace TelsaLio.Tests
 {
     public class ODynamoTests
     {
-        static async Task<oDynamoDevice> Open()
+        // Opened as a user sees it: the reader is listed, opens, and reports itself connected,
+        // which it does after its own connect command has been answered.
+        internal static async Task<oDynamoDevice> Open()
         {
             var device = new oDynamoDevice();
             var connected = new TaskCompletionSource<bool>();
