@@ -84,11 +84,12 @@ namespace TelsaLio.Tests
             Assert.Equal("0840", (await tags.ReadAllReaderTags(hsm, 0, 1)).Single(x => x.Value.Tag == "9F1A").Value.TagValue);
             Assert.Equal("A0000000031013", (await tags.ReadApplicationTag(hsm, 0, 3, new[] { new TagCfg { Tag = "9F06" } }))[0].TagValue);
 
-            // A tag of ten bytes read back and written again keeps its length.
-            Assert.True(await tags.WriteReaderTag(hsm, 0, 1, new[] { new TagCfg { Tag = "DF8120", TagLen = "0A", TagValue = "00112233445566778899" } }));
+            // A tag of 130 bytes read back and written again keeps its two-byte BER length.
+            var long130 = string.Concat(Enumerable.Repeat("00112233445566778899", 13));
+            Assert.True(await tags.WriteReaderTag(hsm, 0, 1, new[] { new TagCfg { Tag = "DF8120", TagLen = "8182", TagValue = long130 } }));
             var read = await tags.ReadReaderTag(hsm, 0, 1, new[] { new TagCfg { Tag = "DF8120" } });
             Assert.True(await tags.WriteReaderTag(hsm, 0, 1, read));
-            Assert.Equal("00112233445566778899", (await tags.ReadReaderTag(hsm, 0, 1, new[] { new TagCfg { Tag = "DF8120" } }))[0].TagValue);
+            Assert.Equal(long130, (await tags.ReadReaderTag(hsm, 0, 1, new[] { new TagCfg { Tag = "DF8120" } }))[0].TagValue);
             // a tag of 250 bytes, whose read comes back in big blocks
             var value = string.Concat(Enumerable.Repeat("0123456789", 50));
             Assert.True(await tags.WriteApplicationTag(hsm, 0, 2, new[] { new TagCfg { Tag = "DF8121", TagLen = "81FA", TagValue = value } }));

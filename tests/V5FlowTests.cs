@@ -99,8 +99,11 @@ namespace TelsaLio.Tests
             var (device, transaction, screen, processor, end) = await Transaction("V5", "8A023030", "VISA CREDIT", "VISA DEBIT");
 
             Assert.True(await transaction.Start());
+            Assert.True(transaction.Started);
             Assert.False(await transaction.Start());
+            Assert.True(transaction.Started);
             Assert.True(await transaction.Stop());
+            Assert.False(transaction.Started);
 
             Assert.Equal(0x10, ((TransactionOutComeData)await Within(end)).DFDF1A);
             Assert.Empty(processor.Requests);

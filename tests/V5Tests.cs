@@ -154,11 +154,12 @@ namespace TelsaLio.Tests
             Assert.Equal("A0000000031012", (await tags.ReadApplicationTag(hsm, 0, 2, new[] { new TagCfg { Tag = "9F06" } }))[0].TagValue);
             Assert.Single(await tags.ReadAllDRLTags(hsm, 0, 2));
 
-            // A tag of ten bytes read back and written again keeps its length.
-            Assert.True(await tags.WriteReaderTag(hsm, 0, 1, new[] { new TagCfg { Tag = "DF8120", TagLen = "0A", TagValue = "00112233445566778899" } }));
+            // A tag of 130 bytes read back and written again keeps its two-byte BER length.
+            var long130 = string.Concat(Enumerable.Repeat("00112233445566778899", 13));
+            Assert.True(await tags.WriteReaderTag(hsm, 0, 1, new[] { new TagCfg { Tag = "DF8120", TagLen = "8182", TagValue = long130 } }));
             var read = await tags.ReadReaderTag(hsm, 0, 1, new[] { new TagCfg { Tag = "DF8120" } });
             Assert.True(await tags.WriteReaderTag(hsm, 0, 1, read));
-            Assert.Equal("00112233445566778899", (await tags.ReadReaderTag(hsm, 0, 1, new[] { new TagCfg { Tag = "DF8120" } }))[0].TagValue);
+            Assert.Equal(long130, (await tags.ReadReaderTag(hsm, 0, 1, new[] { new TagCfg { Tag = "DF8120" } }))[0].TagValue);
 
             var config = TAGconfig.fromFile("data/TAGconfig.xml");
             Assert.NotEmpty(await tags.CompareTagsWithDevice(hsm, config));

@@ -373,7 +373,7 @@ namespace TelsaLio.Core.Models
 
                 await ConfigCompleted();
                 var r = await SendStartCommand();
-                _Started = r == 0;
+                _Started |= r == 0;
                 if (r == 0)
                     return true;
                 else
@@ -408,8 +408,9 @@ namespace TelsaLio.Core.Models
                 // Zeroing the count prevents ProcessEndOfTransaction from starting another
                 // transaction.
                 _TransactionCount = 0;
-                _Started = !await SendStopCommand();
-                return !_Started;
+                bool stopped = await SendStopCommand();
+                _Started &= !stopped;
+                return stopped;
             }
             catch (ResultException e)
             {

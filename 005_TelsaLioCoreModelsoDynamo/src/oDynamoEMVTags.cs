@@ -31,9 +31,9 @@ namespace TelsaLio.Core.Models.oDynamo
             }
             string EMVTags = TLV.getTagValue(wrapper, "FA");
             var TLVTags = TLV.parseTLVData(EMVTags);
-            // TagLen is the byte count of the hex value in hex, as the writers send it, e.g. a
-            // value of 20 hex characters gives TagLen "0A".
-            return TLVTags.Select(x => new TagCfg() { Tag = x.Tag, TagLen = (x.Value.Length / 2).ToString("X2"), TagValue = x.Value }).ToArray();
+            // TagLen is the BER length of the value in hex, as the writers send it, e.g. a value of
+            // 20 hex characters gives TagLen "0A", one of 130 bytes "8182".
+            return TLVTags.Select(x => new TagCfg() { Tag = x.Tag, TagLen = utils.HexTLVLength(x.Value.Length / 2), TagValue = x.Value }).ToArray();
         }
 
         IEnumerable<KeyValuePair<string, string>> ToKeyValueVerifyList(IEnumerable<TagCfg> Tags, string Prefix = "")

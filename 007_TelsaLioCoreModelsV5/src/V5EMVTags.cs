@@ -175,7 +175,7 @@ namespace TelsaLio.Core.Models.V5
 
         /// <summary>
         /// Turns a read response into indexed TagCfg entries, skipping the FA container tag; TagLen
-        /// is stored as a hex byte count, as the writers send it.
+        /// is stored as the BER length in hex, as the writers send it.
         /// </summary>
         protected List<KeyValuePair<int, TagCfg>> GetListFromResult(string result)
         {
@@ -187,7 +187,7 @@ namespace TelsaLio.Core.Models.V5
                 var TLVlist = TLV.parseTLVData(result.Substring(4)).Where(x => x.Tag != "FA").ToArray();
                 for (var i = 0; i < TLVlist.Length; i++)
                 {
-                    TagList.Add(new KeyValuePair<int, TagCfg>(i, new TagCfg() { Tag = TLVlist[i].Tag, TagLen = (TLVlist[i].Value.Length / 2).ToString("X2"), TagValue = TLVlist[i].Value }));
+                    TagList.Add(new KeyValuePair<int, TagCfg>(i, new TagCfg() { Tag = TLVlist[i].Tag, TagLen = utils.HexTLVLength(TLVlist[i].Value.Length / 2), TagValue = TLVlist[i].Value }));
                 }
                return TagList;
             }
