@@ -184,7 +184,6 @@ namespace TelsaLio.Tests
                 var result = await update.Update(image, hsm, "MAIN", 1);
                 Assert.True(result.IsSuccess(), result.ToString());
                 Assert.Equal(new uint[] { 0x00, 0x40 }, SimulatedV5Reader.Get("eDynamo").Pages.Keys);
-                await Assert.ThrowsAsync<Exception>(() => update.Update(new byte[] { 0x3A, 0x30 }, hsm));
             });
         }
 

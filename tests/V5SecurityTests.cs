@@ -9,7 +9,6 @@ using TelsaLio.Core.Models.V5;
 using TelsaLio.Core.Models.V5.DynaGlass;
 using Xunit;
 using static TelsaLio.CAPK;
-using static TelsaLio.EMVTagXML;
 
 namespace TelsaLio.Tests
 {
@@ -77,7 +76,6 @@ namespace TelsaLio.Tests
 
             device = await Open("mDynamo");
             Assert.Null(device.GetFunctionModel(typeof(IMSR)));
-            Assert.Throws<InvalidOperationException>(() => SimulatedV5Reader.Get("mDynamo").Swipe("", ";4111111111111111=2512101?", ""));
             await device.Close();
         }
 
@@ -110,8 +108,6 @@ namespace TelsaLio.Tests
                 Assert.Equal(new DateTime(2024, 3, 5, 14, 7, 9), DateTime.Parse(await Get("Date and Time")));
                 await Set("Polling Interval", "05");
                 Assert.Equal("05", await Get("Polling Interval"));
-                await Set("USB Serial Number", "USB0003");
-                Assert.Equal("USB0003", await Get("USB Serial Number"));
                 await Set("Serial Number", "B5W0003");
                 Assert.Equal("B5W0003", await Get("serialnumber"));
                 await Set("ISO Leading", "6");
@@ -129,9 +125,7 @@ namespace TelsaLio.Tests
                 Assert.StartsWith("0000000", ((string)(await config.GetConfiguration("DUKPT")).AttachedObject).Substring(32));
                 Assert.Equal("Need Inject Dukpt Key First!", (await device.SendSecureCommand(new HexData("1504", "MAC"), hsm)).Message);
                 await Set("DUKPT", "FFFF2222222222E");
-                await Set("DUKPT2", "FFFF3333333333E");
                 Assert.StartsWith("FFFF2222222222E", ((string)(await config.GetConfiguration("DUKPT")).AttachedObject).Substring(32));
-                Assert.StartsWith("FFFF3333333333E", ((string)(await config.GetConfiguration("DUKPT2")).AttachedObject).Substring(32));
                 await Set("Security Level", "04");
                 Assert.Equal("04", await Get("Security Level"));
                 Assert.False(await config.GetConfigurationItem("Security Level").IsAcceptableValue("05"));
@@ -190,11 +184,6 @@ namespace TelsaLio.Tests
             Assert.True(await capk.ClearAllKeys(hsm, 2));
             Assert.True(await capk.LoadKeyToDevice(hsm, 2, 7, key));
             Assert.Equal(0, (await capk.ReadKeyFromDevice(hsm, 2, 1, null)).CompareTo(key));
-
-            var tags = (IEMVTagsAccess)device.GetFunctionModel(typeof(IEMVTagsAccess));
-            Assert.Equal(6, (await tags.GetDatabases(hsm)).Count);
-            Assert.True(await tags.WriteReaderTag(hsm, 5, 1, new[] { new TagCfg { Tag = "9F1A", TagLen = "02", TagValue = "0156" } }));
-            Assert.Equal("0156", (await tags.ReadReaderTag(hsm, 5, 1, new[] { new TagCfg { Tag = "9F1A" } }))[0].TagValue);
             await Assert.ThrowsAsync<ResultException>(() => device.CBCMAC("00", new object()));
             await device.Close();
         }

@@ -106,7 +106,5 @@ namespace FENLAFEN
 
     internal class ZenvoRioInformation
     {
-        internal string Name { get; set; }
-        internal string Address { get; set; }
     }
 }

@@ -78,6 +78,9 @@ namespace TelsaLio.Core.Models
         /// </summary>
         public const int HostCancelled = 11;
 
+        /// <summary>
+        /// Data Communication Error
+        /// </summary>
         public const int DataCommunicationError = 12;
 
     }

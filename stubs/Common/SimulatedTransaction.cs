@@ -25,7 +25,7 @@ namespace Stubs
         readonly Action<string, byte[]> Notify;
         TaskCompletionSource<byte[]> Selection, ARPC;
         volatile bool Stopped;
-        public bool Running { get; private set; }
+        bool Running;
 
         public SimulatedTransaction(Action<string, byte[]> notify)
         {

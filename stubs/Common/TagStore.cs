@@ -188,10 +188,7 @@ namespace Stubs
             Written.Clear();
         }
     }
-}
 
-namespace Stubs
-{
     public class BytesComparer : IEqualityComparer<byte[]>
     {
         public bool Equals(byte[] x, byte[] y) { return x.SequenceEqual(y); }

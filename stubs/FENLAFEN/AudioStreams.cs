@@ -21,7 +21,7 @@ namespace FENLAFEN.Audio
 
         public void Start()
         {
-            _activated(new WaveFormat { SampleRate = 48000, BitsPerSample = 16, Channels = 2 });
+            _activated(new WaveFormat());
             _rendered(new AudioBufferRenderedEventArgs(_buffer, _buffer.Length));
         }
 
@@ -51,7 +51,7 @@ namespace FENLAFEN.Audio
 
         public void Start()
         {
-            _activated(new WaveFormat { SampleRate = 48000, BitsPerSample = 16, Channels = 2 });
+            _activated(new WaveFormat());
         }
 
         public void Stop()

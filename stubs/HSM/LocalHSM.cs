@@ -100,7 +100,7 @@ namespace DTE.HSM
 
         public Task<string> UpdateMSCK(Dictionary<string, string> option, params string[] parameter)
         {
-            return Task.FromResult(MSCKBlock(parameter[2], parameter[1]));
+            return UpdateAutoGenMSCK(option, parameter);
         }
 
         /// <summary>

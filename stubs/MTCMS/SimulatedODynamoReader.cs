@@ -43,7 +43,7 @@ namespace MTCMS
         /// <summary>
         /// Replies longer than this many bytes go out as big blocks.
         /// </summary>
-        public int BigBlockReplySize { get; set; } = 200;
+        public int BigBlockReplySize { get; } = 200;
 
         readonly Dictionary<byte, string> KeyNames = new Dictionary<byte, string> { { 0x00, "EMVKEY01" }, { 0x02, "MSRKEY01" } };
         readonly TagStore Tags = new TagStore();

@@ -62,7 +62,7 @@ namespace MTSCRANET
         /// <summary>
         /// How long a reset or a jump between boot loader and main firmware keeps the reader off the bus.
         /// </summary>
-        public int RestartTime { get; set; } = 1000;
+        public int RestartTime { get; } = 1000;
 
         /// <summary>
         /// Whether the reader has a magnetic stripe head.
@@ -85,7 +85,6 @@ namespace MTSCRANET
         /// The EMV transaction, with the card a person presents (CardApplications).
         /// </summary>
         public Stubs.SimulatedTransaction Transaction { get; }
-        byte ICS;
         // The pages written in the boot loader, by address.
         public SortedDictionary<uint, byte[]> Pages { get; } = new SortedDictionary<uint, byte[]>();
         DateTime Clock = new DateTime(2020, 1, 1);
@@ -410,7 +409,6 @@ namespace MTSCRANET
                     break;
                 case "0310":
                     // 00 db DSN(16) index MAC(4)
-                    ICS = data[18];
                     break;
                 case "0703":
                     reply = KeySlot(data[0] << 8 | data[1]);

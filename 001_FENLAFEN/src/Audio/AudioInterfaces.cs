@@ -5,9 +5,6 @@ namespace FENLAFEN.Audio.Common
     /// </summary>
     class WaveFormat
     {
-        public int SampleRate { get; set; }
-        public int BitsPerSample { get; set; }
-        public int Channels { get; set; }
     }
 }
 

@@ -52,10 +52,7 @@ namespace AESDUKPTCore.AESCrypto
 
         string Description { get; set; }
     }
-}
 
-namespace AESDUKPTCore.AESCrypto
-{
     /// <summary>
     /// Further attributes of a stored key; none is defined yet.
     /// </summary>
