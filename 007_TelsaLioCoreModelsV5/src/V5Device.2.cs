@@ -132,7 +132,7 @@ namespace TelsaLio.Core.Models.V5
                 {
                     // An unlisted name or an unknown connection type fails as V5Device.Open reports it.
                     Instance = null;
-                    return ex is ResultException Rex ? Rex.Result : new BasicResult(-1, ex.Message, ex);
+                    return ex is ResultException Rex ? Rex.Result : new BasicResult(ex);
                 }
                 if (Named)
                 {
