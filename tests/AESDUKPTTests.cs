@@ -118,7 +118,7 @@ namespace TelsaLio.Tests
 
             var decrypted = service.DecryptCardData(new DecryptCardRequest { BaseDerivationKeyID = "test", WorkingKeyType = KeyType._AES128_, WorkingKeyUsage = KeyUsage._Data_Encryption_Both_Ways_, KSN = KSN, EncryptedTrackData = new List<string> { "0102030405" } });
             Assert.Equal(1, decrypted.StatusCode);
-            Assert.Equal("ERR_DECRYPT_TRACK_DATA", decrypted.StatusDescription);
+            Assert.Equal("Unable to decrypt track data", decrypted.StatusDescription);
         }
     }
 }
