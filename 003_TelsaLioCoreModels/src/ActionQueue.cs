@@ -62,9 +62,9 @@ namespace TelsaLio.Core.Models
                 var previousTask = actionTask;
                 var newTask = Task.Run(() =>
                 {
-                    // If the previous task faulted, Wait throws and this task faults too, without
-                    // waiting on the given task.
-                    previousTask.Wait();
+                    // WhenAny waits for the previous task however it ended, so a fault of its own
+                    // stays with its caller and the given task is still waited on.
+                    Task.WhenAny(previousTask).Wait();
                     action.Wait();
                 });
 

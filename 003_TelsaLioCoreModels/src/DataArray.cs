@@ -26,9 +26,9 @@ namespace TelsaLio.Core.Models
 
         public IEnumerable<IData> GetArray()
         {
-            // An empty Value gives one empty item. A value containing '\0' comes back as several
-            // items.
-            var k = Value.Split('\0');
+            // An empty Value gives one empty item, a null Value (no IData items) none. A value
+            // containing '\0' comes back as several items.
+            var k = Value?.Split('\0') ?? new string[0];
             foreach(var i in k)
             {
                 yield return new HexData(i,this.Type);

@@ -601,8 +601,7 @@ namespace TelsaLio.Core.Models
             Display("Thank You");
             var signature = new InkStrokesSignature(d);
             ProcessData(signature);
-            // Select is lazy and never enumerated, so Clear is not actually called here.
-            Screens.Select(x => x.Clear());
+            await Task.WhenAll(Screens.Select(x => x.Clear()));
             Logger.Default.Log(LoggerFlags.Information, "ScreenGetSignature " + d);
         }
 

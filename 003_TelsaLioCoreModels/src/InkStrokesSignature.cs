@@ -58,6 +58,7 @@ namespace TelsaLio.Core.Models
             var v = new DrawingVisual();
             using (var c = v.RenderOpen())
             {
+                c.PushTransform(new TranslateTransform(-collection.GetBounds().X, -collection.GetBounds().Y));
                 collection.Draw(c);
             }
             bmp.Render(v);

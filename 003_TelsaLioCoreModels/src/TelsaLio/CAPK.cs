@@ -29,7 +29,8 @@ namespace TelsaLio
             {
                 XmlSerializer x = new XmlSerializer(typeof(CAPKeys));
 				CAPKeys ret = (CAPKeys)x.Deserialize(t);
-				// Throws if the XML has no PKeys element, because PKey is then left null.
+				// The XML may have no PKeys element, which leaves PKey null: that is an empty key set.
+				ret.PKey = ret.PKey ?? new CAPKItem[0];
 				foreach (var capk in ret.PKey)
 				{
 					// Removes all whitespace from the hex fields so that length halving and tag
@@ -40,9 +41,8 @@ namespace TelsaLio
             }
             public static CAPKeys fromFile(String file)
             {
-                // The reader is not disposed, so the file stays open until it is garbage
-                // collected.
-                return fromReader(new StreamReader(file));
+                using (var reader = new StreamReader(file))
+                    return fromReader(reader);
             }
             public static CAPKeys fromHexString(string Hex)
             {

@@ -35,22 +35,20 @@ namespace TelsaLio
 
         public virtual Boolean Invoke(params object[] param)
         {
-            // Calls the job through reflection with a null target, so only a static method works
-            // here; a lambda or instance method would throw because there is no instance to call
-            // it on.
-            TResult result = (TResult)job.Method.Invoke(null,param);
+            // Calls the job through its delegate, so a lambda or instance method keeps its target.
+            TResult result = (TResult)job.DynamicInvoke(param);
             _result = result;
             // A result counts as success when it is non-null and is either not a Boolean or is
             // true. A Boolean false, or a null reference result, goes to the failed callback.
             if (result != null && (result.GetType() != typeof(Boolean) || result.ToString() == Boolean.TrueString))
             {
-                // The success callback also gets the job's result appended after the original
-                // arguments, so its method must take one more parameter than the job.
-                return success == null || (Boolean)success.Method.Invoke(null, param.Concat(new Object[] { result }).ToArray());
+                // The success callback gets the same arguments as the job; read the result with
+                // GetResult.
+                return success == null || (Boolean)success.DynamicInvoke(param);
             }
             // With no failed callback the call returns false. Otherwise it returns whatever the
             // failed callback returns, so a failed callback can report true.
-            return failed != null && (Boolean)failed.Method.Invoke(null, param);
+            return failed != null && (Boolean)failed.DynamicInvoke(param);
         }
     }
 

@@ -1000,7 +1000,8 @@ namespace TelsaLio
             {
                 // A missing file throws from the StreamReader constructor before the catch in
                 // fromReader is reached, so only parse errors become null.
-                return (fromReader(new System.IO.StreamReader(FileName)));
+                using (var reader = new System.IO.StreamReader(FileName))
+                    return (fromReader(reader));
             }
 
             public static TAGconfig fromHexString(string Hex)
