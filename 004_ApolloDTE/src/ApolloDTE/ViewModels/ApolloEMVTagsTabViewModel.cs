@@ -53,15 +53,19 @@ namespace ApolloDTE.ViewModels
             if (TagAccess == null) this.Device = null;
             else
             {
-                var db = await TagAccess.GetDatabases(Global.Hsm);
-                // Inverts the pairs returned by the device so the display name becomes the key;
-                // two databases with the same name would make ToDictionary throw.
-                Databases = db.ToDictionary(x => x.Value, x => x.Key);
-                // First throws on an empty database list; the setter also starts a slot query, so
-                // slots are then fetched twice with GetSlots below.
-                SelectedDatabase = Databases.First();
-                Change("Databases");
-                Change("SelectedDatabase");
+                try
+                {
+                    var db = await TagAccess.GetDatabases(Global.Hsm);
+                    // Inverts the pairs returned by the device so the display name becomes the key;
+                    // two databases with the same name would make ToDictionary throw.
+                    Databases = db.ToDictionary(x => x.Value, x => x.Key);
+                    // First throws on an empty database list, which is logged below; the setter
+                    // also starts a slot query, so slots are then fetched twice with GetSlots below.
+                    SelectedDatabase = Databases.First();
+                    Change("Databases");
+                    Change("SelectedDatabase");
+                }
+                catch (Exception e) { LogText("GetDatabases failed - " + e.Message); }
             }
             Update();
             GetSlots();
@@ -79,10 +83,9 @@ namespace ApolloDTE.ViewModels
                     var ret = await TagAccess.GetReaderSlots(Global.Hsm, SelectedDatabase.Value);
                     Slots = ret;
                     Change("Slots");
-                    // When the device returns no slots, SelectedSlot keeps its previous value,
-                    // which may belong to another database or tag group.
-                    if (Slots != null && Slots.Count() > 0)
-                        SelectedSlot = Slots.First();
+                    // When the device returns no slots, SelectedSlot goes back to 0, the value
+                    // before any slot was loaded.
+                    SelectedSlot = Slots != null ? Slots.FirstOrDefault() : 0;
                     Change("SelectedSlot");
                 }
                 else if (TagAccess != null && SelectedOperation.Contains("DRL"))
@@ -90,8 +93,7 @@ namespace ApolloDTE.ViewModels
                     var ret = await TagAccess.GetDRLSlots(Global.Hsm, SelectedDatabase.Value);
                     Slots = ret;
                     Change("Slots");
-                    if (Slots != null && Slots.Count() > 0)
-                        SelectedSlot = Slots.First();
+                    SelectedSlot = Slots != null ? Slots.FirstOrDefault() : 0;
                     Change("SelectedSlot");
                 }
                 else if (TagAccess != null && SelectedOperation.Contains("Application"))
@@ -99,8 +101,7 @@ namespace ApolloDTE.ViewModels
                     var ret = await TagAccess.GetApplicationSlots(Global.Hsm, SelectedDatabase.Value);
                     Slots = ret;
                     Change("Slots");
-                    if (Slots != null && Slots.Count() > 0)
-                        SelectedSlot = Slots.First();
+                    SelectedSlot = Slots != null ? Slots.FirstOrDefault() : 0;
                     Change("SelectedSlot");
                 }
             }
@@ -233,7 +234,8 @@ namespace ApolloDTE.ViewModels
                 // A null tag name is sent as an empty string so the request always carries one
                 // entry.
                 tagCfg.Tag = TagToAccess != null? TagToAccess : "";
-                // The entry holds only the tag name, so no value is written from the tag box.
+                // The tag box holds the whole TLV (tag, length and value), which the write sends
+                // as Tag + TagLen + TagValue.
                 var ret = await TagAccess.WriteReaderTag(Global.Hsm, SelectedDatabase.Value, SelectedSlot, new EMVTagXML.TagCfg[] { tagCfg });
                 LogText("Set reader tag " + (ret? "successfully" : "failed"));
             }
