@@ -68,6 +68,9 @@ namespace TelsaLio.Tests
             Assert.Equal("oDynamo 1.00", (await info.GetInfo("FirmwareVersion")).Value);
             Assert.Equal("EMVKEY01", (await info.GetInfo("EMV Key")).Value);
             Assert.Equal("MSRKEY01", (await info.GetInfo("MSR Key")).Value);
+            // key reads at once share a message id, and each gets its own reply
+            var keys = await Task.WhenAll(Enumerable.Range(0, 20).Select(i => info.GetInfo(i % 2 == 0 ? "EMV Key" : "MSR Key")));
+            Assert.Equal(Enumerable.Range(0, 20).Select(i => i % 2 == 0 ? "EMVKEY01" : "MSRKEY01"), keys.Select(x => x.Value));
             await device.Close();
         }
 

@@ -81,17 +81,17 @@ namespace TelsaLio.Core.Models
     }
 
     /// <summary>
-    /// Hands back the results of the given tasks in queue order; each waits for the one before,
-    /// whether that finished, faulted or was cancelled.
+    /// Starts the given actions in queue order and hands back their results; each starts after
+    /// the one before has ended, whether that finished, faulted or was cancelled.
     /// </summary>
     class ActionQueue<T>
     {
         Semaphore accessSemaphore = new Semaphore(1, 1);
         Task actionTask;
-        public Task<T> Queue(Task<T> action)
+        public Task<T> Queue(Func<Task<T>> action)
         {
             accessSemaphore.WaitOne();
-            var result = (actionTask ?? Task.CompletedTask).ContinueWith(x => action).Unwrap();
+            var result = (actionTask ?? Task.CompletedTask).ContinueWith(x => action()).Unwrap();
             actionTask = result;
             accessSemaphore.Release();
 

@@ -62,8 +62,9 @@ namespace TelsaLio.Core.Models.oDynamo
                 var previousTask = actionTask;
                 var newTask = Task.Run(()=>
                 {                    
-                    // If the previous job faulted, this throws and action is not awaited.
-                    previousTask.Wait();
+                    // WhenAny waits for the previous job however it ended, so its fault stays
+                    // with its own caller and action is still awaited.
+                    Task.WhenAny(previousTask).Wait();
                     action.Wait();
                 });
                 TelsaLio.Logger.Default.Log(LoggerFlags.Debug, $"Queue new task {newTask.Id} after {actionTask.Id}");

@@ -44,7 +44,7 @@ namespace TelsaLio.Core.Models.oDynamo
         public Task<string> registerIncommingMessage(string msgId)
         {
             var t = new TaskCompletionSource<string>();
-            identifiedTasks.Add(new KeyValuePair<string, TaskCompletionSource<string>>(msgId, t));
+            lock (lockobject) identifiedTasks.Add(new KeyValuePair<string, TaskCompletionSource<string>>(msgId, t));
             return t.Task;
         }
 
@@ -54,7 +54,7 @@ namespace TelsaLio.Core.Models.oDynamo
         /// </summary>
         public void cancelIncommingMessageTask(Task<string> task)
         {
-            identifiedTasks.RemoveAll(x => x.Value.Task == task);
+            lock (lockobject) identifiedTasks.RemoveAll(x => x.Value.Task == task);
         }
 
         /// <summary>
@@ -163,26 +163,32 @@ namespace TelsaLio.Core.Models.oDynamo
                 var E0 = TLV.getTagValue(RawList, "E0");
 
                 // ToList takes a snapshot, so a handler that registers another handler does not
-                // change the list being walked.
-                IncommingMessageHandlerList.Where(x => x.Key == msgId).ToList().ForEach(x => x.Value(this.m_ResultCode, string.IsNullOrWhiteSpace(C4) ? E0 : C4));
+                // change the list being walked. A handler that throws does not keep the waiters
+                // below from their reply.
+                try { IncommingMessageHandlerList.Where(x => x.Key == msgId).ToList().ForEach(x => x.Value(this.m_ResultCode, string.IsNullOrWhiteSpace(C4) ? E0 : C4)); } catch { }
 
-                // A reply may carry 03 where the request was registered under 02, or the reverse.
-                // If nothing matches exactly, the other prefix is tried so the waiter is still
-                // completed.
-                var TaskList = identifiedTasks.Where(x => x.Key == msgId).ToList();
-                if (TaskList.Count == 0 && msgId.StartsWith("03") && identifiedTasks.Any(x => x.Key == ("02" + msgId.Substring(2))))
+                List<KeyValuePair<string, TaskCompletionSource<string>>> TaskList;
+                // The waiter list is read and changed under the lock that senders register under.
+                lock (lockobject)
                 {
-                    msgId = "02" + msgId.Substring(2);
+                    // A reply may carry 03 where the request was registered under 02, or the reverse.
+                    // If nothing matches exactly, the other prefix is tried so the waiter is still
+                    // completed.
                     TaskList = identifiedTasks.Where(x => x.Key == msgId).ToList();
+                    if (TaskList.Count == 0 && msgId.StartsWith("03") && identifiedTasks.Any(x => x.Key == ("02" + msgId.Substring(2))))
+                    {
+                        msgId = "02" + msgId.Substring(2);
+                        TaskList = identifiedTasks.Where(x => x.Key == msgId).ToList();
+                    }
+                    else if (TaskList.Count == 0 && msgId.StartsWith("02") && identifiedTasks.Any(x => x.Key == ("03" + msgId.Substring(2))))
+                    {
+                        msgId = "03" + msgId.Substring(2);
+                        TaskList = identifiedTasks.Where(x => x.Key == msgId).ToList();
+                    }
+                    // Waiters are removed before they are completed. A continuation that registers the
+                    // same id again therefore is not removed by this call.
+                    identifiedTasks.RemoveAll(x => x.Key == msgId);
                 }
-                else if (TaskList.Count == 0 && msgId.StartsWith("02") && identifiedTasks.Any(x => x.Key == ("03" + msgId.Substring(2))))
-                {
-                    msgId = "03" + msgId.Substring(2);
-                    TaskList = identifiedTasks.Where(x => x.Key == msgId).ToList();
-                }
-                // Waiters are removed before they are completed. A continuation that registers the
-                // same id again therefore is not removed by this call.
-                identifiedTasks.RemoveAll(x => x.Key == msgId);
                 // Each waiter receives the whole raw reply string, not only C4.
                 TaskList.ForEach(x => x.Value.SetResult(dataString));
             }
@@ -209,9 +215,10 @@ namespace TelsaLio.Core.Models.oDynamo
                     else
                     {
                         UInt16 BlockSize = utils.GetLittleEndianU16(rawData.Substring(4, 4));
-                        receivedBlockDataLength += BlockSize;
-                        // Add throws on a repeated index. The catch below then drops that piece.
+                        // Add throws on a repeated index. The catch below then drops that piece,
+                        // before its size is counted.
                         bigBlockBuffer.Add(Index, rawData.Substring(8));
+                        receivedBlockDataLength += BlockSize;
                         logger.Log(LoggerFlags.oDeviceStreamIO, $"BIG BLOCK DATA SIZE {bigBlockDataSize} : Current Size {receivedBlockDataLength} : Last block size {BlockSize}");
                         // Completion requires an exact match. A total that is overshot never
                         // fires.
@@ -241,8 +248,9 @@ namespace TelsaLio.Core.Models.oDynamo
                 this.deviceDisconnectionStateChangedTask?.TrySetResult(false);
 
                 // This command is sent on every connect, before listeners are told that the device
-                // is connected.
-                await this.SendCommand("C00101C10101C20150C4020100");
+                // is connected; its failure is logged and they are told all the same.
+                try { await this.SendCommand("C00101C10101C20150C4020100"); }
+                catch (Exception e) { Logger.Default.Log(LoggerFlags.oDeviceCommand, "Connect command failed - " + e.Message); }
 
                 ConnectionStateChanged?.Invoke(this, true);
             }
@@ -359,14 +367,15 @@ namespace TelsaLio.Core.Models.oDynamo
         ActionQueue<string> cmdQueue = new ActionQueue<string>();
         /// <summary>
         /// The one-millisecond delay makes this method always return to the caller before sending.
-        /// Commands then pass one at a time through cmdQueue.
+        /// Commands then pass one at a time through cmdQueue: each is sent after the one before
+        /// has its reply.
         /// </summary>
         public async Task<string> SendCommand(string Command)
         {
             await Task.Delay(1);
             Logger logger = Logger.Default;
             logger.Log(LoggerFlags.oDeviceCommand, $"SendCommand({Command})");
-            string toReturn = await cmdQueue.Queue(SendCommandTask(Command));
+            string toReturn = await cmdQueue.Queue(() => SendCommandTask(Command));
             logger.Log(LoggerFlags.oDeviceCommand, $"SendCommand({Command})->{toReturn}");
             return toReturn;
         }
@@ -414,7 +423,7 @@ namespace TelsaLio.Core.Models.oDynamo
             try
             {
                 // The key index is fetched once and cached. After a failure it stays blank, so the
-                // next call tries again.
+                // next call tries again, and the failure goes to the caller.
                 if (string.IsNullOrWhiteSpace(_EMVKey))
                 {
                     var emvKeyIndex = await new oDynamoDeviceInfo(this).GetInfo("EMV Key");
@@ -424,6 +433,7 @@ namespace TelsaLio.Core.Models.oDynamo
             catch
             {
                 _EMVKey = "";
+                throw;
             }
             return _EMVKey;
         }

@@ -246,9 +246,8 @@ namespace TelsaLio.Core.Models.oDynamo
             var resp = await Device.SendCommand("C00101C10107C20108" + (new TLV("C4", slot.ToString("X2") + "0F" + database.ToString("X2"))).ToString());
             TagCfg[] configuration = GetEMVObjects(resp);
             int i = 0;
-            // The index counts in read order; enumerating the result again keeps incrementing the
-            // same captured counter, so keys only start at zero on the first pass.
-            return configuration.Select(x => new KeyValuePair<int, TagCfg>(i++, x));
+            // The index counts in read order; the list is made once, so every pass starts at zero.
+            return configuration.Select(x => new KeyValuePair<int, TagCfg>(i++, x)).ToList();
         }
 
         public Task<IEnumerable<KeyValuePair<int, TagCfg>>> ReadAllDRLTags(object HSM, int database, int slot)
@@ -262,7 +261,7 @@ namespace TelsaLio.Core.Models.oDynamo
 
             TagCfg[] configuration = GetEMVObjects(resp);
             int i = 0;
-            return configuration.Select(x => new KeyValuePair<int, TagCfg>(i++, x));
+            return configuration.Select(x => new KeyValuePair<int, TagCfg>(i++, x)).ToList();
         }
 
         public async Task<TagCfg[]> ReadApplicationTag(object HSM, int database, int slot, TagCfg[] Tag)

@@ -195,7 +195,7 @@ namespace TelsaLio.Core.Models.oDynamo
                 byte[] InputData = utils.HexStringToByteArray(Options.Value);
                 //the string ascii comes after the config tlvs 
                 string AidList = utils.HexToASCIIString(Options.Value.Substring(4));
-                // A failed screen or send is swallowed, so the device gets no selection then.
+                // A failed screen or send is logged, and the device gets no selection then.
                 try
                 {
                     //wait for selected choice made by the user
@@ -208,9 +208,9 @@ namespace TelsaLio.Core.Models.oDynamo
                     //send the selected choice to the device
                     await oDynamo.SendCommand("C00101" + "C10107" + "C20102" + "C402" + 00.ToString("X2") + ((int)selected).ToString("X2"));
                 }
-                catch
+                catch (Exception e)
                 {
-
+                    Logger.Default.Log(LoggerFlags.Failure, "Select failed - " + e.Message);
                 }
             }
         }
