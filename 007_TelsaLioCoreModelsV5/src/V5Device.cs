@@ -442,7 +442,7 @@ namespace TelsaLio.Core.Models.V5
                 scra.setConnectionType(ConnectionTypeFromString(ConnectionType));
                 scra.setAddress(DeviceName);
                 scra.setDeviceID(DeviceName);
-                this.ProductID = "DeviceName";
+                this.ProductID = DeviceName;
             }
             return true;
         }

@@ -137,10 +137,10 @@ namespace TelsaLio.Core.Models.V5
             {
                 await Device.SendCommand(new HexData("96", "HEX"));
                 Update(100, "Run main");
-                // The device is closed only on full success. After a failure it may still be in
-                // boot loader mode.
-                await Device.Close();
             }
+            // The device is closed after the last step even if Result is false; after a failure
+            // the reader may still be in boot loader mode.
+            await Device.Close();
             return Result ? BasicResult.Success : BasicResult.Failed;
         }
 

@@ -25,9 +25,8 @@ namespace TelsaLio.Core.Models.V5
             }
             else
             {
-                await V5.SendSecureCommand(new HexData(Command, "MAC"), HSM);
-                // Reports success without checking the device result code.
-                return BasicResult.Success;
+                // The device's result comes back as it is, so a refused command fails the set.
+                return await V5.SendSecureCommand(new HexData(Command, "MAC"), HSM);
             }
         }
     }

@@ -186,17 +186,20 @@ namespace TelsaLio.Core.Models.V5.tDynamo
                     Update(95, "Write to flash.");
                     await SendCommand(FW_WRITE_FLASH);
                 }
-                // The device is closed after the last step even if Result is false.
+                // The device is closed after the last step even if Result is false, and by the
+                // catches below when a step throws.
                 await CurrentDevice.Close();
                 Update(100, "Completed!");
                 return Result ? BasicResult.Success : BasicResult.Failed;
             }
             catch (ResultException rex)
             {
+                await CurrentDevice.Close();
                 return rex.Result;
             }
             catch (Exception ex)
             {
+                await CurrentDevice.Close();
                 return new BasicResult(ex);
             }
         }
