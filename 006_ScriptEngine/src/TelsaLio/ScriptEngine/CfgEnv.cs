@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -12,7 +13,9 @@ namespace TelsaLio.ScriptEngine
 {
     public abstract class CfgEnv : Trace
     {
-        Dictionary<string, object> objects = new Dictionary<string, object>();
+        // Concurrent, because a delayed object stores itself from another thread while later
+        // lines run.
+        ConcurrentDictionary<string, object> objects = new ConcurrentDictionary<string, object>();
         Dictionary<string, ScriptMethodDelegate> functions = new Dictionary<string, ScriptMethodDelegate>();
 
         public float Progress
@@ -74,14 +77,14 @@ namespace TelsaLio.ScriptEngine
         {
             return Task.Run(() =>
             {
-                Update(TraceLevel.TRACE, "+ Exit - " + parameter[0]);
+                Update(TraceLevel.TRACE, "+ Exit - " + parameter?.FirstOrDefault());
 
                 // Clearing empties the script list; the line index is set to its end, so Run's
                 // loop condition fails and execution stops after this line.
                 Clear();
                 nextScriptLine = 0;
 
-                Update(TraceLevel.TRACE, "- Exit - " + parameter[0]);
+                Update(TraceLevel.TRACE, "- Exit - " + parameter?.FirstOrDefault());
 
                 if(parameter != null && parameter.Length > 0 && parameter[0] != null)
                     return "Exit - " + parameter[0];
@@ -173,7 +176,7 @@ namespace TelsaLio.ScriptEngine
                     }
                     else
                     {
-                        objects.Remove(loop_counter_name);
+                        objects.TryRemove(loop_counter_name, out _);
                     }
 
                     return "Goto line - " + parameter[0];
@@ -336,18 +339,22 @@ namespace TelsaLio.ScriptEngine
         {
             return Task.Factory.StartNew(()=>
             {
-                if (parameter[0].StartsWith("http://", StringComparison.CurrentCultureIgnoreCase))
+                if (parameter[0].StartsWith("http://", StringComparison.CurrentCultureIgnoreCase) || parameter[0].StartsWith("https://", StringComparison.CurrentCultureIgnoreCase))
                 {
                     //download from url
                     var request = WebRequest.Create(parameter[0]);
                     if (parameter.Length > 1 && !string.IsNullOrWhiteSpace(parameter[1]))
                     {
-                        //passing credentials in the form of username:password 
+                        //passing credentials in the form of username:password, which Basic sends
+                        //readable, so only over https
+                        if (request.RequestUri.Scheme != Uri.UriSchemeHttps)
+                            throw new InvalidOperationException("Credentials are sent over https only - " + parameter[0]);
                         request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(parameter[1])));
                         request.PreAuthenticate = true;
                     }
 
-                    var responseStream = request.GetResponse().GetResponseStream();
+                    using var response = request.GetResponse();
+                    using var responseStream = response.GetResponseStream();
 
                     byte[] buffer = new byte[4096];
                     int readLength = 0;
@@ -637,13 +644,16 @@ namespace TelsaLio.ScriptEngine
             try
             {
                 // A delayed object is not awaited. Its result is stored only once it finishes, so
-                // later lines may run before it exists.
+                // later lines may run before it exists; if it fails, the error is traced instead.
                 if (cfg.isDelayObject)
                 {
                     //for delay object, it won't wait until finished.
                     var exe = cfg.Execute().ContinueWith((x) =>
                     {
-                        SetObject(cfg.name, (object)cfg);
+                        if (x.IsFaulted)
+                            Update(TraceLevel.ERROR, cfg.name + " failed - " + x.Exception.GetBaseException().Message);
+                        else
+                            SetObject(cfg.name, (object)cfg);
                     });
                 }
                 else
@@ -666,11 +676,11 @@ namespace TelsaLio.ScriptEngine
             var sp = all.Where((x) => seqp_regex.IsMatch(x)).Distinct();
             var sn = all.Where((x) => seqn_regex.IsMatch(x)).Distinct();
             var o = all.Where((x) => !seq_regex.IsMatch(x));
-            // The sort compares the captured text, not its numeric value. For example, "10" comes
-            // before "9" and "1.5" comes before "2".
-            var spe = sp.OrderBy((x) => seqp_regex.Match(x).Groups["value"].ToString());
-            // Negative lines sort by the text after the minus sign, so -1 runs before -2.
-            var sne = sn.OrderBy((x) => seqn_regex.Match(x).Groups["value"].ToString());
+            // The sort compares the numeric value. For example, "9" comes before "10" and "1.5"
+            // comes before "2".
+            var spe = sp.OrderBy((x) => double.Parse(seqp_regex.Match(x).Groups["value"].ToString(), System.Globalization.CultureInfo.InvariantCulture));
+            // Negative lines sort by the number after the minus sign, so -1 runs before -2.
+            var sne = sn.OrderBy((x) => double.Parse(seqn_regex.Match(x).Groups["value"].ToString(), System.Globalization.CultureInfo.InvariantCulture));
 
             // The final order is negative-numbered lines, then unnumbered lines in their given
             // order, then positive-numbered lines.

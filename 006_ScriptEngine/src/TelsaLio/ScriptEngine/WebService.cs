@@ -26,10 +26,10 @@ namespace TelsaLio.ScriptEngine
         private Uri uri;
         private static Assembly LoadWSDL(Uri ServiceUri)
         {
-            // The whole URL is lowercased. A trailing "?wsdl" is stripped and then re-added, so
-            // both URL forms make the same request.
-            string UrlPathString = ServiceUri.ToString().ToLower();
-            if (UrlPathString.EndsWith("?wsdl"))
+            // A trailing "?wsdl", in any case, is stripped and then re-added, so both URL forms
+            // make the same request.
+            string UrlPathString = ServiceUri.ToString();
+            if (UrlPathString.EndsWith("?wsdl", StringComparison.OrdinalIgnoreCase))
             {
                 UrlPathString = UrlPathString.Remove(UrlPathString.Length - 5);
             }
@@ -53,7 +53,7 @@ namespace TelsaLio.ScriptEngine
             return null;
         }
         /// <summary>
-        /// CompilerResults.Errors also holds warnings, so any warning makes this return null.
+        /// CompilerResults.Errors also holds warnings; only an error makes this return null.
         /// </summary>
         private static Assembly CompileService(ServiceDescriptionImporter importer)
         {
@@ -73,7 +73,7 @@ namespace TelsaLio.ScriptEngine
                 mCodeDomProvider.CompileAssemblyFromDom(mCompilerParameters,
                 new CodeCompileUnit[] { codecompileunit });
 
-            if (mCompilerResults.Errors.Count > 0)
+            if (mCompilerResults.Errors.HasErrors)
             {
                 return null; //failed.
             }  //compile error!
@@ -141,15 +141,15 @@ namespace TelsaLio.ScriptEngine
                     // attempt.
                     webservice.types.Add(t.Name, t);
 
-                    // Picks the first exported class implementing ICommunicationObject, matched by
-                    // interface name, as the client type to instantiate.
-                    if (webservice.defaultType == null && t.IsClass && t.GetInterface(typeof(ICommunicationObject).Name) != null)
+                    // Picks the first exported SOAP client class as the client type to instantiate;
+                    // its own constructor takes the service address from the WSDL.
+                    if (webservice.defaultType == null && t.IsClass && typeof(System.Web.Services.Protocols.SoapHttpClientProtocol).IsAssignableFrom(t))
                     {
                         webservice.defaultType = t;
                     }
                 }
                 webservice.uri = uri;
-                webservice.defaultInstance = webservice.asm.CreateInstance(webservice.defaultType.Name, false, BindingFlags.CreateInstance, null, new object[] { webservice.ServiceEndpoint.Binding, webservice.ServiceEndpoint.Address }, CultureInfo.CurrentCulture, null);
+                webservice.defaultInstance = webservice.asm.CreateInstance(webservice.defaultType.Name);
             }
             catch (Exception)
             {
