@@ -70,11 +70,11 @@ namespace FENLAFEN.Audio
         private void ProcessCapturedAudio()
         {
             AudioBufferCapturedEventArgs audioBufferCapturedEventArgs = null;
-            // Keeps draining queued blocks after recording stops. Take blocks while the queue is
-            // empty.
+            // Keeps draining queued blocks after recording stops. TryTake waits at most 100 ms on
+            // an empty queue, so the loop sees the stop and the task ends.
             while (_isRecording || _recordedAudioBuffer.Count > 0)
             {
-                audioBufferCapturedEventArgs = _recordedAudioBuffer.Take();
+                if (!_recordedAudioBuffer.TryTake(out audioBufferCapturedEventArgs, 100)) continue;
                 _audioCapturedEventHandler(new AudioBufferCapturedEventArgs(audioBufferCapturedEventArgs.Buffer, audioBufferCapturedEventArgs.BytesRecorded,
                     audioBufferCapturedEventArgs.NumberOfChannels));
             }

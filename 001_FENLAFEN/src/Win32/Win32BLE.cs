@@ -26,15 +26,15 @@ namespace FENLAFEN.Win32
             uint nFlags);
 
         /// <summary>
-        /// The services buffer is passed by ref as a managed array here. The IntPtr overload above
-        /// is the one where the caller owns the native buffer size, so nServicesBufferCount must
-        /// match what that buffer really holds.
+        /// The services buffer is a managed array here, passed as the array itself and copied back.
+        /// The IntPtr overload above is the one where the caller owns the native buffer size, so
+        /// nServicesBufferCount must match what that buffer really holds.
         /// </summary>
         [DllImport("bluetoothapis.dll", SetLastError = true)]
         internal static extern uint BluetoothGATTGetServices(
            SafeFileHandle lpDevice,
            ushort nServicesBufferCount,
-           ref BthLeGattService[] lpServicesBuffer,
+           [In, Out] BthLeGattService[] lpServicesBuffer,
            ref ushort nServicesBufferActual,
            uint nFlags);
 
@@ -55,13 +55,13 @@ namespace FENLAFEN.Win32
             ref ushort nCharacteristicsBufferActual,
             uint nFlags);
         /// <summary>
-        /// The service is passed by value, so its struct layout must match the native one byte for
-        /// byte, including the Pack = 1 padding choice.
+        /// The service is passed by reference, as the native pointer, so its struct layout must
+        /// match the native one byte for byte.
         /// </summary>
         [DllImport("bluetoothapis.dll", SetLastError = true)]
         internal static extern uint BluetoothGATTGetCharacteristics(
             SafeFileHandle lpDevice,
-            BthLeGattService oService,
+            ref BthLeGattService oService,
             ushort nCharacteristicsBufferCount,
             IntPtr lpCharacteristicsBuffer,
             ref ushort nCharacteristicsBufferActual,
@@ -73,7 +73,7 @@ namespace FENLAFEN.Win32
         [DllImport("bluetoothapis.dll", SetLastError = true)]
         internal static extern uint BluetoothGATTGetCharacteristics(
            SafeFileHandle lpDevice,
-           BthLeGattService oService,
+           ref BthLeGattService oService,
            ushort nCharacteristicsBufferCount,
            ref BthLeGattCharacteristic lpCharacteristicsBuffer,
            ref ushort nCharacteristicsBufferActual,
@@ -97,13 +97,13 @@ namespace FENLAFEN.Win32
             uint nFlags);
 
         /// <summary>
-        /// The characteristic is passed by value, so it must be one returned by
+        /// The characteristic is passed by reference, and must be one returned by
         /// BluetoothGATTGetCharacteristics; its handles identify the attribute on the device.
         /// </summary>
         [DllImport("bluetoothapis.dll", SetLastError = true)]
         internal static extern uint BluetoothGATTGetDescriptors(
             SafeFileHandle lpDevice,
-            BthLeGattCharacteristic oCharacteristic,
+            ref BthLeGattCharacteristic oCharacteristic,
             ushort nDescriptorsBufferCount,
             IntPtr lpDescriptorsBuffer,
             ref ushort nDescriptorsBufferActual,
@@ -115,7 +115,7 @@ namespace FENLAFEN.Win32
         [DllImport("bluetoothapis.dll", SetLastError = true)]
         internal static extern uint BluetoothGATTGetDescriptors(
             SafeFileHandle lpDevice,
-            BthLeGattCharacteristic oCharacteristic,
+            ref BthLeGattCharacteristic oCharacteristic,
             ushort nDescriptorsBufferCount,
             ref BthLeGattDescriptor lpDescriptorsBuffer,
             ref ushort nDescriptorsBufferActual,
@@ -143,7 +143,7 @@ namespace FENLAFEN.Win32
         [DllImport("bluetoothapis.dll", SetLastError = true)]
         internal static extern uint BluetoothGATTGetCharacteristicValue(
             SafeFileHandle lpDevice,
-            BthLeGattCharacteristic oCharacteristic,
+            ref BthLeGattCharacteristic oCharacteristic,
             uint nCharacteristicValueDataSize,
             IntPtr oCharacteristicValue,
             ref ushort nCharacteristicValueSizeRequired,
@@ -155,7 +155,7 @@ namespace FENLAFEN.Win32
         [DllImport("bluetoothapis.dll", SetLastError = true)]
         internal static extern uint BluetoothGATTGetCharacteristicValue(
             SafeFileHandle lpDevice,
-            BthLeGattCharacteristic oCharacteristic,
+            ref BthLeGattCharacteristic oCharacteristic,
             uint nCharacteristicValueDataSize,
             ref BthLeGattCharacteristicValue oCharacteristicValue,
             ref ushort nCharacteristicValueSizeRequired,
@@ -251,7 +251,7 @@ namespace FENLAFEN.Win32
             SafeFileHandle                              lpService,
             BthLeGattEventType nEventType,
             IntPtr                                      lpEventParameterIn,
-            [MarshalAs(UnmanagedType.FunctionPtr)] ref BthLeGattEventCallback lpCallback,
+            [MarshalAs(UnmanagedType.FunctionPtr)] BthLeGattEventCallback lpCallback,
             IntPtr                      lpCallbackContext,
             ref IntPtr                                  lpEventHandle,
             uint                                        nFlags);
@@ -277,7 +277,7 @@ namespace FENLAFEN.Win32
             SafeFileHandle lpService,
             BthLeGattEventType nEventType,
             ref BluetoothGattValueChangedEventRegistration oEventParameterIn,
-            [MarshalAs(UnmanagedType.FunctionPtr)]IntPtr lpCallback,
+            IntPtr lpCallback,
             IntPtr                      lpCallbackContext,
             ref IntPtr                                              lpEventHandle,
             uint                                                    nFlags);
@@ -313,11 +313,14 @@ namespace FENLAFEN.Win32
             BluetoothGattFlagWriteWithoutResponse = 0x00000020,     // Only valid on writes
             BluetoothGattFlagReturnAll = 0x00000040;      // Only valid on descriptors
 
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        /// <summary>
+        /// Natively a USHORT handle after the 20-byte UUID, padded to 24 bytes.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential, Pack = 1, Size = 24)]
         internal struct BthLeGattService
         {
             public BthLeUuid ServiceUuid;
-            public IntPtr AttributeHandle;
+            public ushort AttributeHandle;
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -414,8 +417,8 @@ namespace FENLAFEN.Win32
         }
 
         /// <summary>
-        /// The offsets are hand placed: type at 0, then a UUID at 4, then a per-type union at 24,
-        /// DataSize at 67 and Data at 71. Changing BthLeUuid's size or the union members shifts
+        /// The offsets are hand placed: type at 0, then a UUID at 4, then a per-type union at 24
+        /// that is 48 bytes natively, DataSize at 72 and Data at 76. Changing BthLeUuid's size or the union members shifts
         /// these offsets out of step with the native layout.
         /// </summary>
         [StructLayout(LayoutKind.Explicit)]
@@ -438,9 +441,9 @@ namespace FENLAFEN.Win32
             [FieldOffset(24)]
             public BthLeGattCharacteristicFormat CharacteristicFormat;
 
-            [FieldOffset(67)]
+            [FieldOffset(72)]
             public uint DataSize;
-            [FieldOffset(71)]
+            [FieldOffset(76)]
             public IntPtr Data;
         }
 

@@ -122,7 +122,7 @@ namespace FENLAFEN.Win32
         #endregion
 
         [DllImport("irprops.cpl", SetLastError = true)]
-        static extern bool BluetoothFindDeviceClose(IntPtr hFind);
+        internal static extern bool BluetoothFindDeviceClose(IntPtr hFind);
 
         /// <summary>
         /// Call Initialize on both structs first. The handle returned here is passed to
@@ -136,7 +136,7 @@ namespace FENLAFEN.Win32
         /// call returns false.
         /// </summary>
         [DllImport("Irprops.cpl", SetLastError = true)]
-        static extern bool BluetoothFindNextDevice(IntPtr hFind, ref BluetoothDeviceInfo pbtdi);
+        internal static extern bool BluetoothFindNextDevice(IntPtr hFind, ref BluetoothDeviceInfo pbtdi);
 
         #region Win32 Structures
 

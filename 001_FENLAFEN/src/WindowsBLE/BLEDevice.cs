@@ -89,6 +89,13 @@ namespace FENLAFEN.WindowsBLE
                 // Dispose managed resources.
             }
 
+            // The event registration goes first, so no callback arrives into a disposed object.
+            if (m_hGattNotificationEvent != IntPtr.Zero)
+            {
+                Win32BLE.BluetoothGATTUnregisterEvent(m_hGattNotificationEvent, 0);
+                m_hGattNotificationEvent = IntPtr.Zero;
+            }
+
             if (m_hGattService != null)
             {
                 if (!m_hGattService.IsInvalid)
@@ -217,7 +224,7 @@ namespace FENLAFEN.WindowsBLE
                     bRet = RegisterGattNotificationCallback();
                     // Enables notifications only after the callback is registered, so no value
                     // change arrives with nobody listening.
-                    if (m_hNotificationCharacteristic != 0)
+                    if (bRet && m_hNotificationCharacteristic != 0)
                     {
                         bRet = SetupCharacteristicNotification(m_notificationCharacteristic, true);
                     }
@@ -868,7 +875,8 @@ namespace FENLAFEN.WindowsBLE
         {
             if (dataValueSize != IntPtr.Zero && lpDataValue != IntPtr.Zero)
             {
-                Win32BLE.BthLeGattCharacteristicValue gattCharacteristicValue = (Win32BLE.BthLeGattCharacteristicValue)Marshal.PtrToStructure(lpDataValue, typeof(Win32BLE.BthLeGattCharacteristicValue));
+                // Only DataSize bytes are copied, and an empty value gives no Data.
+                Win32BLE.BthLeGattCharacteristicValue gattCharacteristicValue = Win32BLE.MarshalIntPtrToCharacteristicValue(lpDataValue);
                 byte[] data = gattCharacteristicValue.Data;
                 if (m_notificationReceivedEventHandler != null)
                 {
