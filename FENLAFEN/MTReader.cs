@@ -93,7 +93,7 @@ namespace FENLAFEN
         }
     }
 
-    internal static class ZenvoRioConstants
+    internal static class MTBLEDeviceConstants
     {
         // GUID_BLUETOOTHLE_DEVICE_INTERFACE, the Windows device interface class of Bluetooth LE devices
         internal static readonly Guid UUID_SCRA_BLE_DEVICE_INTERFACE = new Guid("781aee18-7733-4ce4-add0-91f41c67b592");
@@ -102,9 +102,5 @@ namespace FENLAFEN
         internal static readonly Guid UUID_SCRA_BLE_DEVICE_CARD_DATA = new Guid("00000000-0000-0000-0000-000000000002");
         internal static readonly Guid UUID_SCRA_BLE_DEVICE_NOTIFY_DATA = new Guid("00000000-0000-0000-0000-000000000003");
         internal static readonly Guid UUID_SCRA_BLE_DEVICE_READ_STATUS = new Guid("00000000-0000-0000-0000-000000000004");
-    }
-
-    internal class ZenvoRioInformation
-    {
     }
 }

@@ -161,7 +161,7 @@ namespace FENLAFEN.Audio
 				// Any other pair falls back to the plain ratio. For example, 4000 baud at 44100 Hz
 				// gives 11.025. A zero baud gives infinity, not an exception, because this is
 				// float division.
-				float samplesPerBit = ((float)config.getOutputSampleRateInHz()) / config.getReaderBaud();
+				float samplesPerBit = config.getOutputSampleRateInHz() / config.getReaderBaud();
 				config.setOutputSamplesPerBit(samplesPerBit);
 			}
 		}
@@ -214,7 +214,7 @@ namespace FENLAFEN.Audio
 			}
 			else
 			{
-				float samplesPerBit = ((float)config.getInputSampleRateInHz()) / config.getReaderBaud();
+				float samplesPerBit = config.getInputSampleRateInHz() / config.getReaderBaud();
 				config.setSamplesPerBit(samplesPerBit);
 				config.setHalfBitLimit(config.getSamplesPerBit() / 2);
 				// The sync span is five bit periods. The margin is a sixth of it, taken off the
@@ -1035,7 +1035,7 @@ namespace FENLAFEN.Audio
 			param += ",BOTH_LEFT_RIGHT=" + (getBothLeftRight() ? 1 : 0);
 			// SINE is written as 0 and anything else as 1, matching the two values INPUT_WAVE_FORM
 			// accepts.
-			param += ",INPUT_WAVE_FORM=" + ((int)getWaveFormSignalType() == 0 ? 0 : 1);
+			param += ",INPUT_WAVE_FORM=" + (getWaveFormSignalType() == 0 ? 0 : 1);
 			if (getCommandOutputLogic()==COMMAND_OUTPUT_LOGIC.NON_INVERTED)
 			{
 				param += ",COMMAND_OUTPUT_LOGIC=0";

@@ -338,11 +338,10 @@ namespace FENLAFEN.WindowsBLE
         /// </summary>
         internal string getDeviceInstanceId()
         {
-            List<BLEDeviceInformation> dev_list = ZenriRio.GetDevices(ZenvoRioConstants.UUID_SCRA_BLE_DEVICE_INTERFACE);
-            var DeviceCollection = ZenriRio.GetDevices(m_serviceUUID);
+            List<BLEDeviceInformation> dev_list = MTBLEDevice.GetDevices(MTBLEDeviceConstants.UUID_SCRA_BLE_DEVICE_INTERFACE);
+            var DeviceCollection = MTBLEDevice.GetDevices(m_serviceUUID);
             if (DeviceCollection.Count > 0)
             {
-                List<ZenvoRioInformation> ioDevices = new List<ZenvoRioInformation>();
                 foreach (BLEDeviceInformation info in DeviceCollection)
                 {
                     if (info != null)
@@ -374,7 +373,7 @@ namespace FENLAFEN.WindowsBLE
         internal bool isDeviceConnected(string instanceId)
         {
             bool ret = false;
-            Guid DEVICE_INTERFACE_GUID = ZenvoRioConstants.UUID_SCRA_BLE_DEVICE_INTERFACE;
+            Guid DEVICE_INTERFACE_GUID = MTBLEDeviceConstants.UUID_SCRA_BLE_DEVICE_INTERFACE;
             int devcount = 0;
             IntPtr hDevInfo = Win32Device.SetupDiGetClassDevsW(ref DEVICE_INTERFACE_GUID, instanceId, IntPtr.Zero, Win32Device.DIGCF_PRESENT | Win32Device.DIGCF_DEVICEINTERFACE);
             try
@@ -386,8 +385,7 @@ namespace FENLAFEN.WindowsBLE
                 if (Win32Device.SetupDiEnumDeviceInfo(hDevInfo, (uint)devcount, ref devInfoData))
                 {
                     Win32Device.DevPropKey dpkey = Win32Device.DEVPKEY_Device_Node_Status;
-                    uint num = Win32DeviceHelper.GetDevicePropertyInt(hDevInfo, ref (devInfoData), ref (dpkey));
-                    uint device_state = num;
+                    uint device_state = Win32DeviceHelper.GetDevicePropertyInt(hDevInfo, ref (devInfoData), ref (dpkey));
                     
                     const uint DN_DEVICE_DISCONNECTED = 0x02000000;
                     if ((device_state & DN_DEVICE_DISCONNECTED) != DN_DEVICE_DISCONNECTED)
@@ -451,7 +449,7 @@ namespace FENLAFEN.WindowsBLE
                         {
                             // Entries are packed at the marshalled struct size; for example, entry
                             // 2 starts at 2 × SizeOf past the buffer.
-                            IntPtr buffer_offset = buffer + (Marshal.SizeOf(typeof(Win32BLE.BthLeGattService)) * (int)i);
+                            IntPtr buffer_offset = buffer + (Marshal.SizeOf(typeof(Win32BLE.BthLeGattService)) * i);
                             GattServices[i] = (Win32BLE.BthLeGattService)Marshal.PtrToStructure(buffer_offset, typeof(Win32BLE.BthLeGattService));
                         }
                     }
@@ -466,7 +464,7 @@ namespace FENLAFEN.WindowsBLE
 							{
 								ushort NumCharacteristics = 0;
 								
-								IntPtr buffer_offset = buffer + (Marshal.SizeOf(typeof(Win32BLE.BthLeGattService)) * (int)i);
+								IntPtr buffer_offset = buffer + (Marshal.SizeOf(typeof(Win32BLE.BthLeGattService)) * i);
 								hResult = Win32BLE.BluetoothGATTGetCharacteristics(hDevice, buffer_offset, 0, IntPtr.Zero, ref NumCharacteristics, Win32BLE.BLUETOOTH_GATT_FLAG_NONE);
 								
 								if(NumCharacteristics>0)
@@ -486,25 +484,25 @@ namespace FENLAFEN.WindowsBLE
 											bool found_status = false;
 											for (j = 0; j < actual_characteristics; j++)
 											{
-												IntPtr buffer_characteristic_offset = buffer_characteristic + (Marshal.SizeOf(typeof(Win32BLE.BthLeGattCharacteristic)) * (int)j);
+												IntPtr buffer_characteristic_offset = buffer_characteristic + (Marshal.SizeOf(typeof(Win32BLE.BthLeGattCharacteristic)) * j);
 												GattCharacteristics[j] = (Win32BLE.BthLeGattCharacteristic)Marshal.PtrToStructure(buffer_characteristic_offset, typeof(Win32BLE.BthLeGattCharacteristic));
 
-												if (GattCharacteristics[j].CharacteristicUuid.LongUuid == ZenvoRioConstants.UUID_SCRA_BLE_DEVICE_COMMAND_DATA)
+												if (GattCharacteristics[j].CharacteristicUuid.LongUuid == MTBLEDeviceConstants.UUID_SCRA_BLE_DEVICE_COMMAND_DATA)
 												{
 													m_commandDataCharacteristic = GattCharacteristics[j];
 													found_command = true;
 												}
-												if (GattCharacteristics[j].CharacteristicUuid.LongUuid == ZenvoRioConstants.UUID_SCRA_BLE_DEVICE_CARD_DATA)
+												if (GattCharacteristics[j].CharacteristicUuid.LongUuid == MTBLEDeviceConstants.UUID_SCRA_BLE_DEVICE_CARD_DATA)
 												{
 													m_cardDataCharacteristic = GattCharacteristics[j];
 													found_data = true;
 												}
-												if (GattCharacteristics[j].CharacteristicUuid.LongUuid == ZenvoRioConstants.UUID_SCRA_BLE_DEVICE_NOTIFY_DATA)
+												if (GattCharacteristics[j].CharacteristicUuid.LongUuid == MTBLEDeviceConstants.UUID_SCRA_BLE_DEVICE_NOTIFY_DATA)
 												{
 													m_notificationCharacteristic = GattCharacteristics[j];
 													found_notify = true;
 												}
-												if (GattCharacteristics[j].CharacteristicUuid.LongUuid == ZenvoRioConstants.UUID_SCRA_BLE_DEVICE_READ_STATUS)
+												if (GattCharacteristics[j].CharacteristicUuid.LongUuid == MTBLEDeviceConstants.UUID_SCRA_BLE_DEVICE_READ_STATUS)
 												{
 													m_readStatusCharacteristic = GattCharacteristics[j];
 													found_status = true;
@@ -553,11 +551,6 @@ namespace FENLAFEN.WindowsBLE
             Win32BLE.BthLeGattCharacteristic characteristic = m_notificationCharacteristic;
 
             uint hResult; 
-            int BluetoothGattValueChangedEventRegistration_size = Marshal.SizeOf(typeof(Win32BLE.BluetoothGattValueChangedEventRegistration));
-            int BthLeGattCharacteristic_size = Marshal.SizeOf(typeof(Win32BLE.BthLeGattCharacteristic));
-
-            int stcharacteristic_size = BluetoothGattValueChangedEventRegistration_size;
-            int regisirations_size = BthLeGattCharacteristic_size;
             
             Win32BLE.BluetoothGattValueChangedEventRegistration registrations = new Win32BLE.BluetoothGattValueChangedEventRegistration();
             registrations.NumCharacteristics = 1;
@@ -627,7 +620,7 @@ namespace FENLAFEN.WindowsBLE
                             gattDescriptorValue.DescriptorType = Win32BLE.BthLeGattDescriptorType.ClientCharacteristicConfiguration;
                             gattDescriptorValue.ClientCharacteristicConfiguration.IsSubscribeToNotification =
                             (byte)(enable ? 1 : 0);
-                            gattDescriptorValue.ClientCharacteristicConfiguration.IsSubscribeToIndication = (byte)0;
+                            gattDescriptorValue.ClientCharacteristicConfiguration.IsSubscribeToIndication = 0;
 
                             hResult = Win32BLE.BluetoothGATTSetDescriptorValue(
                                 m_hGattService,
@@ -675,17 +668,17 @@ namespace FENLAFEN.WindowsBLE
 
             if (checkSafeFileHandle(m_hGattService))
             {
-                uint hResult = Win32BLE.BluetoothGATTGetCharacteristicValue(m_hGattService, characteristicPtr, 0, attributeInfo, ref Size, 4u);
+                uint hResult = Win32BLE.BluetoothGATTGetCharacteristicValue(m_hGattService, characteristicPtr, 0, attributeInfo, ref Size, Win32BLE.BluetoothGattFlagForceReadFromDevice);
                 if (Size > 0)
                 {
                     Win32BLE.BthLeGattCharacteristicValue gattCharacteristicValue ;
                     gattCharacteristicValue = new Win32BLE.BthLeGattCharacteristicValue();
-                    IntPtr gattCharacteristicValuePtr = Marshal.AllocHGlobal((int)Size);
+                    IntPtr gattCharacteristicValuePtr = Marshal.AllocHGlobal(Size);
 
                     try
                     {
                         ushort CapacityNeeded = 0;
-                        hResult = Win32BLE.BluetoothGATTGetCharacteristicValue(m_hGattService, characteristicPtr, (uint)Size, gattCharacteristicValuePtr, ref CapacityNeeded, 4u);
+                        hResult = Win32BLE.BluetoothGATTGetCharacteristicValue(m_hGattService, characteristicPtr, Size, gattCharacteristicValuePtr, ref CapacityNeeded, Win32BLE.BluetoothGattFlagForceReadFromDevice);
                         gattCharacteristicValue = (Win32BLE.BthLeGattCharacteristicValue)Marshal.PtrToStructure(gattCharacteristicValuePtr, typeof(Win32BLE.BthLeGattCharacteristicValue));
 
                         // Copies only the reported DataSize bytes, so the marshalled array may be
@@ -890,8 +883,6 @@ namespace FENLAFEN.WindowsBLE
 
         internal void GattNotificationEventCallback(Win32BLE.BthLeGattEventType nEventType, IntPtr lpEventOutParameter, IntPtr lpContext)
         {
-            IntPtr callbackContext = lpContext;
-
             if (nEventType == Win32BLE.BthLeGattEventType.CharacteristicValueChangedEvent)
             {
                 Win32BLE.BluetoothGattValueChangedEvent gattValueChanged = (Win32BLE.BluetoothGattValueChangedEvent)Marshal.PtrToStructure(lpEventOutParameter, typeof(Win32BLE.BluetoothGattValueChangedEvent));
@@ -900,7 +891,7 @@ namespace FENLAFEN.WindowsBLE
                 // one.
                 if (gattValueChanged.ChangedAttributeHandle == m_hNotificationCharacteristic)
                 {
-                    NotificationCharacteristicValueChanged((IntPtr)gattValueChanged.CharacteristicValueDataSize, gattValueChanged.CharacteristicValue);
+                    NotificationCharacteristicValueChanged(gattValueChanged.CharacteristicValueDataSize, gattValueChanged.CharacteristicValue);
                 }
             }
         }

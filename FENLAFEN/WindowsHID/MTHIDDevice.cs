@@ -19,8 +19,7 @@ namespace FENLAFEN.WindowsHID
 
         internal static System.Collections.Generic.List<HIDDeviceInformation> GetDevices(ushort vid, ushort [] pidArray)
         {
-            System.Collections.Generic.List<HIDDeviceInformation> aInfo = HIDDevice.FindDevices(vid, pidArray);
-            return aInfo;
+            return HIDDevice.FindDevices(vid, pidArray);
         }
 
         /// <summary>

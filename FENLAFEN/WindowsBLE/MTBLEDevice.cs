@@ -13,7 +13,7 @@ namespace FENLAFEN.WindowsBLE
     /// Stores the connection settings so connect() can reopen the device later with the same
     /// arguments.
     /// </summary>
-    internal class ZenriRio : BLEDevice
+    internal class MTBLEDevice : BLEDevice
     {
         internal class ConnectionSettings
         {
@@ -70,7 +70,7 @@ namespace FENLAFEN.WindowsBLE
             };
             Task task = Task.Factory.StartNew((obj) =>
             {
-                ZenriRio thisObj = obj as ZenriRio;
+                MTBLEDevice thisObj = obj as MTBLEDevice;
                 if (thisObj == null)
                     return;
                 thisObj.connect();
