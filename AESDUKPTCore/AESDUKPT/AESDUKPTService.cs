@@ -253,7 +253,7 @@ namespace AESDUKPTCore.AESDUKPT
                     WorkingKeyType = request.WorkingKeyType,
                     WorkingKeyUsage = request.WorkingKeyUsage,
                     StatusCode = ((int)ErrorCodes.NO_ERR),
-                    StatusDescription = ((ErrorCodes)ErrorCodes.NO_ERR).ToErrorString()
+                    StatusDescription = ErrorCodes.NO_ERR.ToErrorString()
                 };
 
                 response.DecryptedTrackData = new List<string>();
@@ -290,7 +290,7 @@ namespace AESDUKPTCore.AESDUKPT
                     else
                     {
                         response.StatusCode = 1;
-                        response.StatusDescription = ((ErrorCodes)ErrorCodes.ERR_DECRYPT_TRACK_DATA).ToErrorString();
+                        response.StatusDescription = ErrorCodes.ERR_DECRYPT_TRACK_DATA.ToErrorString();
                         return response;
                     }
                 }
@@ -326,7 +326,7 @@ namespace AESDUKPTCore.AESDUKPT
                 IAESDUKPTGenerateCMACResponse response = new CAESDUKPTGenerateCMACResponse
                 {
                     StatusCode = ((int)ErrorCodes.NO_ERR),
-                    StatusDescription = ((ErrorCodes)ErrorCodes.NO_ERR).ToErrorString()
+                    StatusDescription = ErrorCodes.NO_ERR.ToErrorString()
                 };
 
                 int nConvertedBytes = 0;
@@ -382,7 +382,7 @@ namespace AESDUKPTCore.AESDUKPT
                     WorkingKeyType = request.WorkingKeyType,
                     WorkingKeyUsage = request.WorkingKeyUsage,
                     StatusCode = ((int)ErrorCodes.NO_ERR),
-                    StatusDescription = ((ErrorCodes)ErrorCodes.NO_ERR).ToErrorString()
+                    StatusDescription = ErrorCodes.NO_ERR.ToErrorString()
                 };
 
                 response.EncryptedTrackData = new List<string>();
@@ -421,7 +421,7 @@ namespace AESDUKPTCore.AESDUKPT
                     else
                     {
                         response.StatusCode = 1;
-                        response.StatusDescription = ((ErrorCodes)ErrorCodes.ERR_DECRYPT_TRACK_DATA).ToErrorString();
+                        response.StatusDescription = ErrorCodes.ERR_DECRYPT_TRACK_DATA.ToErrorString();
                         return response;
                     }
                 }

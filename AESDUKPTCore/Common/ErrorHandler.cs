@@ -14,7 +14,7 @@ namespace AESDUKPTCore.Common
         {
             // Check for a defined error in the Error Enumeration and return 
             if (Enum.IsDefined(typeof(ErrorCodes), errorCode))
-                return ToStringEnums((ErrorCodes)errorCode);
+                return ToStringEnums(errorCode);
             else
                 return "Undefined error code";
         }
