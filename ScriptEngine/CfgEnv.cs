@@ -26,7 +26,7 @@ namespace TelsaLio.ScriptEngine
                 // line 5 of 20 gives 25.
                 if (nextScriptLine > 0 && allScripts.Count > 0)
                 {
-                    return ((float)(nextScriptLine*100)) / ((float)allScripts.Count);
+                    return ((float)(nextScriptLine*100)) / allScripts.Count;
                 }
                 else
                 {
@@ -426,7 +426,7 @@ namespace TelsaLio.ScriptEngine
 
                 // The created service is stored as a named object, so later dotted calls such as
                 // name.Method can reach it.
-                SetObject(parameter[0], (object)ws);
+                SetObject(parameter[0], ws);
 
                 return "SUCCESS WebService - " + parameter[0] + " From: " + parameter[1];
             });
@@ -653,13 +653,13 @@ namespace TelsaLio.ScriptEngine
                         if (x.IsFaulted)
                             Update(TraceLevel.ERROR, cfg.name + " failed - " + x.Exception.GetBaseException().Message);
                         else
-                            SetObject(cfg.name, (object)cfg);
+                            SetObject(cfg.name, cfg);
                     });
                 }
                 else
                 {
                     await cfg.Execute();
-                    SetObject(cfg.name, (object)cfg);
+                    SetObject(cfg.name, cfg);
                 }
             }
             catch (ScriptEngineIgnoreException ex)
