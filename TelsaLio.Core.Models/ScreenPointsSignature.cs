@@ -55,7 +55,7 @@ namespace TelsaLio.Core.Models
             bitmap.Render(drawingVisual);
             // Frozen so the image can be used from another thread.
             bitmap.Freeze();
-            Image = bitmap as ImageSource;
+            Image = bitmap;
         }
     }
 }

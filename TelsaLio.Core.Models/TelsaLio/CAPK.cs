@@ -54,11 +54,9 @@ namespace TelsaLio
             {
                 XmlSerializer xsSubmit = new XmlSerializer(typeof(CAPKeys));
 
-                var subReq = this;
-
                 using (StreamWriter sww = new StreamWriter(fileName))
                 {
-                    xsSubmit.Serialize(sww, subReq);
+                    xsSubmit.Serialize(sww, this);
                 }
             }
             /// <summary>
@@ -297,39 +295,36 @@ namespace TelsaLio
         }
         internal static bool UpdateCAKey(String tag, Int32 slot, Int32 database, CallbackOperation<Int32,Int32,String, String> buildPackage, CallbackOperation<Int32,Int32, String, String, Boolean> Update)
         {
-            String readerTag = tag;
-            if (!String.IsNullOrWhiteSpace(readerTag))
+            if (!String.IsNullOrWhiteSpace(tag))
             {
-                if (buildPackage.Invoke(slot,database, readerTag))
+                if (buildPackage.Invoke(slot,database, tag))
                 {
                     var capkPack = buildPackage.GetResult();
-                    return Update.Invoke(slot,database, readerTag, capkPack);
+                    return Update.Invoke(slot,database, tag, capkPack);
                 }
             }
             return false;
         }
         internal static async Task<bool> UpdateCAKey(String tag,Int32 slot,Int32 database, CallbackOperation<Int32,Int32,String, String> buildPackage, AsyncCallbackOperation<Int32,Int32, String, String, Boolean> Update)
         {
-            String readerTag = tag;
-            if (!String.IsNullOrWhiteSpace(readerTag))
+            if (!String.IsNullOrWhiteSpace(tag))
             {
-                if(buildPackage.Invoke(slot,database, readerTag))
+                if(buildPackage.Invoke(slot,database, tag))
                 {
                     var packString = buildPackage.GetResult();
-                    return await Update.Invoke(slot,database, readerTag, packString);
+                    return await Update.Invoke(slot,database, tag, packString);
                 }
             }
             return false;
         }
 		internal static async Task<bool> UpdateCAKey(String tag, Int32 slot, Int32 database, AsyncCallbackOperation<int, int, String, String> buildPackage, AsyncCallbackOperation<Int32, Int32, String, String, Boolean> Update)
 		{
-			String readerTag = tag;
-			if (!String.IsNullOrWhiteSpace(readerTag))
+			if (!String.IsNullOrWhiteSpace(tag))
 			{
-				if (await buildPackage.Invoke(slot, database, readerTag))
+				if (await buildPackage.Invoke(slot, database, tag))
 				{
 					var packString = buildPackage.GetResult();
-					return await Update.Invoke(slot, database, readerTag, packString);
+					return await Update.Invoke(slot, database, tag, packString);
 				}
 			}
 			return false;
@@ -340,14 +335,12 @@ namespace TelsaLio
 		/// </summary>
 		internal static async Task<bool> UpdateCAKey(CAPK.CAPKItem tag, Int32 slot, Int32 database, AsyncCallbackOperation<int, int, CAPK.CAPKItem, String> buildPackage, AsyncCallbackOperation<Int32, Int32, CAPK.CAPKItem, String, Boolean> Update)
 		{
-			var tagString = tag;
-			CAPK.CAPKItem readerTag = tagString;
-			if (readerTag != null)
+			if (tag != null)
 			{
-				if (await buildPackage.Invoke(slot, database, readerTag))
+				if (await buildPackage.Invoke(slot, database, tag))
 				{
 					var packString = buildPackage.GetResult();
-					return await Update.Invoke(slot, database, readerTag, packString);
+					return await Update.Invoke(slot, database, tag, packString);
 				}
 			}
 			return false;

@@ -18,16 +18,16 @@ namespace TelsaLio
             /// The values below are wire codes for the operation field; changing one changes what
             /// the unit is asked to do.
             /// </summary>
-            ReadReaderTag = (int)0x00,
-            ReadAllReaderTag = (int)0x01,
-            ReadApplicationTag = (int)0x02,
-            ReadAllApplicationTag = (int)0x03,
-            WriteReaderTag = (int)0x04,
-            WriteApplicationTag = (int)0x05,
-            ReadDRLTags = (int)0x06, // Read Dynamic Reader Limit Tags
-            WriteDRLTags = (int)0x07, // Write Dynamic Reader Limit Tags
-            ReadAllDRLTags = (int)0x08, // Read All Dynamic Reader Limit Tags
-            FactoryDefault = (int)0xFF
+            ReadReaderTag = 0x00,
+            ReadAllReaderTag = 0x01,
+            ReadApplicationTag = 0x02,
+            ReadAllApplicationTag = 0x03,
+            WriteReaderTag = 0x04,
+            WriteApplicationTag = 0x05,
+            ReadDRLTags = 0x06, // Read Dynamic Reader Limit Tags
+            WriteDRLTags = 0x07, // Write Dynamic Reader Limit Tags
+            ReadAllDRLTags = 0x08, // Read All Dynamic Reader Limit Tags
+            FactoryDefault = 0xFF
         }
 
         // enum used for setting PackageHeader TagType Value
@@ -37,9 +37,9 @@ namespace TelsaLio
             /// Each value passes unchanged to the callbacks as the tag kind. Reader 0x00,
             /// Application 0x80 and DynamicReaderLimits 0xC0 must match what the unit expects.
             /// </summary>
-            Reader = (int)0x00,
-            Application = (int)0x80,
-            DynamicReaderLimits = (int)0xC0
+            Reader = 0x00,
+            Application = 0x80,
+            DynamicReaderLimits = 0xC0
         }
         
         /// <summary>
@@ -177,14 +177,13 @@ namespace TelsaLio
             CallbackOperation<TagTypeValue, int, int, string, string> buildPackage,
             CallbackOperation<TagTypeValue, int, int, string, string, bool> Update)
         {
-            string tagText = tag;
-            if (!string.IsNullOrWhiteSpace(tagText))
+            if (!string.IsNullOrWhiteSpace(tag))
             {
-                bool success = buildPackage.Invoke(tagType, slot, database, tagText);
+                bool success = buildPackage.Invoke(tagType, slot, database, tag);
                 string package = buildPackage.GetResult();
                 if (success)
                 {
-                    return Update.Invoke(tagType, slot, database, tagText, package);
+                    return Update.Invoke(tagType, slot, database, tag, package);
                 }
             }
             return (false);
@@ -194,14 +193,13 @@ namespace TelsaLio
             CallbackOperation<TagTypeValue, int, int, string, string> buildPackage,
             AsyncCallbackOperation<TagTypeValue, int, int, string, string, bool> Update)
         {
-            string tagText = tag;
-            if (!string.IsNullOrWhiteSpace(tagText))
+            if (!string.IsNullOrWhiteSpace(tag))
             {
-                bool success = buildPackage.Invoke(tagType, slot, database, tagText);
+                bool success = buildPackage.Invoke(tagType, slot, database, tag);
                 string package = buildPackage.GetResult();
                 if (success)
                 {
-                    return await Update.Invoke(tagType, slot, database, tagText, package);
+                    return await Update.Invoke(tagType, slot, database, tag, package);
                 }
             }
             return (false);
@@ -211,14 +209,13 @@ namespace TelsaLio
             AsyncCallbackOperation<TagTypeValue, int, int, string, string> buildPackage,
             AsyncCallbackOperation<TagTypeValue, int, int, string, string, bool> Update)
         {
-            string readerTag = tag;
-            if (!string.IsNullOrWhiteSpace(readerTag))
+            if (!string.IsNullOrWhiteSpace(tag))
             {
-                bool success = await buildPackage.Invoke(tagType, slot, database, readerTag);
+                bool success = await buildPackage.Invoke(tagType, slot, database, tag);
                 string package = buildPackage.GetResult();
                 if (success)
                 {
-                    return await Update.Invoke(tagType, slot, database, readerTag, package);
+                    return await Update.Invoke(tagType, slot, database, tag, package);
                 }
             }
             return (false);
@@ -233,15 +230,14 @@ namespace TelsaLio
             AsyncCallbackOperation< TagTypeValue, int, int, TagCfg, string> buildPackage,
             AsyncCallbackOperation<TagTypeValue, int, int, TagCfg, string, bool> Update)
         {
-            TagCfg readerTag = tag;
             // A null tag throws here; it is not treated as false.
             if (!string.IsNullOrWhiteSpace(tag.Tag))
             {
-                bool success = await buildPackage.Invoke(tagType, slot, database, readerTag);
+                bool success = await buildPackage.Invoke(tagType, slot, database, tag);
                 string package = buildPackage.GetResult();
                 if (success)
                 {
-                    return await Update.Invoke(tagType, slot, database, readerTag, package);
+                    return await Update.Invoke(tagType, slot, database, tag, package);
                 }
             }
             return (false);
@@ -255,14 +251,13 @@ namespace TelsaLio
             AsyncCallbackOperation<TagTypeValue, int, int, TagCfg[], string> buildPackage,
             AsyncCallbackOperation<TagTypeValue, int, int, TagCfg[], string, bool> Update)
         {
-            TagCfg[] readerTag = tag;
             if (tag != null && tag.Count() > 0)
             {
-                bool success = await buildPackage.Invoke(tagType,slot,database,  readerTag);
+                bool success = await buildPackage.Invoke(tagType,slot,database,  tag);
                 string package = buildPackage.GetResult();
                 if (success)
                 {
-                    return await Update.Invoke(tagType, slot, database, readerTag, package);
+                    return await Update.Invoke(tagType, slot, database, tag, package);
                 }
             }
             return (false);
