@@ -74,12 +74,12 @@ namespace TelsaLio.Core.Models.oDynamo
 
         private void Msg030411(int C3, string C4orE0)
         {
-            SendBackData(new HexData((string)C4orE0, "MSR"));
+            SendBackData(new HexData(C4orE0, "MSR"));
         }
 
         private void Msg020412(int C3, string C4orE0)
         {
-            SendBackData(new TLVData((string)C4orE0, "MSR"));
+            SendBackData(new TLVData(C4orE0, "MSR"));
         }
 
         public oDynamoDevice()

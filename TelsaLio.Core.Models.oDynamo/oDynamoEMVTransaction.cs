@@ -200,13 +200,13 @@ namespace TelsaLio.Core.Models.oDynamo
                 {
                     //wait for selected choice made by the user
                     int selected = string.Compare(TestMode, "TRUE", true) == 0 ? 0 :
-                        await ScreenSelect((byte)InputData[0x00], (byte)InputData[0x01], AidList);
+                        await ScreenSelect(InputData[0x00], InputData[0x01], AidList);
                     
                     //Clear the Screen
                     await ClearScreen();
                     
                     //send the selected choice to the device
-                    await oDynamo.SendCommand("C00101" + "C10107" + "C20102" + "C402" + 00.ToString("X2") + ((int)selected).ToString("X2"));
+                    await oDynamo.SendCommand("C00101" + "C10107" + "C20102" + "C402" + 00.ToString("X2") + selected.ToString("X2"));
                 }
                 catch (Exception e)
                 {
