@@ -64,7 +64,7 @@ namespace TelsaLio.Core.Models
         /// <summary>
         /// The success instance
         /// </summary>
-        public static BasicResult Success = new BasicResult(0, "Success");
+        public static BasicResult Success = new BasicResult(Core.Models.ResultCode.Success, "Success");
         public static BasicResult Failed = new BasicResult(Core.Models.ResultCode.Failed, "Failed");
         /// <summary>
         /// Shares its code with NotSupported, so the two can only be told apart by the message.
@@ -80,7 +80,7 @@ namespace TelsaLio.Core.Models
         public virtual bool IsSuccess()
         {
             // Success means only code 0; SubErrorCode is ignored.
-            return ResultCode == 0;
+            return ResultCode == Core.Models.ResultCode.Success;
         }
     }
 }

@@ -7,11 +7,11 @@ namespace TelsaLio.Core.Models
     /// </summary>
     public class FailedResult:BasicResult
     {
-        public FailedResult(object x) : base(4, "", x) { }
+        public FailedResult(object x) : base(Core.Models.ResultCode.Failed, "", x) { }
 
-        public FailedResult(string s, object x) : base(4, s, x) { }
+        public FailedResult(string s, object x) : base(Core.Models.ResultCode.Failed, s, x) { }
 
-        public FailedResult(uint code,string s, object x) : base(4, s, x) { SubErrorCode = code; }
+        public FailedResult(uint code,string s, object x) : base(Core.Models.ResultCode.Failed, s, x) { SubErrorCode = code; }
     }
 
     /// <summary>

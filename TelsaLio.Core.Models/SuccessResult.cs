@@ -5,6 +5,6 @@ namespace TelsaLio.Core.Models
     /// </summary>
     public class SuccessResult:BasicResult
     {
-        public SuccessResult(object x) : base(0, "", x) { }
+        public SuccessResult(object x) : base(Core.Models.ResultCode.Success, "", x) { }
     }
 }

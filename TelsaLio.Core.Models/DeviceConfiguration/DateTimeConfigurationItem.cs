@@ -28,7 +28,7 @@ namespace TelsaLio.Core.Models.DeviceConfiguration
                 // Device errors raised as ResultException keep their own result; any other
                 // exception is wrapped.
                 DateTime dt = await GetDateTime();
-                return new BasicResult(0, "", dt.ToString());
+                return new BasicResult(ResultCode.Success, "", dt.ToString());
             }
             catch (ResultException e)
             {

@@ -64,7 +64,7 @@ namespace TelsaLio.Core.Models.DeviceConfiguration
                 if (Data == null)
                     Data = await GetGroupData();
                 if (Data != null)
-                    return new BasicResult(0, "", Data.ToString());
+                    return new BasicResult(ResultCode.Success, "", Data.ToString());
                 return BasicResult.Failed;
             }
             catch (ResultException e)
