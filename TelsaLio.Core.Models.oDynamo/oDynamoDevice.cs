@@ -355,7 +355,7 @@ namespace TelsaLio.Core.Models.oDynamo
                 }
                 else
                 {
-                    return new BasicResult(3, "Timeout in open " + DeviceName, null);
+                    return new BasicResult(Core.Models.ResultCode.DeviceTimeout, "Timeout in open " + DeviceName, null);
                 }
             }
             catch (Exception ex)
@@ -564,7 +564,7 @@ namespace TelsaLio.Core.Models.oDynamo
                 }
             }
 
-            return new BasicResult(1, $"Invalid Command Type {Command.Type}, expect 'HEX' or 'COMMAND'", Command);
+            return new BasicResult(Core.Models.ResultCode.InvalidParameter, $"Invalid Command Type {Command.Type}, expect 'HEX' or 'COMMAND'", Command);
         }
 
         public Task<IResult> SendSecureCommand(IData Command, object HSM = null)
@@ -582,7 +582,7 @@ namespace TelsaLio.Core.Models.oDynamo
             {
                 // A reopen succeeds only when the open result code is 0. It uses the connection
                 // type and name from the last Open.
-                ret = (await Open(this.CurrentConnectionType, this.CurrentDeviceName)).ResultCode == 0;
+                ret = (await Open(this.CurrentConnectionType, this.CurrentDeviceName)).ResultCode == Core.Models.ResultCode.Success;
             }
 
             return ret;
