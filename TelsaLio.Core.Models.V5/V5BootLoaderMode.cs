@@ -57,7 +57,7 @@ namespace TelsaLio.Core.Models.V5
                 {
                     await V5.Close();
                     await Task.Delay(V5.ResetDelayTime);
-                    r = (await V5.Open(V5.CurrentConnectionType, "")).ResultCode == 0;
+                    r = (await V5.Open(V5.CurrentConnectionType, "")).ResultCode == ResultCode.Success;
                 }
                 return r ? BasicResult.Success : BasicResult.Failed;
             }

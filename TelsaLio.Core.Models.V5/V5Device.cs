@@ -111,7 +111,7 @@ namespace TelsaLio.Core.Models.V5
                     return ConnectionType.Value;
                 }
             }
-            throw new ResultException(1, "Invalid Connection Type for V5", ConnectionTypeString);
+            throw new ResultException(Core.Models.ResultCode.InvalidParameter, "Invalid Connection Type for V5", ConnectionTypeString);
         }
 
 
@@ -474,7 +474,7 @@ namespace TelsaLio.Core.Models.V5
                     }
                     else
                     {
-                        return new BasicResult(3, "Timeout in open device.", null);
+                        return new BasicResult(Core.Models.ResultCode.DeviceTimeout, "Timeout in open device.", null);
                     }
                 }
                 else
@@ -488,7 +488,7 @@ namespace TelsaLio.Core.Models.V5
             }
             catch (Exception ex)
             {
-                return new BasicResult(-1, ex.Message, ex);
+                return new BasicResult(Core.Models.ResultCode.Unknown, ex.Message, ex);
             }
         }
 
@@ -510,7 +510,7 @@ namespace TelsaLio.Core.Models.V5
                     {
                         // Reopening with an empty name connects to the first device found for the
                         // last connection type.
-                        res = (await Open(CurrentConnectionType, "")).ResultCode == 0;
+                        res = (await Open(CurrentConnectionType, "")).ResultCode == Core.Models.ResultCode.Success;
                     }
                     if (!res)
                     {
@@ -629,13 +629,13 @@ namespace TelsaLio.Core.Models.V5
                     return new SuccessResult(utils.ByteArrayToHexString(response.Skip(4).Take(RespDataLen).ToArray()));
                 }
                 return new FailedResult(
-                    (object)utils.ByteArrayToHexString(response.Skip(4).Take(RespDataLen).ToArray()))
+                    utils.ByteArrayToHexString(response.Skip(4).Take(RespDataLen).ToArray()))
                 { SubErrorCode = (uint)RespStatus };
 
             }
             catch (TimeoutException ex)
             {
-                return new BasicResult(3, ex.Message, ex);
+                return new BasicResult(Core.Models.ResultCode.DeviceTimeout, ex.Message, ex);
             }
             catch (ResultException ex)
             {
@@ -846,7 +846,7 @@ namespace TelsaLio.Core.Models.V5
                 // bytes). For example, 20 characters become 32.
                 var DataLen = (Data.Length + 15) / 16 * 16;
                 Data = Data.PadRight(DataLen, '0');
-                var MAC = await Hsm.CBCMAC((Dictionary<string, string>)null, HSMKSN, Identifier, InitialKSN, Data);
+                var MAC = await Hsm.CBCMAC(null, HSMKSN, Identifier, InitialKSN, Data);
                 // Only the first eight hex characters (four bytes) of the HSM MAC are returned.
                 return MAC.Substring(0, 8);
 

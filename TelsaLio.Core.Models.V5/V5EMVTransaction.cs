@@ -77,9 +77,9 @@ namespace TelsaLio.Core.Models.V5
             var payload = FlowTime + CardType + Option + Amount + TransactionType + Cashback + CurrencyCode + "02";
             var command = "0300" + (payload.Length / 2).ToString("X4") + payload;
             var startResult = await V5.SendExtCommand(command);
-            // Result code 3 is raised as an exception rather than returned. Other failures return
-            // the sub-error code.
-            if (startResult.ResultCode == 3)
+            // A device timeout is raised as an exception rather than returned. Other failures
+            // return the sub-error code.
+            if (startResult.ResultCode == ResultCode.DeviceTimeout)
                 throw new ResultException(startResult);
             if (startResult.IsSuccess())
                 return 0;
@@ -88,8 +88,8 @@ namespace TelsaLio.Core.Models.V5
         protected async override Task<bool> SendStopCommand()
         {
             var result = await V5.SendExtCommand("03040000");
-            // Result code 3 is raised as an exception rather than returned as false.
-            if (result.ResultCode == 3)
+            // A device timeout is raised as an exception rather than returned as false.
+            if (result.ResultCode == ResultCode.DeviceTimeout)
                 throw new ResultException(result);
 
             return result.IsSuccess();

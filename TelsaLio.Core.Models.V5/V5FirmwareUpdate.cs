@@ -76,7 +76,7 @@ namespace TelsaLio.Core.Models.V5
             if (!Device.Opened)
             {
                 var openResult = await Device.Open(Device.CurrentConnectionType, "");
-                Result = (openResult.ResultCode == 0);
+                Result = (openResult.ResultCode == ResultCode.Success);
                 Update(5, "Open Device.");
             }
             Update(6, "Open Device.");

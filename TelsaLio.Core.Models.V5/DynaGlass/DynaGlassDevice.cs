@@ -120,8 +120,8 @@ namespace TelsaLio.Core.Models.V5.DynaGlass
             if (HSM is IECHSM)
             {
                 var _HsmAuthority = HSM as IECHSM;
-                DynaGlassKeyInfo dgd = new DynaGlassKeyInfo(this, "", CMACKeyId);
-                string ki = await dgd.GetInfo("KeyID");
+                DynaGlassKeyInfo keyInfo = new DynaGlassKeyInfo(this, "", CMACKeyId);
+                string ki = await keyInfo.GetInfo("KeyID");
                 // Takes bytes 8 to 11 of the KeyID string as the suffix appended to SecureKeyPath.
                 string mfrDKP = ki.Substring(8 * 2, 4 * 2);
                 var CMac = await _HsmAuthority.CMAC(new CMACRequest() { Data = Data, DerivationData = ki, KeyPath = SecureKeyPath + mfrDKP });

@@ -134,8 +134,8 @@ namespace TelsaLio.Core.Models.V5.tDynamo
                     // after reopening.
                     await Task.Delay(8000);
                     Update(3, "Device is ready for downloading.");
-                    var rrr = await CurrentDevice.Open(CurrentDevice.CurrentConnectionType, "");
-                    Result = rrr.ResultCode == ResultCode.Success;
+                    var openResult = await CurrentDevice.Open(CurrentDevice.CurrentConnectionType, "");
+                    Result = openResult.ResultCode == ResultCode.Success;
                     await Task.Delay(2000);
                 }
                 if (Result)
