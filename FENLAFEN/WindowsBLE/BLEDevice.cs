@@ -412,12 +412,9 @@ namespace FENLAFEN.WindowsBLE
 
         protected SafeFileHandle OpenFile(string path)
         {
-            SafeFileHandle fileHandle = null;
-            fileHandle = Win32Device.CreateFile(path, (uint)Win32Device.EFileAccess.GenericRead | (uint)Win32Device.EFileAccess.GenericWrite,
+            return Win32Device.CreateFile(path, (uint)Win32Device.EFileAccess.GenericRead | (uint)Win32Device.EFileAccess.GenericWrite,
             (uint)(Win32Device.EFileShare.Read | Win32Device.EFileShare.Write), IntPtr.Zero, (uint)(Win32Device.ECreationDisposition.OpenExisting),
             0, IntPtr.Zero);
-
-            return fileHandle;
         }
 
         /// <summary>
@@ -671,8 +668,7 @@ namespace FENLAFEN.WindowsBLE
                 uint hResult = Win32BLE.BluetoothGATTGetCharacteristicValue(m_hGattService, characteristicPtr, 0, attributeInfo, ref Size, Win32BLE.BluetoothGattFlagForceReadFromDevice);
                 if (Size > 0)
                 {
-                    Win32BLE.BthLeGattCharacteristicValue gattCharacteristicValue ;
-                    gattCharacteristicValue = new Win32BLE.BthLeGattCharacteristicValue();
+                    Win32BLE.BthLeGattCharacteristicValue gattCharacteristicValue = new Win32BLE.BthLeGattCharacteristicValue();
                     IntPtr gattCharacteristicValuePtr = Marshal.AllocHGlobal(Size);
 
                     try
