@@ -273,9 +273,7 @@ namespace TelsaLio.Core.Models.oDynamo
             FA = new TLV("C4", slot.ToString("X2") + "00" + database.ToString("X2") + FA.ToString());
 
             var resp = await Device.SendCommand("C00101C10107C20108" + FA.ToString());
-            TagCfg[] configuration = GetEMVObjects(resp);
-
-            return configuration;
+            return GetEMVObjects(resp);
         }
 
         public Task<TagCfg[]> ReadDRLTag(object HSM, int database, int slot, TagCfg[] Tag)
@@ -290,9 +288,7 @@ namespace TelsaLio.Core.Models.oDynamo
             TLV FA = new TLV("FA", data);
             FA = new TLV("C4", slot.ToString("X2") + "00" + database.ToString("X2") + FA.ToString());
             var resp = await Device.SendCommand("C00101C10107C20106" + FA.ToString());
-            TagCfg[] configuration = GetEMVObjects(resp);
-
-            return configuration;
+            return GetEMVObjects(resp);
         }
 
         public async Task<bool> ResetDatabase(object HSM, int database)
