@@ -56,9 +56,7 @@ namespace TelsaLio.Core.Models.V5
             get
             {
                 // Asks the library directly each time, so this can change between checks.
-                bool result = scra.isDeviceConnected();
-
-                return result;
+                return scra.isDeviceConnected();
             }
         }
 
