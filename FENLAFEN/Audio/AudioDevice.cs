@@ -49,8 +49,7 @@ namespace FENLAFEN.Audio
         private void OnAudioCaptureStreamActivated(WaveFormat waveFormat)
         {
             // Starts one drain task per capture activation.
-            Task readAudioBufferTask = Task.Factory.StartNew(ProcessCapturedAudio);
-            return;
+            Task.Factory.StartNew(ProcessCapturedAudio);
         }
 
         private void OnAudioBufferCaptured(AudioBufferCapturedEventArgs e)
